@@ -63,7 +63,7 @@ namespace FarFutureWeaponry
 
             // A kind other than Water or Pole leaves haveGoal false, and Fly heads straight down.
             haveGoal = false;
-            if (kind == Core.FleshGoal.Water)
+            if (kind == Core.FleshGoal.Ocean)
                 haveGoal = Core.Flesh.NearestWater(v.latitude, v.longitude, b.Radius,
                     (la, lo) => b.TerrainAltitude(la, lo, true) < 0, out goalLat, out goalLon,
                     2000, 2.5e6, 32);

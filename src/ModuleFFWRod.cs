@@ -107,7 +107,7 @@ namespace FarFutureWeaponry
                (burnSeconds > 0f ? $" Antimatter boosters burn for {burnSeconds:0} s at release ({burnDv:0} m/s of delta-v); their plumes wreck anything within {plumeLength:0} m behind it. With no GPS target it flies perfectly straight." : "");
 
         /// <summary>The energy, in kilogrammes of TNT, of a long rod hitting at a target's speed.</summary>
-        public double Yield(double speed) => Core.Kinetics.RodTntKg(virtualTons, speed);
+        public double Yield(double speed) => Core.Kinetics.RodTntKg(virtualTons, speed, minSpeed);
 
         // The boosters are running: the fire is on, and some of the burn is left.
         bool Burning => burnSeconds > 0f && firedAt >= 0f && dvBurned < burnDv - 0.01f;

@@ -101,7 +101,7 @@ namespace FarFutureWeaponry
                     // own Update
                     if (!TakeBudget()) { shown = -1f; pending = true; return; }
                     pending = false;
-                    overlay = new PartOverlay(part, FfwShaders.Rust, "FFW rust", raised: true);
+                    overlay = new PartOverlay(part, FfwShaders.Rust, "FFW rust", followSource: true);
                     // the noise scale, and a seed per part, so neighbouring parts do not rust alike
                     overlay.Block.SetVector(ScaleId, new Vector4(1f, 1f, 1f, 0.4f));
                     // the seed comes from the part's persistentId alone, so a part rusts the same

@@ -93,7 +93,7 @@ namespace FarFutureWeaponry
             blackoutUntil[v] = Mathf.Max(UnityEngine.Time.time + seconds,
                 blackoutUntil.TryGetValue(v, out float u) ? u : 0f);
             if (!was) Silence(v);
-            FarFutureWeaponry.Core.Log.Info(
+            Log.Info(
                 $"{v.vesselName}: antennas blacked out for {seconds:0} s.");
         }
 
@@ -155,7 +155,7 @@ namespace FarFutureWeaponry
             var postfix = typeof(Targets).GetMethod(
                 nameof(CanCommPostfix), BindingFlags.Static | BindingFlags.NonPublic);
             if (!HarmonyBridge.Patch(original, null, postfix))
-                FarFutureWeaponry.Core.Log.Warn(
+                Log.Warn(
                     "CommNet blackouts only hide craft from FFW's CommNet tracking " +
                     "(no Harmony): KSP's own CommNet link stays up.");
         }
@@ -199,7 +199,7 @@ namespace FarFutureWeaponry
                 if (v != null)
                 {
                     v.OnFlyByWire -= noControl[v].Item2;
-                    FarFutureWeaponry.Core.Log.Info($"{v.vesselName}: remote control back.");
+                    Log.Info($"{v.vesselName}: remote control back.");
                 }
                 noControl.Remove(v);
             }
@@ -268,7 +268,7 @@ namespace FarFutureWeaponry
                 FlightInputCallback cb = st => st.Neutralize();
                 v.OnFlyByWire += cb;
                 noControl[v] = (UnityEngine.Time.time + seconds, cb);
-                FarFutureWeaponry.Core.Log.Info(
+                Log.Info(
                     $"{v.vesselName}: remote control lost for {seconds:0} s.");
             }
         }
@@ -340,7 +340,7 @@ namespace FarFutureWeaponry
                         }
                     }
             }
-            FarFutureWeaponry.Core.Log.Info(
+            Log.Info(
                 $"{v.vesselName}: locks broken ({broken} radar(s), " +
                 $"{victims} BDArmory missile(s), and FFW seekers).");
         }

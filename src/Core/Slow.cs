@@ -1,23 +1,6 @@
 namespace FarFutureWeaponry.Core
 {
-    public struct FieldLook
-    {
-        public double LensRadius, LensStrength, CoreShare;
-        public double InRingRadius, InRingAmp, RingRadius, RingAmp;
-        public double Flash, FlashRadius;
-        public double SphereRadius, SphereAlpha;
-        public bool Pulling, Destroying, Freezing;
-        public double Speed;
-        public bool Slowed;
-        public double Tau;
-        public double RingRadius2, RingAlpha2;
-        public bool Killing;
-        public bool Over;
-    }
-
     public enum ContainmentStatus { Empty, Contained, Failing, Annihilating }
-
-    public enum FieldKind { None, Gravity, Warp, Tachyon, Rinse, Seismic }
 
     // Slow-down profile, pure: a projectile is dragged down to a held
     // plateau, then recovered.
