@@ -61,7 +61,7 @@ namespace FarFutureWeaponry
             CelestialBody b = v.mainBody;
             kind = Core.Flesh.GoalFor(b.bodyName, b.ocean && b.pqsController != null);
 
-            // A kind other than Water or Pole leaves haveGoal false, and Fly heads straight down.
+            // A kind other than Ocean or Pole leaves haveGoal false, and Fly heads straight down.
             haveGoal = false;
             if (kind == Core.FleshGoal.Ocean)
                 haveGoal = Core.Flesh.NearestWater(v.latitude, v.longitude, b.Radius,
