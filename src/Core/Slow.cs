@@ -21,7 +21,7 @@ namespace FarFutureWeaponry.Core
             // The depth is clamped, so out-of-range factors cannot speed a shot up or reverse it.
             factor = factor < 0.0 ? 0.0 : (factor > 1.0 ? 1.0 : factor);
             if (t <= 0.0) return 1.0;
-            double down = Smooth(t / RampIn);
+            double down = Smooth(System.Math.Min(t, holdEnd) / RampIn);
             // Example: factor 0.5 at t = 0.2 gives down = Smooth(0.5) = 0.5, so the depth is 0.75.
             // From 0.4 s on the depth is 0.5.
             double depth = 1.0 + (factor - 1.0) * down;
