@@ -1,0 +1,257 @@
+// Stand-in for Unity's Collider and its kinds (BoxCollider, SphereCollider, MeshCollider): shapes that physics queries hit.
+using System;
+
+namespace UnityEngine
+{
+    public partial class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+
+        public bool isTrigger { get; set; }
+
+        /// <summary>The rigidbody on this object or its nearest ancestor that has one.</summary>
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                for (Transform t = transform; t != null; t = t.parent)
+                {
+                    Rigidbody rb = t.gameObject.GetComponent<Rigidbody>();
+                    if (rb != null) return rb;
+                }
+                return null;
+            }
+        }
+
+        /// <summary>The world axis-aligned box around the shape.</summary>
+        public Bounds bounds { get { return WorldBounds(); } }
+
+        public Vector3 ClosestPoint(Vector3 position) { return ClosestPointWorld(position); }
+
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            return RaycastWorld(ray.origin, ray.direction, maxDistance, 0f, out hitInfo);
+        }
+
+        internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
+
+        internal virtual Vector3 ClosestPointWorld(Vector3 p) { return WorldBounds().ClosestPoint(p); }
+
+        /// <summary>A ray (unit direction) against the shape grown by inflate; no hit when the origin is inside.</summary>
+        internal virtual bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            return false;
+        }
+
+        /// <summary>A ray against a local box, done in the collider's local space (handles rotation and scale).</summary>
+        internal bool RaycastLocalBox(Bounds box, Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            Transform t = transform;
+            Vector3 lo = t.InverseTransformPoint(origin);
+            Vector3 ld = t.InverseTransformPoint(origin + dir) - lo;
+            if (inflate > 0f)
+            {
+                Vector3 s = t.lossyScale;
+                box.Expand(new Vector3(2f * inflate / Math.Max(Math.Abs(s.x), 1e-6f), 2f * inflate / Math.Max(Math.Abs(s.y), 1e-6f), 2f * inflate / Math.Max(Math.Abs(s.z), 1e-6f)));
+            }
+            // The parameter along the ray is the same in both spaces, and dir is a unit vector in world space.
+            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
+            int axis = 0;
+            float axisSign = 0f;
+            Vector3 bmin = box.min, bmax = box.max;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(ld[i]) < 1e-12f)
+                {
+                    if (lo[i] < bmin[i] || lo[i] > bmax[i]) return false;
+                    continue;
+                }
+                float t1 = (bmin[i] - lo[i]) / ld[i], t2 = (bmax[i] - lo[i]) / ld[i];
+                float sign = -1f;
+                if (t1 > t2)
+                {
+                    float tmp = t1;
+                    t1 = t2;
+                    t2 = tmp;
+                    sign = 1f;
+                }
+                if (t1 > tMin)
+                {
+                    tMin = t1;
+                    axis = i;
+                    axisSign = sign;
+                }
+                tMax = Math.Min(tMax, t2);
+            }
+            if (tMax < tMin || tMin < 0f || tMin > maxDistance) return false;
+            Vector3 localNormal = Vector3.zero;
+            localNormal[axis] = axisSign;
+            hit.distance = tMin;
+            hit.point = origin + dir * tMin;
+            hit.normal = NormalToWorld(localNormal);
+            hit.collider = this;
+            return true;
+        }
+
+        /// <summary>A local surface normal in world space (inverse-transpose of the scale).</summary>
+        internal Vector3 NormalToWorld(Vector3 localNormal)
+        {
+            Vector3 s = transform.lossyScale;
+            Vector3 n = new Vector3(localNormal.x / NonZero(s.x), localNormal.y / NonZero(s.y), localNormal.z / NonZero(s.z));
+            return transform.TransformDirection(n).normalized;
+        }
+
+        static float NonZero(float f) { return Math.Abs(f) < 1e-6f ? 1e-6f : f; }
+
+        /// <summary>The world box around a local box's eight corners.</summary>
+        internal Bounds LocalBoxToWorld(Bounds box)
+        {
+            Vector3 c = box.center, e = box.extents;
+            Bounds b = new Bounds(transform.TransformPoint(c - e), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+            {
+                Vector3 corner = c + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
+                b.Encapsulate(transform.TransformPoint(corner));
+            }
+            return b;
+        }
+
+        internal Vector3 ClosestPointOnLocalBox(Bounds box, Vector3 p)
+        {
+            return transform.TransformPoint(box.ClosestPoint(transform.InverseTransformPoint(p)));
+        }
+    }
+
+    public partial class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+
+        public Vector3 size { get; set; } = Vector3.one;
+
+        Bounds Local { get { return new Bounds(center, size); } }
+
+        internal override Bounds WorldBounds() { return LocalBoxToWorld(Local); }
+
+        internal override Vector3 ClosestPointWorld(Vector3 p) { return ClosestPointOnLocalBox(Local, p); }
+
+        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        {
+            return RaycastLocalBox(Local, origin, dir, maxDistance, inflate, out hit);
+        }
+    }
+
+    public partial class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+
+        public float radius { get; set; } = 0.5f;
+
+        Vector3 WorldCenter { get { return transform.TransformPoint(center); } }
+
+        float WorldRadius
+        {
+            get
+            {
+                Vector3 s = transform.lossyScale;
+                return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            }
+        }
+
+        internal override Bounds WorldBounds() { return new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius)); }
+
+        internal override Vector3 ClosestPointWorld(Vector3 p)
+        {
+            Vector3 c = WorldCenter;
+            Vector3 d = p - c;
+            float r = WorldRadius;
+            if (d.sqrMagnitude <= r * r) return p;
+            return c + d.normalized * r;
+        }
+
+        /// <summary>Ray against sphere, in double precision (planet-sized spheres).</summary>
+        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            Vector3 c = WorldCenter;
+            double r = WorldRadius + inflate;
+            double ox = origin.x - c.x, oy = origin.y - c.y, oz = origin.z - c.z;
+            double b = ox * dir.x + oy * dir.y + oz * dir.z;
+            double cc = ox * ox + oy * oy + oz * oz - r * r;
+            if (cc <= 0.0) return false;
+            double disc = b * b - cc;
+            if (disc < 0.0) return false;
+            double t = -b - Math.Sqrt(disc);
+            if (t < 0.0 || t > maxDistance) return false;
+            hit.distance = (float)t;
+            hit.point = origin + dir * (float)t;
+            hit.normal = new Vector3((float)(ox + dir.x * t), (float)(oy + dir.y * t), (float)(oz + dir.z * t)).normalized;
+            if (inflate > 0f) hit.point -= hit.normal * inflate;
+            hit.collider = this;
+            return true;
+        }
+    }
+
+    public partial class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+
+        public bool convex { get; set; }
+
+        internal override Bounds WorldBounds()
+        {
+            return sharedMesh == null ? base.WorldBounds() : LocalBoxToWorld(sharedMesh.bounds);
+        }
+
+        internal override Vector3 ClosestPointWorld(Vector3 p)
+        {
+            return sharedMesh == null ? transform.position : ClosestPointOnLocalBox(sharedMesh.bounds, p);
+        }
+
+        /// <summary>Front faces of the triangles (a convex mesh, or one without triangles, as its box).</summary>
+        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            Mesh mesh = sharedMesh;
+            if (mesh == null) return false;
+            int[] tris = mesh.triangles;
+            if (convex || inflate > 0f || tris.Length < 3) return RaycastLocalBox(mesh.bounds, origin, dir, maxDistance, inflate, out hit);
+            Vector3[] v = mesh.vertices;
+            Vector3 lo = transform.InverseTransformPoint(origin);
+            Vector3 ld = transform.InverseTransformPoint(origin + dir) - lo;
+            float best = maxDistance;
+            int bestTri = -1;
+            Vector3 bestNormal = Vector3.zero;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
+                Vector3 e1 = b - a, e2 = c - a;
+                Vector3 n = Vector3.Cross(e1, e2);
+                if (Vector3.Dot(n, ld) >= 0f) continue;
+                Vector3 p = Vector3.Cross(ld, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Math.Abs(det) < 1e-12f) continue;
+                float inv = 1f / det;
+                Vector3 s = lo - a;
+                float u = Vector3.Dot(s, p) * inv;
+                if (u < 0f || u > 1f) continue;
+                Vector3 q = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(ld, q) * inv;
+                if (w < 0f || u + w > 1f) continue;
+                float t = Vector3.Dot(e2, q) * inv;
+                if (t < 0f || t > best) continue;
+                best = t;
+                bestTri = i / 3;
+                bestNormal = n;
+            }
+            if (bestTri < 0) return false;
+            hit.distance = best;
+            hit.point = origin + dir * best;
+            hit.normal = NormalToWorld(bestNormal.normalized);
+            hit.triangleIndex = bestTri;
+            hit.collider = this;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,65 @@
+// Stand-in for Unity's LayerMask: layer bits, with KSP's layer names.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial struct LayerMask
+    {
+        static readonly Dictionary<int, string> names = new Dictionary<int, string>
+        {
+            { 0, "Default" },
+            { 1, "TransparentFX" },
+            { 2, "Ignore Raycast" },
+            { 4, "Water" },
+            { 5, "UI" },
+            { 10, "Scaled Scenery" },
+            { 15, "Local Scenery" },
+            { 16, "Kerbals" },
+            { 17, "EVA" },
+            { 19, "PhysicalObjects" },
+            { 20, "InternalSpace" },
+            { 21, "Part Triggers" },
+            { 26, "WheelCollidersIgnore" },
+            { 27, "WheelColliders" },
+            { 28, "TerrainColliders" }
+        };
+
+        int mask;
+
+        public int value
+        {
+            get { return mask; }
+            set { mask = value; }
+        }
+
+        public static implicit operator int(LayerMask m) { return m.mask; }
+
+        public static implicit operator LayerMask(int i) { return new LayerMask { mask = i }; }
+
+        /// <summary>The layer's number, or -1 for an unknown name.</summary>
+        public static int NameToLayer(string layerName)
+        {
+            foreach (KeyValuePair<int, string> p in names)
+            {
+                if (p.Value == layerName) return p.Key;
+            }
+            return -1;
+        }
+
+        public static string LayerToName(int layer)
+        {
+            return names.TryGetValue(layer, out string n) ? n : "";
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int m = 0;
+            foreach (string n in layerNames)
+            {
+                int layer = NameToLayer(n);
+                if (layer >= 0) m |= 1 << layer;
+            }
+            return m;
+        }
+    }
+}
