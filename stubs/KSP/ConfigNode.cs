@@ -26,10 +26,6 @@ public partial class ConfigNode
     public readonly List<Value> values = new List<Value>();
     public readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode() : this("")
-    {
-    }
-
     public ConfigNode(string name)
     {
         this.name = name;
@@ -49,35 +45,11 @@ public partial class ConfigNode
         values.Add(new Value(name, WriteObject(value)));
     }
 
-    /// <summary>Sets the first value of that name; adds it when missing and createIfNotFound.</summary>
-    public bool SetValue(string name, string value, bool createIfNotFound = false)
-    {
-        Value v = values.Find(x => x.name == name);
-        if (v != null) { v.value = value; return true; }
-        if (!createIfNotFound) return false;
-        values.Add(new Value(name, value));
-        return true;
-    }
-
-    public bool RemoveValue(string name)
-    {
-        return values.RemoveAll(v => v.name == name) > 0;
-    }
-
-    public bool TryGetValue(string name, ref string value)
-    {
-        string s = GetValue(name);
-        if (s == null) return false;
-        value = s;
-        return true;
-    }
-
     public bool TryGetValue(string name, ref float value) => TryRead(name, ref value);
     public bool TryGetValue(string name, ref double value) => TryRead(name, ref value);
     public bool TryGetValue(string name, ref int value) => TryRead(name, ref value);
     public bool TryGetValue(string name, ref bool value) => TryRead(name, ref value);
     public bool TryGetValue(string name, ref Vector3 value) => TryRead(name, ref value);
-    public bool TryGetValue(string name, ref Color value) => TryRead(name, ref value);
 
     private bool TryRead<T>(string name, ref T value)
     {
@@ -89,13 +61,7 @@ public partial class ConfigNode
 
     // ---- nodes ----
 
-    public bool HasNode(string name) => nodes.Exists(n => n.name == name);
-
-    public ConfigNode GetNode(string name) => nodes.Find(n => n.name == name);
-
     public ConfigNode[] GetNodes(string name) => nodes.FindAll(n => n.name == name).ToArray();
-
-    public ConfigNode[] GetNodes() => nodes.ToArray();
 
     public ConfigNode AddNode(string name)
     {
@@ -109,8 +75,6 @@ public partial class ConfigNode
         nodes.Add(node);
         return node;
     }
-
-    public bool RemoveNode(ConfigNode node) => nodes.Remove(node);
 
     /// <summary>A deep copy.</summary>
     public ConfigNode CreateCopy()
@@ -230,19 +194,6 @@ public partial class ConfigNode
         return new Vector3(F(p[0]), F(p[1]), F(p[2]));
     }
 
-    public static Vector3d ParseVector3D(string s)
-    {
-        string[] p = Parts(s);
-        return new Vector3d(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture),
-            double.Parse(p[2], CultureInfo.InvariantCulture));
-    }
-
-    public static Quaternion ParseQuaternion(string s)
-    {
-        string[] p = Parts(s);
-        return new Quaternion(F(p[0]), F(p[1]), F(p[2]), F(p[3]));
-    }
-
     /// <summary>"r,g,b" or "r,g,b,a" in 0..1.</summary>
     public static Color ParseColor(string s)
     {
@@ -254,14 +205,12 @@ public partial class ConfigNode
     public static string WriteVector(Vector3 v) => Join(v.x, v.y, v.z);
     public static string WriteVector(Vector3d v) => string.Join(",", v.x.ToString("R", CultureInfo.InvariantCulture),
         v.y.ToString("R", CultureInfo.InvariantCulture), v.z.ToString("R", CultureInfo.InvariantCulture));
-    public static string WriteQuaternion(Quaternion q) => Join(q.x, q.y, q.z, q.w);
     public static string WriteColor(Color c) => Join(c.r, c.g, c.b, c.a);
 
     private static string Join(params float[] f) => string.Join(",", Array.ConvertAll(f, x => x.ToString("R", CultureInfo.InvariantCulture)));
 
     /// <summary>
-    /// Reads value text as the given type: string, the number types, bool, enums, Vector2/3, Vector3d,
-    /// Quaternion, Color. False when the text doesn't read as that type. Loading [KSPField]s uses it.
+    /// Reads value text as the given type: string, the number types, bool, enums, Vector2/3, Color. False when the text doesn't read as that type. Loading [KSPField]s uses it.
     /// </summary>
     public static bool TryParseValue(string s, Type type, out object value)
     {
@@ -278,8 +227,6 @@ public partial class ConfigNode
             else if (type.IsEnum) value = Enum.Parse(type, s.Trim(), true);
             else if (type == typeof(Vector2)) value = ParseVector2(s);
             else if (type == typeof(Vector3)) value = ParseVector3(s);
-            else if (type == typeof(Vector3d)) value = ParseVector3D(s);
-            else if (type == typeof(Quaternion)) value = ParseQuaternion(s);
             else if (type == typeof(Color)) value = ParseColor(s);
             else if (type == typeof(float)) value = F(s);
             else if (type == typeof(double)) value = double.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -306,7 +253,6 @@ public partial class ConfigNode
             case Vector2 v2: return WriteVector(v2);
             case Vector3 v3: return WriteVector(v3);
             case Vector3d v3d: return WriteVector(v3d);
-            case Quaternion q: return WriteQuaternion(q);
             case Color c: return WriteColor(c);
             case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
             default: return o.ToString();

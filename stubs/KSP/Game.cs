@@ -10,13 +10,9 @@ public partial class Game
 
 public partial class GameParameters
 {
-    [Flags]
     public enum GameMode
     {
-        SANDBOX = 1,
-        CAREER = 2,
-        SCIENCE_SANDBOX = 4,
-        ANY = SANDBOX | CAREER | SCIENCE_SANDBOX,
+        ANY,
     }
 
     /// <summary>One instance of each CustomParameterNode class in the loaded assemblies, made with the game.</summary>

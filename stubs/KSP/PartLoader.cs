@@ -28,7 +28,8 @@ public partial class PartLoader
     /// Compiles every PART node of the game database (after any patches) into a prefab, replacing the parts
     /// loaded before: the Part's own fields from the node's values, modules from MODULE nodes by class name
     /// (found in the loaded assemblies or the game) with their [KSPField]s loaded, resources from RESOURCE nodes,
-    /// and, as the art is missing, a placeholder model.
+    /// and, as the art is missing, a placeholder model. The EVA kerbal's part (kerbalEVA, with KerbalEVA) is the
+    /// game's own, made here unless the data has one.
     /// </summary>
     public static void LoadParts()
     {
@@ -41,19 +42,23 @@ public partial class PartLoader
                 Debug.LogWarning("[PartLoader] PART without a name in " + url.url);
                 continue;
             }
-            LoadedPartsList.Add(Compile(url, partName));
+            LoadedPartsList.Add(Compile(url.config, partName, url.url));
+        }
+        if (getPartInfoByName("kerbalEVA") == null)
+        {
+            ConfigNode eva = ConfigNode.Parse("PART { name = kerbalEVA  title = Kerbal  mass = 0.094  crashTolerance = 20\n MODULE { name = KerbalEVA } }").nodes[0];
+            LoadedPartsList.Add(Compile(eva, "kerbalEVA", ""));
         }
         Debug.Log("[PartLoader] " + LoadedPartsList.Count + " part(s) compiled.");
     }
 
-    private static AvailablePart Compile(UrlDir.UrlConfig url, string partName)
+    private static AvailablePart Compile(ConfigNode node, string partName, string partUrl)
     {
-        ConfigNode node = url.config;
         var info = new AvailablePart
         {
             name = partName,
             title = node.GetValue("title") ?? partName,
-            partUrl = url.url,
+            partUrl = partUrl,
         };
 
         // A prefab sleeps: inactive, so its scripts don't wake, and kept across scenes.

@@ -69,8 +69,8 @@ public partial class ProtoScenarioModule
 public partial class ScenarioRunner
 {
     /// <summary>
-    /// Creates, on one "ScenarioRunner" object, each loaded assembly's [KSPScenario] for this scene that is
-    /// added to all games or has a saved node, and loads it with its saved node (an empty one when none).
+    /// Creates, on one "ScenarioRunner" object, each loaded assembly's [KSPScenario] for this scene, and loads it
+    /// with its saved node (an empty one when none).
     /// </summary>
     public static void Start(GameScenes scene)
     {
@@ -85,7 +85,7 @@ public partial class ScenarioRunner
                 ProtoScenarioModule proto = game.scenarios.Find(p => p.moduleName == t.Name);
                 if (proto == null)
                 {
-                    if (attr.createOptions != ScenarioCreationOptions.AddToAllGames) continue;
+                    // AddToAllGames, the only creation option here: a game without a saved node gets a fresh one
                     var node = new ConfigNode("SCENARIO");
                     node.AddValue("name", t.Name);
                     proto = new ProtoScenarioModule(node);

@@ -18,12 +18,11 @@
 //   Vessel.CreateEVA(crew, kerbalPart, position, velocity)
 //                                                a kerbal on EVA: a one-part vessel (isEVA) of a part with KerbalEVA.
 //   FlightGlobals.ForceSetActiveVessel(v)        the active vessel; v.targetObject = other (its target).
-//   v.SetPosition(pos), v.SetVelocity(vel)       move a vessel, or set all its parts' velocity.
+//   v.SetPosition(pos)                           moves a vessel (its root part to pos, the others with it).
 //   v.pilotInput                                 the controls that a pilot holds (neutral by default); each physics
 //                                                frame ctrlState starts from it, then OnFlyByWire handlers change it.
 //   part.Die() / part.explode() / v.Die()        destruction (children split off as vessels of their own).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using CommNet;
 using UnityEngine;
@@ -406,18 +405,6 @@ public partial class Vessel : MonoBehaviour, ITargetable
         Vector3 shift = (Vector3)position - transform.position;
         foreach (Part p in parts)
             if (p != null) p.transform.position += shift;
-    }
-
-    /// <summary>Sets every part moving at this velocity, without spin.</summary>
-    public void SetVelocity(Vector3 velocity)
-    {
-        foreach (Part p in parts)
-        {
-            if (p == null || p.rb == null) continue;
-            p.rb.velocity = velocity;
-            p.rb.angularVelocity = Vector3.zero;
-        }
-        lastVelocity = velocity;
     }
 
     /// <summary>The whole vessel dies: every part, with its crew.</summary>

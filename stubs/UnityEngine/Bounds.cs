@@ -5,7 +5,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public partial struct Bounds : IEquatable<Bounds>
+    public partial struct Bounds
     {
         Vector3 boxCenter;
         Vector3 boxExtents;
@@ -64,23 +64,7 @@ namespace UnityEngine
 
         public void Expand(Vector3 amount) { boxExtents += amount * 0.5f; }
 
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
-        public bool Intersects(Bounds b)
-        {
-            Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-            return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-        }
-
         public Vector3 ClosestPoint(Vector3 p) { return Vector3.Max(min, Vector3.Min(max, p)); }
-
-        public float SqrDistance(Vector3 p) { return (ClosestPoint(p) - p).sqrMagnitude; }
-
-        public bool IntersectRay(Ray ray) { return IntersectRay(ray, out float _); }
 
         /// <summary>Slab test; distance is negative when the origin is inside.</summary>
         public bool IntersectRay(Ray ray, out float distance)
@@ -117,11 +101,7 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool operator ==(Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
-        public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
-
-        public bool Equals(Bounds o) { return boxCenter.Equals(o.boxCenter) && boxExtents.Equals(o.boxExtents); }
-        public override bool Equals(object other) { return other is Bounds b && Equals(b); }
+        public override bool Equals(object other) { return other is Bounds b && boxCenter.Equals(b.boxCenter) && boxExtents.Equals(b.boxExtents); }
         public override int GetHashCode() { return boxCenter.GetHashCode() ^ (boxExtents.GetHashCode() << 2); }
 
         public override string ToString()

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Collider and its kinds (BoxCollider, SphereCollider, MeshCollider): shapes that physics queries hit.
+// Stand-in for Unity's Collider and its kinds (BoxCollider, SphereCollider): shapes that physics queries hit.
 using System;
 
 namespace UnityEngine
@@ -9,53 +9,32 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
 
-        /// <summary>The rigidbody on this object or its nearest ancestor that has one.</summary>
-        public Rigidbody attachedRigidbody
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    Rigidbody rb = t.gameObject.GetComponent<Rigidbody>();
-                    if (rb != null) return rb;
-                }
-                return null;
-            }
-        }
-
         /// <summary>The world axis-aligned box around the shape.</summary>
         public Bounds bounds { get { return WorldBounds(); } }
 
-        public Vector3 ClosestPoint(Vector3 position) { return ClosestPointWorld(position); }
-
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
-            return RaycastWorld(ray.origin, ray.direction, maxDistance, 0f, out hitInfo);
+            return RaycastWorld(ray.origin, ray.direction, maxDistance, out hitInfo);
         }
 
         internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
 
         internal virtual Vector3 ClosestPointWorld(Vector3 p) { return WorldBounds().ClosestPoint(p); }
 
-        /// <summary>A ray (unit direction) against the shape grown by inflate; no hit when the origin is inside.</summary>
-        internal virtual bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        /// <summary>A ray (unit direction) against the shape; no hit when the origin is inside.</summary>
+        internal virtual bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
             return false;
         }
 
         /// <summary>A ray against a local box, done in the collider's local space (handles rotation and scale).</summary>
-        internal bool RaycastLocalBox(Bounds box, Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        internal bool RaycastLocalBox(Bounds box, Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
             Transform t = transform;
             Vector3 lo = t.InverseTransformPoint(origin);
             Vector3 ld = t.InverseTransformPoint(origin + dir) - lo;
-            if (inflate > 0f)
-            {
-                Vector3 s = t.lossyScale;
-                box.Expand(new Vector3(2f * inflate / Math.Max(Math.Abs(s.x), 1e-6f), 2f * inflate / Math.Max(Math.Abs(s.y), 1e-6f), 2f * inflate / Math.Max(Math.Abs(s.z), 1e-6f)));
-            }
             // The parameter along the ray is the same in both spaces, and dir is a unit vector in world space.
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
             int axis = 0;
@@ -126,29 +105,25 @@ namespace UnityEngine
 
     public partial class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-
         public Vector3 size { get; set; } = Vector3.one;
 
-        Bounds Local { get { return new Bounds(center, size); } }
+        Bounds Local { get { return new Bounds(Vector3.zero, size); } }
 
         internal override Bounds WorldBounds() { return LocalBoxToWorld(Local); }
 
         internal override Vector3 ClosestPointWorld(Vector3 p) { return ClosestPointOnLocalBox(Local, p); }
 
-        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
-            return RaycastLocalBox(Local, origin, dir, maxDistance, inflate, out hit);
+            return RaycastLocalBox(Local, origin, dir, maxDistance, out hit);
         }
     }
 
     public partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-
         public float radius { get; set; } = 0.5f;
 
-        Vector3 WorldCenter { get { return transform.TransformPoint(center); } }
+        Vector3 WorldCenter { get { return transform.position; } }
 
         float WorldRadius
         {
@@ -171,11 +146,11 @@ namespace UnityEngine
         }
 
         /// <summary>Ray against sphere, in double precision (planet-sized spheres).</summary>
-        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
+        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
             Vector3 c = WorldCenter;
-            double r = WorldRadius + inflate;
+            double r = WorldRadius;
             double ox = origin.x - c.x, oy = origin.y - c.y, oz = origin.z - c.z;
             double b = ox * dir.x + oy * dir.y + oz * dir.z;
             double cc = ox * ox + oy * oy + oz * oz - r * r;
@@ -187,69 +162,6 @@ namespace UnityEngine
             hit.distance = (float)t;
             hit.point = origin + dir * (float)t;
             hit.normal = new Vector3((float)(ox + dir.x * t), (float)(oy + dir.y * t), (float)(oz + dir.z * t)).normalized;
-            if (inflate > 0f) hit.point -= hit.normal * inflate;
-            hit.collider = this;
-            return true;
-        }
-    }
-
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-
-        public bool convex { get; set; }
-
-        internal override Bounds WorldBounds()
-        {
-            return sharedMesh == null ? base.WorldBounds() : LocalBoxToWorld(sharedMesh.bounds);
-        }
-
-        internal override Vector3 ClosestPointWorld(Vector3 p)
-        {
-            return sharedMesh == null ? transform.position : ClosestPointOnLocalBox(sharedMesh.bounds, p);
-        }
-
-        /// <summary>Front faces of the triangles (a convex mesh, or one without triangles, as its box).</summary>
-        internal override bool RaycastWorld(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out RaycastHit hit)
-        {
-            hit = default(RaycastHit);
-            Mesh mesh = sharedMesh;
-            if (mesh == null) return false;
-            int[] tris = mesh.triangles;
-            if (convex || inflate > 0f || tris.Length < 3) return RaycastLocalBox(mesh.bounds, origin, dir, maxDistance, inflate, out hit);
-            Vector3[] v = mesh.vertices;
-            Vector3 lo = transform.InverseTransformPoint(origin);
-            Vector3 ld = transform.InverseTransformPoint(origin + dir) - lo;
-            float best = maxDistance;
-            int bestTri = -1;
-            Vector3 bestNormal = Vector3.zero;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
-                Vector3 e1 = b - a, e2 = c - a;
-                Vector3 n = Vector3.Cross(e1, e2);
-                if (Vector3.Dot(n, ld) >= 0f) continue;
-                Vector3 p = Vector3.Cross(ld, e2);
-                float det = Vector3.Dot(e1, p);
-                if (Math.Abs(det) < 1e-12f) continue;
-                float inv = 1f / det;
-                Vector3 s = lo - a;
-                float u = Vector3.Dot(s, p) * inv;
-                if (u < 0f || u > 1f) continue;
-                Vector3 q = Vector3.Cross(s, e1);
-                float w = Vector3.Dot(ld, q) * inv;
-                if (w < 0f || u + w > 1f) continue;
-                float t = Vector3.Dot(e2, q) * inv;
-                if (t < 0f || t > best) continue;
-                best = t;
-                bestTri = i / 3;
-                bestNormal = n;
-            }
-            if (bestTri < 0) return false;
-            hit.distance = best;
-            hit.point = origin + dir * best;
-            hit.normal = NormalToWorld(bestNormal.normalized);
-            hit.triangleIndex = bestTri;
             hit.collider = this;
             return true;
         }

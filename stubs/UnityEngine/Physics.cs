@@ -12,74 +12,47 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
-        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
-
-        /// <summary>Whether queries hit trigger colliders when asked with UseGlobal.</summary>
-        public static bool queriesHitTriggers { get; set; } = true;
-
         /// <summary>Transforms and colliders are always in step here, so there is nothing to sync.</summary>
         public static void SyncTransforms()
         {
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Nearest(origin, direction, maxDistance, layerMask, queryTriggerInteraction, 0f, out RaycastHit _);
+            return Nearest(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Nearest(origin, direction, maxDistance, layerMask, queryTriggerInteraction, 0f, out hitInfo);
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Nearest(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, 0f, out RaycastHit _);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Nearest(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, 0f, out hitInfo);
+            return Nearest(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out RaycastHit _);
         }
 
         /// <summary>Every collider the ray strikes (one hit each), nearest first.</summary>
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, 0f);
+            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
         }
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         /// <summary>Colliders touching or inside the sphere.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
         {
             List<Collider> found = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider c in Candidates(layerMask, QueryTriggerInteraction.UseGlobal))
             {
                 if ((c.ClosestPointWorld(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             }
             return found.ToArray();
         }
 
-        static bool Nearest(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, float radius, out RaycastHit hitInfo)
+        static bool Nearest(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, out RaycastHit hitInfo)
         {
             hitInfo = default(RaycastHit);
             bool any = false;
-            foreach (RaycastHit h in Cast(origin, direction, maxDistance, layerMask, q, radius))
+            foreach (RaycastHit h in Cast(origin, direction, maxDistance, layerMask, q))
             {
                 if (!any || h.distance < hitInfo.distance)
                 {
@@ -90,7 +63,7 @@ namespace UnityEngine
             return any;
         }
 
-        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, float radius)
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
@@ -99,19 +72,19 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, q))
             {
                 Bounds b = c.WorldBounds();
-                b.Expand(2f * radius + 1e-3f);
+                b.Expand(1e-3f);
                 if (!b.IntersectRay(ray, out float near) || near > maxDistance) continue;
-                if (c.RaycastWorld(origin, dir, maxDistance, radius, out RaycastHit hit)) hits.Add(hit);
+                if (c.RaycastWorld(origin, dir, maxDistance, out RaycastHit hit)) hits.Add(hit);
             }
             return hits;
         }
 
+        /// <summary>Enabled colliders on active objects in the mask; triggers unless told to ignore them (Unity's default).</summary>
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (Collider c in Engine.Live<Collider>())
             {
-                if (!c.enabled || (c.isTrigger && !triggers)) continue;
+                if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (!c.gameObject.activeInHierarchy) continue;
                 yield return c;

@@ -24,8 +24,6 @@ namespace UnityEngine
             set { rayDirection = value.normalized; }
         }
 
-        public Vector3 GetPoint(float distance) { return rayOrigin + rayDirection * distance; }
-
         public override string ToString() { return "Origin: " + rayOrigin + ", Dir: " + rayDirection; }
     }
 }

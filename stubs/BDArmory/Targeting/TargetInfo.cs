@@ -1,0 +1,22 @@
+// Stand-in for BDArmory's TargetInfo: what BDArmory knows of a vessel as a target, kept on the vessel's own GameObject.
+using UnityEngine;
+
+namespace BDArmory.Targeting
+{
+    public partial class TargetInfo : MonoBehaviour
+    {
+        public Vessel Vessel { get; set; }
+
+        /// <summary>The vessel's TargetInfo, added the first time it is asked for (the stand-in's own).</summary>
+        internal static TargetInfo For(Vessel v)
+        {
+            var info = v.gameObject.GetComponent<TargetInfo>();
+            if (info == null)
+            {
+                info = v.gameObject.AddComponent<TargetInfo>();
+                info.Vessel = v;
+            }
+            return info;
+        }
+    }
+}
