@@ -19,6 +19,8 @@ namespace FfwHost
     /// VESSEL { name = A  position = 0,20,0  velocity = 0,0,0  rotation = 0,0,90  active = true
     ///          PART { name = partName }  PART { name = partName  parent = 0  crew = Jebediah Kerman } }
     /// VESSEL { name = Bob  eva = Bob Kerman  position = 30,1,0 }
+    ///                                                a PART's MODULE nodes are saved module values, loaded into its
+    ///                                                modules by name before they start, as a save's PART loads them
     ///                                                vessels before the first command are there when flight starts;
     ///                                                later ones appear when met. parent is an index into the PARTs
     ///                                                (default 0), rotation Euler degrees, crew may repeat.
@@ -280,7 +282,9 @@ namespace FfwHost
                         foreach (Part made in parts) UnityEngine.Object.DestroyImmediate(made.gameObject);
                         return null;
                     }
-                    parts.Add(MakePart(info));
+                    Part built = MakePart(info);
+                    foreach (ConfigNode m in p.GetNodes("MODULE")) built.Modules[m.GetValue("name") ?? ""]?.Load(m);
+                    parts.Add(built);
                 }
                 if (parts.Count == 0)
                 {

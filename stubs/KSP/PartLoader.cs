@@ -73,6 +73,7 @@ public partial class PartLoader
         GameObject model = PlaceholderModel();
         model.transform.SetParent(go.transform, false);
         part.placeholderModel = true;
+        PlaceholderPieces(node, model.transform);
 
         foreach (ConfigNode m in node.GetNodes("MODULE"))
         {
@@ -122,7 +123,7 @@ public partial class PartLoader
         var cube = new GameObject("cube");
         cube.transform.SetParent(model.transform, false);
         cube.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
-        cube.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = "placeholder" };
+        cube.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Emissive/Diffuse")) { name = "placeholder" };
         cube.AddComponent<BoxCollider>().size = Vector3.one;
         return model;
     }

@@ -15,7 +15,7 @@ namespace UnityEngine
             public int GetHashCode(Object o) { return RuntimeHelpers.GetHashCode(o); }
         }
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        internal static Object Clone(Object original, Vector3? position, Quaternion? rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -36,18 +36,10 @@ namespace UnityEngine
                 CopyFields(p.Key, p.Value, map, 0);
             }
 
+            // The copy is a root, placed where asked or where the original is in the world.
             Transform rt = root.transform;
-            if (parent != null) parent.AdoptRaw(rt);
-            if (position.HasValue)
-            {
-                rt.position = position.Value;
-                rt.rotation = rotation.Value;
-            }
-            else if (parent == null || worldPositionStays)
-            {
-                rt.position = source.transform.position;
-                rt.rotation = source.transform.rotation;
-            }
+            rt.position = position ?? source.transform.position;
+            rt.rotation = rotation ?? source.transform.rotation;
 
             if (root.activeInHierarchy)
             {
@@ -93,7 +85,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(Fields))
                 {
                     if (f.IsNotSerialized || f.IsInitOnly || f.IsLiteral) continue;
-                    if (!engineType && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+                    if (!engineType && !f.IsPublic) continue;
                     if (TryCopy(f.FieldType, f.GetValue(from), map, depth, engineType, out object value)) f.SetValue(to, value);
                 }
             }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's coroutines and yield instructions (Coroutine, WaitForSeconds, WaitForFixedUpdate, WaitForEndOfFrame).
+// Stand-in for Unity's coroutines and yield instructions (Coroutine, WaitForSeconds, WaitForFixedUpdate).
 using System.Collections;
 using System.Collections.Generic;
 
@@ -19,10 +19,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed partial class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     /// <summary>A running coroutine: a stack of iterators (nested IEnumerators run inside it) and what it waits for.</summary>
     public sealed partial class Coroutine : YieldInstruction
     {
@@ -31,12 +27,10 @@ namespace UnityEngine
             NextFrame,
             Seconds,
             FixedUpdate,
-            EndOfFrame,
             Routine
         }
 
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal Wait wait;
         internal float resumeAt;
@@ -48,7 +42,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            root = routine;
             stack.Push(routine);
         }
 
@@ -103,11 +96,6 @@ namespace UnityEngine
                     wait = Wait.FixedUpdate;
                     return;
                 }
-                if (current is WaitForEndOfFrame)
-                {
-                    wait = Wait.EndOfFrame;
-                    return;
-                }
                 wait = Wait.NextFrame;
                 return;
             }
@@ -121,8 +109,6 @@ namespace UnityEngine
             {
                 case Wait.FixedUpdate:
                     return phase == Wait.FixedUpdate && yieldTick < phaseTick;
-                case Wait.EndOfFrame:
-                    return phase == Wait.EndOfFrame && yieldTick < phaseTick;
                 case Wait.Seconds:
                     return phase == Wait.NextFrame && yieldFrame < Time.frameCount && Time.time >= resumeAt - 1e-4f;
                 case Wait.Routine:
@@ -145,14 +131,6 @@ namespace UnityEngine
             c.Advance();
             if (!c.done) running.Add(c);
             return c;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in running)
-            {
-                if (ReferenceEquals(c.owner, owner) && ReferenceEquals(c.root, routine)) c.Stop();
-            }
         }
 
         internal static void StopAll(MonoBehaviour owner)

@@ -9,17 +9,17 @@
 //          bodies; MovePosition/MoveRotation), 4. coroutines waiting on WaitForFixedUpdate   (2-4 skipped at timeScale 0),
 //       5. pending Start again (scripts added meanwhile), 6. Update, 7. other coroutines (yield null, WaitForSeconds,
 //          a nested Coroutine), 8. LateUpdate, 9. Camera.onPreCull per camera (the OnPreCull partial method, U2's),
-//       10. WaitForEndOfFrame coroutines, 11. due Destroy calls, 12. Time advances by fixedDeltaTime * timeScale.
+//       10. due Destroy calls (Object.Destroy, after its delay), 11. Time advances by fixedDeltaTime * timeScale.
 //   Engine.LoadScene()  destroys every GameObject whose root is not marked DontDestroyOnLoad (a scene change).
 //   Engine.Reset()      destroys everything, drops pending destroys and coroutines, resets Time and reseeds Random.
 // Messages go to instance methods without parameters, whatever their visibility; an exception in one is logged
 // (Debug.LogException) and the frame goes on. Awake and OnEnable come at AddComponent (or Instantiate) on an active
 // object, or when the object becomes active; OnDisable/OnDestroy at deactivation/destruction (OnDestroy only for
 // scripts that had their Awake). OnGUI is never called.
-// Instantiate copies fields as Unity serializes them: public or [SerializeField], not [NonSerialized] or readonly;
-// values, strings, arrays and List<T> copied, UnityEngine.Object references into the cloned hierarchy remapped to the
-// clone, [Serializable] classes deep-copied, other classes left at the clone's own initial value. Types declared in
-// the UnityEngine assembly itself have all their non-[NonSerialized] fields copied (other classes shared).
+// Instantiate copies a component's fields as Unity serializes them: public ones that are not [NonSerialized] or
+// readonly; values, strings, arrays and List<T> copied, UnityEngine.Object references into the cloned hierarchy
+// remapped to the clone, [Serializable] classes deep-copied, other classes left at the clone's own initial value.
+// Components declared in the UnityEngine assembly itself also have their private fields copied (other classes shared).
 using System;
 using System.Collections.Generic;
 
@@ -97,7 +97,6 @@ namespace UnityEngine
                 if (Running(mb)) mb.SendMessageByName("LateUpdate");
             }
             OnPreCull();
-            Coroutines.RunPhase(Coroutine.Wait.EndOfFrame);
             RunDestroys();
             Cleanup();
             Time.EndFrame();
@@ -250,11 +249,7 @@ namespace UnityEngine
                 foreach (Component c in g.components)
                 {
                     if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
-                    if (!c.destroyed)
-                    {
-                        c.destroyed = true;
-                        c.Destroyed();
-                    }
+                    c.destroyed = true;
                 }
             }
             go.transform.DetachRaw();
@@ -283,7 +278,6 @@ namespace UnityEngine
             }
             c.destroyed = true;
             go.components.Remove(c);
-            c.Destroyed();
         }
     }
 }

@@ -11,20 +11,11 @@ namespace UnityEngine
         [NonSerialized] bool selfActive = true;
         [NonSerialized] internal bool keepOnLoad;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             Engine.Register(this);
             AddComponentInternal(typeof(Transform));
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
         }
 
         /// <summary>A GameObject without a Transform yet; Instantiate fills it in.</summary>
@@ -36,13 +27,9 @@ namespace UnityEngine
 
         public Transform transform { get { return ownTransform; } }
 
-        public GameObject gameObject { get { return this; } }
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string t) { return tag == t; }
 
         public bool activeSelf { get { return selfActive; } }
 
@@ -86,18 +73,6 @@ namespace UnityEngine
         /// <summary>Creates and attaches a component without sending it messages.</summary>
         internal Component AddComponentInternal(Type componentType)
         {
-            if (typeof(Transform).IsAssignableFrom(componentType) && ownTransform != null)
-            {
-                if (componentType.IsInstanceOfType(ownTransform)) return ownTransform;
-                // A Transform subtype (RectTransform) replaces the plain Transform, keeping the hierarchy.
-                Transform replacement = (Transform)Activator.CreateInstance(componentType, true);
-                replacement.Attach(this);
-                replacement.TakeOver(ownTransform);
-                components[components.IndexOf(ownTransform)] = replacement;
-                ownTransform.destroyed = true;
-                ownTransform = replacement;
-                return replacement;
-            }
             Component c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             ComponentAdded(c);
@@ -130,36 +105,11 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in components)
-            {
-                if (c.GetType().Name == type && !c.destroyed) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> found = new List<T>();
             CollectOwn(found);
             return found.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> found = new List<Component>();
-            foreach (Component c in components)
-            {
-                if (type.IsInstanceOfType(c) && !c.destroyed) found.Add(c);
-            }
-            return found.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            CollectOwn(results);
         }
 
         internal void CollectOwn<T>(List<T> found)
@@ -170,27 +120,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default(T);
-        }
-
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<Component> found = new List<Component>();
-            CollectInChildren(ownTransform, found, includeInactive);
-            foreach (Component c in found)
-            {
-                if (type.IsInstanceOfType(c)) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -198,12 +127,6 @@ namespace UnityEngine
             List<T> found = new List<T>();
             CollectInChildren(ownTransform, found, includeInactive);
             return found.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectInChildren(ownTransform, results, includeInactive);
         }
 
         /// <summary>Depth first, this object first; inactive objects only when asked.</summary>
@@ -223,52 +146,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> found = new List<T>();
-            for (Transform t = ownTransform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                t.gameObject.CollectOwn(found);
-            }
-            return found.ToArray();
-        }
-
-        /// <summary>The active GameObject with this name, or at this path of names separated by '/'.</summary>
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Engine.Roots())
-            {
-                if (!go.activeSelf) continue;
-                if (name.Contains("/"))
-                {
-                    string path = name.TrimStart('/');
-                    int slash = path.IndexOf('/');
-                    if (slash < 0 || path.Substring(0, slash) != go.name) continue;
-                    Transform found = go.transform.Find(path.Substring(slash + 1));
-                    if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
-                    continue;
-                }
-                GameObject hit = FindByName(go.transform, name);
-                if (hit != null) return hit;
-            }
-            return null;
-        }
-
-        static GameObject FindByName(Transform t, string name)
-        {
-            if (!t.gameObject.activeSelf) return null;
-            if (t.name == name) return t.gameObject;
-            foreach (Transform child in t.children)
-            {
-                GameObject hit = FindByName(child, name);
-                if (hit != null) return hit;
-            }
-            return null;
         }
 
         internal override void DestroyNow()

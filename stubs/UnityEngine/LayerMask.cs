@@ -24,18 +24,6 @@ namespace UnityEngine
             { 28, "TerrainColliders" }
         };
 
-        int mask;
-
-        public int value
-        {
-            get { return mask; }
-            set { mask = value; }
-        }
-
-        public static implicit operator int(LayerMask m) { return m.mask; }
-
-        public static implicit operator LayerMask(int i) { return new LayerMask { mask = i }; }
-
         /// <summary>The layer's number, or -1 for an unknown name.</summary>
         public static int NameToLayer(string layerName)
         {
@@ -44,11 +32,6 @@ namespace UnityEngine
                 if (p.Value == layerName) return p.Key;
             }
             return -1;
-        }
-
-        public static string LayerToName(int layer)
-        {
-            return names.TryGetValue(layer, out string n) ? n : "";
         }
 
         public static int GetMask(params string[] layerNames)

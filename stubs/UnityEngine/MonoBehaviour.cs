@@ -45,17 +45,10 @@ namespace UnityEngine
             if (routine != null) routine.Stop();
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Coroutines.Stop(this, routine);
-        }
-
         public void StopAllCoroutines()
         {
             Coroutines.StopAll(this);
         }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 
     /// <summary>Finds message methods: instance, parameterless, any visibility, the most derived one.</summary>

@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         static int nextInstanceId = 1;
 
-        [NonSerialized] readonly int instanceId = nextInstanceId++;
+        [NonSerialized] int instanceId = nextInstanceId++;
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string objectName = "";
 
@@ -17,8 +17,6 @@ namespace UnityEngine
             get { return objectName; }
             set { objectName = value ?? ""; }
         }
-
-        public int GetInstanceID() { return instanceId; }
 
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
 
@@ -73,43 +71,19 @@ namespace UnityEngine
         internal virtual Object CloneObject()
         {
             Object copy = (Object)MemberwiseClone();
+            copy.instanceId = nextInstanceId++;
             copy.destroyed = false;
             return copy;
         }
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)Instantiate((Object)original);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+            return (T)Cloner.Clone(original, null, null);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)Cloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            return Cloner.Clone(original, null, true, null, null);
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return (T)FindObjectOfType(typeof(T));
+            return (T)Cloner.Clone(original, position, rotation);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -117,17 +91,6 @@ namespace UnityEngine
             List<T> found = new List<T>();
             foreach (Object o in Engine.FindActive(typeof(T))) found.Add((T)o);
             return found.ToArray();
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (Object o in Engine.FindActive(type)) return o;
-            return null;
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return new List<Object>(Engine.FindActive(type)).ToArray();
         }
     }
 }

@@ -6,8 +6,6 @@ namespace UnityEngine
         internal const int DefaultSeed = 12345;
         static System.Random rng = new System.Random(DefaultSeed);
 
-        public static void InitState(int seed) { rng = new System.Random(seed); }
-
         /// <summary>A float in [0, 1].</summary>
         public static float value { get { return (float)rng.NextDouble(); } }
 
@@ -36,21 +34,6 @@ namespace UnityEngine
                 float s = (float)System.Math.Sqrt(1.0 - z * z);
                 return new Vector3(s * (float)System.Math.Cos(t), s * (float)System.Math.Sin(t), z);
             }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float r = (float)System.Math.Sqrt(rng.NextDouble());
-                float t = (float)(rng.NextDouble() * 2.0 * System.Math.PI);
-                return new Vector2(r * (float)System.Math.Cos(t), r * (float)System.Math.Sin(t));
-            }
-        }
-
-        public static Quaternion rotation
-        {
-            get { return Quaternion.AngleAxis(Range(0f, 360f), onUnitSphere); }
         }
 
         internal static void Reseed() { rng = new System.Random(DefaultSeed); }

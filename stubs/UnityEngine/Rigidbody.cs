@@ -45,8 +45,6 @@ namespace UnityEngine
 
         public bool useGravity { get; set; } = true;
 
-        public bool detectCollisions { get; set; } = true;
-
         /// <summary>Centre of mass in the body's local space.</summary>
         public Vector3 centerOfMass { get; set; }
 
@@ -75,8 +73,6 @@ namespace UnityEngine
             set { transform.rotation = value; }
         }
 
-        public void AddForce(Vector3 f) { AddForce(f, ForceMode.Force); }
-
         public void AddForce(Vector3 f, ForceMode mode)
         {
             switch (mode)
@@ -87,14 +83,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: deltaV += f; break;
             }
         }
-
-        public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z), ForceMode.Force); }
-
-        public void AddRelativeForce(Vector3 f) { AddForce(transform.TransformDirection(f), ForceMode.Force); }
-
-        public void AddRelativeForce(Vector3 f, ForceMode mode) { AddForce(transform.TransformDirection(f), mode); }
-
-        public void AddTorque(Vector3 t) { AddTorque(t, ForceMode.Force); }
 
         /// <summary>Torque; Acceleration and VelocityChange modes ignore the inertia, as Unity's do.</summary>
         public void AddTorque(Vector3 t, ForceMode mode)
@@ -108,13 +96,7 @@ namespace UnityEngine
             }
         }
 
-        public void AddRelativeTorque(Vector3 t) { AddTorque(transform.TransformDirection(t), ForceMode.Force); }
-
-        public void AddRelativeTorque(Vector3 t, ForceMode mode) { AddTorque(transform.TransformDirection(t), mode); }
-
         /// <summary>A force at a world point: the force on the centre of mass plus the torque of its lever arm.</summary>
-        public void AddForceAtPosition(Vector3 f, Vector3 worldPoint) { AddForceAtPosition(f, worldPoint, ForceMode.Force); }
-
         public void AddForceAtPosition(Vector3 f, Vector3 worldPoint, ForceMode mode)
         {
             AddForce(f, mode);
@@ -127,28 +109,6 @@ namespace UnityEngine
                 case ForceMode.Impulse: deltaAngularImpulse += t; break;
                 case ForceMode.VelocityChange: deltaAngularImpulse += t * bodyMass; break;
             }
-        }
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius)
-        {
-            AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
-        }
-
-        /// <summary>A push away from the blast centre, fading linearly to nothing at the radius.</summary>
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode)
-        {
-            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = worldCenterOfMass - from;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float scale = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Vector3 dir = dist > 1e-5f ? d / dist : Vector3.up;
-            AddForce(dir * explosionForce * scale, mode);
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint)
-        {
-            return velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         }
 
         public void MovePosition(Vector3 p) { movePosition = p; }

@@ -67,7 +67,7 @@ namespace BDArmory.Weapons.Missiles
             if (homing)
             {
                 float speed = Vector3.Dot(closing, to.normalized);
-                Vector3 aim = to - closing * (speed > 1f ? Mathf.Min(30f, to.magnitude / speed) : 0f);
+                Vector3 aim = to + TargetVelocity * (speed > 1f ? Mathf.Min(30f, to.magnitude / speed) : 0f);
                 if (aim != Vector3.zero)
                     transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(aim, transform.up), maxTurnRateDps * dt);
             }
