@@ -20,7 +20,8 @@ namespace FfwHost
     ///          PART { name = partName }  PART { name = partName  parent = 0  crew = Jebediah Kerman } }
     /// VESSEL { name = Bob  eva = Bob Kerman  position = 30,1,0 }
     ///                                                a PART's MODULE nodes are saved module values, loaded into its
-    ///                                                modules by name before they start, as a save's PART loads them
+    ///                                                modules by name before they start, as a save's PART loads them;
+    ///                                                a PART's uid is its flight id (as SAVE writes it)
     ///                                                vessels before the first command are there when flight starts;
     ///                                                later ones appear when met. parent is an index into the PARTs
     ///                                                (default 0), rotation Euler degrees, crew may repeat.
@@ -283,6 +284,8 @@ namespace FfwHost
                         return null;
                     }
                     Part built = MakePart(info);
+                    // a saved part keeps its flight id (SAVE writes it as uid)
+                    if (uint.TryParse(p.GetValue("uid"), out uint uid)) built.flightID = uid;
                     foreach (ConfigNode m in p.GetNodes("MODULE")) built.Modules[m.GetValue("name") ?? ""]?.Load(m);
                     parts.Add(built);
                 }

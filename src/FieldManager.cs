@@ -1010,7 +1010,7 @@ namespace FarFutureWeaponry
             if (TimeStop.Held(v)) return;
             f.CaughtVessels.Add(v);
             var stop = new TimeStop(v, f.CaughtParts);
-            if (stop.Parts == 0) return;
+            if (stop.Parts == 0) { stop.Release(); return; }
             f.Caught.Add(stop);
             Log.Info($"Tachyon field caught {v.vesselName} ({v.srfSpeed:0} m/s, {stop.Parts} parts" +
                 (v.isEVA ? ", kerbal on EVA" : "") + ").");

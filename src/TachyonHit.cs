@@ -113,7 +113,7 @@ namespace FarFutureWeaponry
             TimeStop stop = new TimeStop(v, new HashSet<Part>());
             // a stop that holds no parts is not recorded, so the next strike tries again from
             // scratch
-            if (stop.Parts == 0) return;
+            if (stop.Parts == 0) { stop.Release(); return; }
             slowed[v] = new Slowed {
                 Stop = stop,
                 Start = now,

@@ -75,10 +75,16 @@ public partial class CelestialBody : MonoBehaviour
         return position + up * (Radius + alt);
     }
 
-    /// <summary>Terrain height above sea level: the terrain is flat, at sea level.</summary>
+    /// <summary>The coast: east of this longitude (about 5 km east of the origin) lies the sea.</summary>
+    private const double CoastLongitude = 0.5;
+
+    /// <summary>
+    /// Terrain height above sea level: flat land at sea level, and east of the coast the sea, its bed 100 m down
+    /// (the sea surface, 0, unless allowNegative).
+    /// </summary>
     public double TerrainAltitude(double lat, double lon, bool allowNegative = false)
     {
-        return 0;
+        return allowNegative && ocean && lon > CoastLongitude ? -100 : 0;
     }
 
     /// <summary>The velocity of the rotating frame at a point: zero, as the body doesn't rotate.</summary>

@@ -608,7 +608,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
             }
             if (!any) lowest = Math.Min(lowest, mainBody.GetAltitude(p.transform.position) - 0.5);
         }
-        double ground = mainBody.TerrainAltitude(latitude, longitude, true);
+        double ground = mainBody.TerrainAltitude(latitude, longitude);
         double sink = ground - lowest;
         if (sink < -0.01) return false;
         if (sink > 0)

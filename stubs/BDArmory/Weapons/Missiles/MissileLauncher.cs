@@ -60,6 +60,7 @@ namespace BDArmory.Weapons.Missiles
             UpdateGuidance();
             float age = Time.time - TimeFired;
             if (age < dropTime) return;
+            if (age >= dropTime + boostTime) DropBoosters();
             float dt = Time.fixedDeltaTime;
             Vector3 to = TargetPosition - transform.position;
             Vector3 closing = rb.velocity - TargetVelocity;
