@@ -178,11 +178,11 @@ namespace FarFutureWeaponry
         }
 
         // Whether the camera ray hits a collider within maxRayDistance; if so BDArmory's own
-        // result stands.
+        // result stands. Like BDArmory's, the ray starts 50 m out, past the craft's own hull.
         private static bool RayHitsCollider(PartModule tgp, Transform cam)
         {
-            return Physics.Raycast(new Ray(cam.position, cam.forward),
-                (float)fMaxRay.GetValue(tgp), RayMask, QueryTriggerInteraction.Ignore);
+            return Physics.Raycast(new Ray(cam.position + cam.forward * 50f, cam.forward),
+                (float)fMaxRay.GetValue(tgp) - 50f, RayMask, QueryTriggerInteraction.Ignore);
         }
 
         // Marches the ray over the body's terrain height (sea level where the terrain is below

@@ -4,7 +4,6 @@ using System.Linq;
 using BDArmory.Bullets;
 using BDArmory.Damage;
 using BDArmory.Radar;
-using BDArmory.Weapons;
 using FfwHost;
 using UnityEngine;
 using Xunit;
@@ -15,10 +14,12 @@ namespace FarFutureWeaponry.Tests.Jobs
     {
         const float G6 = 6 * 9.81f;   // the bombs' pull: accelG = 6 by default
 
-        // The scene: a launcher with the bomb and a decoy 8 m off, then the targets. Fired, the missile drops for
-        // 0.5 s, finds the decoy within its blast radius and goes off where it was launched (about the origin).
-        static string Setup(string bomb, string targets) =>
-            Scene.RunHere("VESSEL { name = Launcher  position = 0,1,0  PART { name = probeCoreOcto_v2 }  PART { name = " + bomb + "  parent = 0 } }\n" +
+        // The scene: a launcher with the bomb (its module's saved values given) and a decoy 8 m off, then the targets.
+        // Fired, the missile drops for 0.5 s, finds the decoy within its blast radius and goes off where it was
+        // launched (about the origin).
+        static string Setup(string bomb, string targets, string values = "") =>
+            Scene.RunHere("VESSEL { name = Launcher  position = 0,1,0  PART { name = probeCoreOcto_v2 }  PART { name = " + bomb + "  parent = 0" +
+                          "  MODULE { name = ModuleFFWBomb  " + values + " } } }\n" +
                           "VESSEL { name = Decoy  position = 8,1,0  PART { name = strutConnector } }\n" + targets);
 
         static ModuleFFWBomb Bomb => V("Launcher").parts[1].FindModuleImplementing<ModuleFFWBomb>();
@@ -45,6 +46,11 @@ namespace FarFutureWeaponry.Tests.Jobs
         static float Hp(Part p) => p.FindModuleImplementing<HitpointTracker>().Hitpoints;
         static float Hp(string name) => V(name).parts.Sum(p => Hp(p));
         static double Ec(string name) => V(name).parts.Sum(p => p.Resources.Get("ElectricCharge")?.amount ?? 0);
+
+        /// <summary>The named module of a vessel's part as the log's SAVE wrote it.</summary>
+        static ConfigNode Saved(string log, string vessel, int part, string module) =>
+            ConfigNode.Parse(log.Substring(log.IndexOf("GAME", StringComparison.Ordinal))).GetNodes("GAME")[0].GetNodes("FLIGHTSTATE")[0]
+                .GetNodes("VESSEL").Single(v => v.GetValue("name") == vessel).GetNodes("PART")[part].GetNodes("MODULE").Single(m => m.GetValue("name") == module);
 
         [Fact]
         public void GravityWellPullsWhatIsInRangeAtAccelGThenBlasts()
@@ -134,12 +140,12 @@ namespace FarFutureWeaponry.Tests.Jobs
         }
 
         // A tachyon field: Runner and NoShield (its shield switched off) are frozen, Shielded flies on.
-        static void Freeze(string more = "")
+        static void Freeze(string more = "", string values = "")
         {
             Setup("TachyonFieldBomb", "VESSEL { name = Runner  position = 60,151,0  velocity = 0,0,20  PART { name = probeCoreOcto_v2 }  PART { name = batteryPack  parent = 0 } }\n" +
                                       "VESSEL { name = Shielded  position = -60,151,0  velocity = 0,0,20  PART { name = probeCoreOcto_v2 }  PART { name = TachyonShield  parent = 0 } }\n" +
                                       "VESSEL { name = NoShield  position = 0,151,60  velocity = 0,0,20  PART { name = probeCoreOcto_v2 }  PART { name = TachyonShield  parent = 0 } }\n" + more +
-                                      "EVENT { vessel = NoShield  part = 1  module = ModuleFFWTachyonShield  name = ToggleAction }");
+                                      "EVENT { vessel = NoShield  part = 1  module = ModuleFFWTachyonShield  name = ToggleAction }", values);
         }
 
         [Fact]
@@ -174,9 +180,9 @@ namespace FarFutureWeaponry.Tests.Jobs
         [Fact]
         public void TachyonFieldHoldsBulletsAndRocketsAndBlocksDamageToStoppedCraft()
         {
-            Freeze("VESSEL { name = Gunner  position = 0,151,-450  PART { name = probeCoreOcto_v2 }  PART { name = DecayPistol  parent = 0 }  PART { name = DecayPistol  parent = 0 } }\n");
+            Freeze("VESSEL { name = Gunner  position = 0,151,-450  PART { name = probeCoreOcto_v2 }  PART { name = DecayPistol  parent = 0 }\n" +
+                   "  PART { name = DecayPistol  parent = 0  MODULE { name = ModuleWeapon  weaponType = rocket } } }\n");   // a rocket pod
             Fire(2f);
-            V("Gunner").parts[2].FindModuleImplementing<ModuleWeapon>().eWeaponType = ModuleWeapon.WeaponTypes.Rocket;
             BDArmory.StandIn.Fire(V("Gunner").parts[1], V("Runner"), 0.1f);
             BDArmory.StandIn.Fire(V("Gunner").parts[2], V("Runner"), 0.1f);
             Step(1.5f);
@@ -212,11 +218,9 @@ namespace FarFutureWeaponry.Tests.Jobs
                 "VESSEL { name = Decoy  position = 8,1,0  PART { name = strutConnector } }\n" +
                 "VESSEL { name = Runner  position = 60,1,0  PART { name = probeCoreOcto_v2 } }\n" +
                 "FIRE { vessel = Launcher  part = 1  target = Decoy }  STEP { seconds = 3 }  SAVE { }");
-            ConfigNode runner = ConfigNode.Parse(log.Substring(log.IndexOf("GAME", StringComparison.Ordinal))).GetNodes("GAME")[0]
-                .GetNodes("FLIGHTSTATE")[0].GetNodes("VESSEL").Single(v => v.GetValue("name") == "Runner");
-            PartModule command = V("Runner").parts[0].FindModuleImplementing<ModuleCommand>();
-            Assert.Equal("True", runner.GetNodes("PART")[0].GetNodes("MODULE").Single(m => m.GetValue("name") == "ModuleCommand").GetValue("isEnabled"));
-            Assert.False(command.isEnabled);
+            // switched off by the freeze, and still off after the save
+            Assert.Equal("True", Saved(log, "Runner", 0, "ModuleCommand").GetValue("isEnabled"));
+            Assert.False(V("Runner").parts[0].FindModuleImplementing<ModuleCommand>().isEnabled);
         }
 
         [Theory]
@@ -233,19 +237,17 @@ namespace FarFutureWeaponry.Tests.Jobs
         }
 
         [Theory]
-        [InlineData(25f, 25)]
-        [InlineData(90f, 60)]   // held to 5..60 s whatever the save says
-        public void FreezeTimeSliderShowsOnlyOnTachyonBombsIsSavedAndSetsTheFreeze(float seconds, int freeze)
+        [InlineData("25", 25)]
+        [InlineData("90", 60)]   // held to 5..60 s whatever the save says
+        public void FreezeTimeSliderShowsOnlyOnTachyonBombsIsSavedAndSetsTheFreeze(string saved, int freeze)
         {
-            Setup("TachyonFieldBomb", "VESSEL { name = Other  position = 0,1,-50  PART { name = probeCoreOcto_v2 }  PART { name = GravityWellBomb  parent = 0 } }");
+            string log = Setup("TachyonFieldBomb", "VESSEL { name = Other  position = 0,1,-50  PART { name = probeCoreOcto_v2 }  PART { name = GravityWellBomb  parent = 0 } }\n" +
+                                                   "SAVE { }", "freezeSeconds = " + saved);
             BaseField slider = Bomb.Fields["freezeSeconds"], other = V("Other").parts[1].FindModuleImplementing<ModuleFFWBomb>().Fields["freezeSeconds"];
             Assert.True(slider.guiActive && slider.guiActiveEditor);
             Assert.False(other.guiActive || other.guiActiveEditor);
 
-            Bomb.freezeSeconds = seconds;
-            var saved = new ConfigNode("MODULE");
-            Bomb.Save(saved);
-            Assert.Equal(seconds.ToString(), saved.GetValue("freezeSeconds"));
+            Assert.Equal(saved, Saved(log, "Launcher", 1, "ModuleFFWBomb").GetValue("freezeSeconds"));
             Assert.Contains("[FFW] Tachyon field from Chronos Tachyon Field Bomb: radius 300 m, " + freeze + " s", Fire());
         }
 
@@ -278,7 +280,7 @@ namespace FarFutureWeaponry.Tests.Jobs
             // it falls at a fifth of the pace of a craft out of reach
             Assert.InRange(Vel("Slowpoke").y / Vel("Control").y, 0.1f, 0.25f);
             Assert.Equal(Vel("Control").y, Vel("Shielded").y, 2);
-            // 200 damage on the part nearest the mine, through any force field
+            // 200 damage on the part nearest the mine
             Assert.Equal(840f + 1250f - 200f, Hp("Slowpoke"));
 
             // rust grows through the 8 s hold to rustAmount, and then the craft falls freely again
@@ -299,9 +301,8 @@ namespace FarFutureWeaponry.Tests.Jobs
         {
             const string craft = "PART { name = mk1pod_v2  crew = {0} }  PART { name = batteryPack  parent = 0 }  PART { name = longAntenna  parent = 0 }";
             Setup("GravityWellBomb", "VESSEL { name = Target  position = 0,1,40  " + craft.Replace("{0}", "Jebediah Kerman") + " }\n" +
-                                     "VESSEL { name = Outside  position = 0,1,-100  " + craft.Replace("{0}", "Valentina Kerman") + " }");
-            typeof(ModuleFFWBomb).GetField(radius).SetValue(Bomb, 60f);
-            Bomb.ecDrain = 120f;
+                                     "VESSEL { name = Outside  position = 0,1,-100  " + craft.Replace("{0}", "Valentina Kerman") + " }",
+                  radius + " = 60  ecDrain = 120");
             Assert.Contains("[FFW] " + line, Fire());
 
             foreach ((string name, double e, int c, int n, bool on) in new[] { ("Target", ec, crew, parts, antennas), ("Outside", 150.0, 1, 3, true) })
@@ -317,10 +318,10 @@ namespace FarFutureWeaponry.Tests.Jobs
         [Fact]
         public void ShatteredBombHullIsLeftInTheWorld()
         {
-            Freeze();
-            Bomb.shatter = true;
+            Freeze(values: "shatter = true");
             string log = Fire(3f);
             string[] names = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).ToArray();
+            Assert.Contains("FFW field Tachyon", names);
             Assert.Contains("FFW tachyon bomb (copy)", names);
             Assert.Contains("FFW tachyon bomb fragments", names);
             Assert.DoesNotContain("Couldn't copy the bomb's model", log);
@@ -354,8 +355,7 @@ namespace FarFutureWeaponry.Tests.Jobs
         [Fact]
         public void FieldManagerForgetsEverythingAtASceneChange()
         {
-            Freeze();
-            Bomb.empRadius = 100f;
+            Freeze(values: "empRadius = 100");
             Fire(3f);
             Assert.NotEmpty(TimeStop.Suppressed);
             Assert.True(Chrono.Active);

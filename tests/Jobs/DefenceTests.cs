@@ -76,10 +76,11 @@ VESSEL { name = T  position = 2000,1,3000  PART { name = probeCoreOcto_v2 } }
 STEP { seconds = 0.5 }
 FIRE { vessel = L  part = 1  target = T }
 STEP { seconds = 0.1 }");
-            PartModule radar = (PartModule)P("R", 0).gameObject.AddComponent(Bda.FindType("BDArmory.Radar.ModuleRadar"));
-            Set(radar, "radarEnabled", true);
+            // BDArmory's radar and anti-radiation parts aren't in the data: R's core gets a radar, the missile that seeker head
+            PartModule radar = Radar("R");
             PartModule missile = Missile();
-            missile.GetType().GetProperty("TargetingMode").SetValue(missile, Enum.Parse(missile.GetType().GetProperty("TargetingMode").PropertyType, "AntiRad"));
+            PropertyInfo mode = missile.GetType().GetProperty("TargetingMode");
+            mode.SetValue(missile, Enum.Parse(mode.PropertyType, "AntiRad"));
             Do(null, 1.2f);
             Vector3 aim = Bda.MissileTargetPosition(missile);
             Assert.Equal(cloaked, Vector3.Distance(aim, radar.transform.position) > 1f);
@@ -105,6 +106,7 @@ STEP { seconds = 0.5 }");
             // 1.5 s idle at 3 EC/s and 200 EC for the 100 damage
             Assert.Equal(2050 - 4.5 - 200, Ec(V("A")), 1);
 
+            // armour wear, as a plain round deals it (the mod's own rounds all explode)
             hp.GetType().GetMethod("ReduceArmor").Invoke(hp, new object[] { 100f });
             Assert.Equal(10f, (float)Get(hp, "Armor"));
             Assert.Equal(2050 - 4.5 - 202, Ec(V("A")), 1);
@@ -187,8 +189,7 @@ VESSEL { name = W  position = -300,1,0  PART { name = mk1pod_v2  crew = Bob Kerm
 TARGET { vessel = W  target = S }
 STEP { seconds = 0.5 }");
             Vessel d = V("D");
-            PartModule radar = (PartModule)P("D", 0).gameObject.AddComponent(Bda.FindType("BDArmory.Radar.ModuleRadar"));
-            Set(radar, "radarEnabled", true);
+            PartModule radar = Radar("D");
             d.pilotInput.pitch = 1;
             var scrambler = M<ModuleFFWScrambler>("S", 1);
             string log = Do(scrambler.Scramble, 1);
@@ -252,8 +253,7 @@ VESSEL { name = B  position = 0,1,2000  PART { name = probeCoreOcto_v2 }  PART {
 TARGET { vessel = B  target = A }
 FIRE { vessel = B  part = 1  target = A }
 STEP { seconds = 0.2 }");
-            PartModule radar = (PartModule)P("B", 0).gameObject.AddComponent(Bda.FindType("BDArmory.Radar.ModuleRadar"));
-            Set(radar, "radarEnabled", true);
+            PartModule radar = Radar("B");
             Do(null, 0.1f);
             Vessel a = V("A");
             PartModule missile = Missile();
@@ -327,10 +327,12 @@ STEP { seconds = 0.5 }");
         // ---- the orbital camera ----
 
         [Fact]
-        public void OrbitalCameraLocksTheGroundWhereNoColliderIsAndEnlargesItsImage()
+        public void OrbitalCameraLocksTheGroundPastItsOwnHullWhereNoColliderIsAndEnlargesItsImage()
         {
+            // 12 km up no terrain collider stands; the pod looks down past the third battery, which hangs below it
             string log = Scene.RunHere(@"
-VESSEL { name = P  position = 0,12000,0  rotation = 90,0,0  active = true  PART { name = OrbitalTargetingPod } }
+VESSEL { name = P  position = 0,12000,0  rotation = 90,0,0  active = true
+         PART { name = OrbitalTargetingPod }  PART { name = batteryPack  parent = 0 }  PART { name = batteryPack  parent = 0 }  PART { name = batteryPack  parent = 0 } }
 VESSEL { name = Q  position = 3000,12000,0  rotation = 90,0,0  PART { name = OpticalTrackingCamera } }
 EVENT { vessel = P  part = 0  module = ModuleTargetingCamera  name = ToggleCamera }
 EVENT { vessel = Q  part = 0  module = ModuleTargetingCamera  name = ToggleCamera }
@@ -363,7 +365,7 @@ STEP { seconds = 1 }");
             Assert.Contains("[FFW] H: holograms projected (30 s).", log);
             Assert.Equal(10, Ec(h), 3);
             Assert.Equal("projecting (29 s)", holo.status);
-            Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => Hologram(g)));
+            Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<GameObject>().Count(Hologram));
             for (int i = 0; i < 6; i++)
                 Assert.Equal(28f, Vector3.Distance(Targets.Hologram(h, i).Value, h.rootPart.transform.position), 2);
             Assert.Null(Targets.Hologram(h, 6));
@@ -371,7 +373,7 @@ STEP { seconds = 1 }");
             Do(null, 30);
             Assert.Null(Targets.Hologram(h, 0));
             Assert.StartsWith("recharging", holo.status);
-            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), g => Hologram(g));
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), Hologram);
         }
 
         [Fact]
@@ -524,8 +526,13 @@ STEP { seconds = 0.1 }");
         private static object Get(object o, string field) =>
             o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
 
-        private static void Set(object o, string field, object value) =>
-            o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(o, value);
+        /// <summary>A BDArmory radar, switched on, on the vessel's root part (no radar part is in the data).</summary>
+        private static PartModule Radar(string vessel)
+        {
+            var radar = (PartModule)P(vessel, 0).gameObject.AddComponent(Bda.FindType("BDArmory.Radar.ModuleRadar"));
+            radar.GetType().GetField("radarEnabled").SetValue(radar, true);
+            return radar;
+        }
 
         /// <summary>Does something to the game left by a scene (as an EVENT would), then runs it on; returns the log.</summary>
         private static string Do(Action act, float seconds)

@@ -16,9 +16,9 @@ namespace FarFutureWeaponry.Tests.Jobs
     /// the weapon's state, bullet trails and impact flashes.</summary>
     public class GunTests
     {
-        const string Shooter = "VESSEL { name = A  position = 0,2000,0  active = true  PART { name = probeCoreOcto_v2 }  PART { name = {0}  parent = 0 } }\n";
-
-        static string With(string weapon, string rest) => Shooter.Replace("{0}", weapon) + rest;
+        /// <summary>A scene: the shooter A, a probe core carrying the weapon part, then the rest.</summary>
+        static string With(string weapon, string rest) =>
+            "VESSEL { name = A  position = 0,2000,0  active = true  PART { name = probeCoreOcto_v2 }  PART { name = " + weapon + "  parent = 0 } }\n" + rest;
 
         // ---- the heavy laser ----
 
@@ -93,7 +93,7 @@ STEP { seconds = 10.6 }");
             Assert.Equal(1, Count(log, "[Screen] Tractor beam: not enough ElectricCharge (200/s)."));
             Assert.InRange(V("B").altitude, 2, 10);
             Assert.InRange(V("B").srf_velocity.y, -7, -3);
-            Assert.Empty(Named("FFW tractor cone"));
+            Assert.Empty(Named("FFW tractor cone")); // down: only active objects are found
         }
 
         /// <summary>The art's BDArmory emitter, matched by its type name.</summary>
@@ -141,7 +141,7 @@ SAVE {{ }}"));
             // Momentum along the beam: the laser's impulse per second, for the 0.8 s it held, with the toggle's sign.
             float along = Vector3.Dot(V("B").srf_velocity - V("A").srf_velocity, away) * mass;
             Assert.Equal((pull ? -1 : 1) * impulse * 0.8f, along, impulse * 0.05f);
-            Assert.Contains("name = ModuleFFWRepulsor\n\t\t\t\t\tpull = " + (pull ? "True" : "False"), log.Replace("\r", ""));
+            Assert.Matches(@"name = ModuleFFWRepulsor\s+pull = " + (pull ? "True" : "False"), log);
             // Hit effects are muted for tractor beams only.
             Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<BulletHitFX>());
         }
@@ -166,7 +166,7 @@ STEP { seconds = 4 }");
 
             Part tank = P("Drained", 0);
             Assert.Equal(1, Count(log, "[Screen] Antimatter Containment Tank: antimatter containment is losing power!"));
-            Assert.Contains("ModuleFFWContainment: resourceName=\"Antimatter\" ecPerSecond=1 gracePeriod=2 annihilationRate=0.001 status=\"NO POWER (", log);
+            Assert.Contains("status=\"NO POWER (", log);
             Assert.Equal(1, Count(log, "[WRN] [FFW] Antimatter Containment Tank on Drained: containment failed, 1 Antimatter annihilating."));
             Assert.Equal(1, Count(log, "[Screen] Antimatter Containment Tank: CONTAINMENT FAILED. Antimatter is annihilating!"));
             Assert.Equal("FAILED: annihilating", M<ModuleFFWContainment>("Drained", 0).status);

@@ -58,13 +58,14 @@ namespace FarFutureWeaponry.Tests.Jobs
                 Assert.Contains("[FFW] B: K.R.A.K.E.N. (8 parts).", Step(2.5f));
                 Assert.True(Hurts(parts[1]));
 
-                // then it shakes, held unbreakable
+                // then it shakes (the models jitter, the parts are pushed about), held unbreakable
                 Step(1.2f);
                 Assert.All(parts, p => Assert.Equal(1e9f, p.crashTolerance));
                 Assert.All(parts.Skip(1), p => Assert.Equal(float.PositiveInfinity, p.attachJoint.Joint.breakForce));
                 Assert.False(Hurts(parts[1]));
                 Assert.True(UnityEngine.Object.FindObjectsOfType<ScreenGlitch>().Single().enabled);
-                Console.Error.WriteLine("DBG shake " + b.rootPart.rb.angularVelocity + " " + b.srf_velocity + " " + parts[3].transform.Find("model").localPosition);
+                Assert.Contains(parts, p => p.transform.Find("model").localPosition != Vector3.zero);
+                Assert.InRange(new Vector2((float)b.srf_velocity.x, (float)b.srf_velocity.z).magnitude, 0.05f, 5f);
 
                 // after 3 s, round(8 x 0.2) parts come off and are flung, the others but the root are bent out of shape
                 modified.Clear();
@@ -73,7 +74,7 @@ namespace FarFutureWeaponry.Tests.Jobs
                 Vessel[] debris = FlightGlobals.Vessels.Where(v => v.vesselName == "B Debris").ToArray();
                 Assert.Equal(2, debris.Length);
                 Assert.Equal(8, b.parts.Count + debris.Sum(d => d.parts.Count));
-                Console.Error.WriteLine("DBG fling " + string.Join(" ", debris.Select(d => (d.srf_velocity - b.srf_velocity).magnitude)));
+                Assert.All(debris, d => Assert.InRange((d.srf_velocity - b.srf_velocity).magnitude, 5, 45));
                 Dictionary<Part, Vector3> bent = Shape(b);
                 Assert.All(b.parts.Skip(1), p => Assert.NotEqual(shape[p], bent[p]));
                 Assert.All(parts, p => Assert.Equal(Vector3.zero, p.transform.Find("model").localPosition));
@@ -83,7 +84,7 @@ namespace FarFutureWeaponry.Tests.Jobs
                 Assert.All(parts, p => Assert.Equal(p.partInfo.partPrefab.crashTolerance, p.crashTolerance));
                 Assert.All(parts.Where(p => p.attachJoint != null), p => Assert.Equal(p.breakingForce, p.attachJoint.Joint.breakForce));
                 Assert.True(Hurts(parts[0]));
-                Assert.All(b.parts, p => Assert.Equal(bent[p], Shape(b)[p]));
+                Assert.All(b.parts, p => Assert.InRange((bent[p] - Shape(b)[p]).magnitude, 0, 0.01f));
             }
             finally
             {

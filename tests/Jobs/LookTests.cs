@@ -11,10 +11,10 @@ namespace FarFutureWeaponry.Tests.Jobs
     public class LookTests
     {
         // A launcher firing the missile part at a far target, and a second launcher of it that never fires.
-        static string Missiles(string part, float after, string shooterParts = "") => $@"
+        static string Missiles(string part, float after, string shooterParts = "", string target = "5000,1,3000") => $@"
 VESSEL {{ name = Shooter  position = 0,1,0  active = true  PART {{ name = probeCoreOcto_v2 }}  PART {{ name = {part}  parent = 0 }} {shooterParts} }}
 VESSEL {{ name = Idle  position = 0,1,-3000  PART {{ name = probeCoreOcto_v2 }}  PART {{ name = {part}  parent = 0 }} }}
-VESSEL {{ name = Target  position = 5000,1,3000  PART {{ name = mk1pod_v2  crew = Jebediah Kerman }} }}
+VESSEL {{ name = Target  position = {target}  PART {{ name = mk1pod_v2  crew = Jebediah Kerman }} }}
 TARGET {{ vessel = Shooter  target = Target }}
 STEP {{ seconds = 0.5 }}
 FIRE {{ vessel = Shooter  part = 1  target = Target }}
@@ -42,13 +42,13 @@ STEP {{ seconds = {after} }}";
             return k;
         }
 
-        static T WithShader<T>(Action<Shader> set, string name, Func<T> run)
+        /// <summary>Runs as if the shader bundle had given FfwShaders that shader (the stand-in's bundle holds none).</summary>
+        static void WithShader(Action<Shader> set, string name, Action run)
         {
-            FfwShaders.Load();
             set(Shader.Find(name));
             try
             {
-                return run();
+                run();
             }
             finally
             {
@@ -129,7 +129,7 @@ SAVE { }");
         public void PhaseBlurThickensOnceItsMissileFiresAndAsItClosesOnTheTarget()
         {
             WithShader(s => FfwShaders.PhaseBlur = s, "FarFutureWeaponry/PhaseBlur", () => Scene.RunHere(
-                Missiles("PhaseMissile", 1.5f, "PART { name = OpticalTrackingCamera  parent = 0 }").Replace("5000,1,3000", "700,1,0")));
+                Missiles("PhaseMissile", 1.5f, "PART { name = OpticalTrackingCamera  parent = 0 }", "700,1,0")));
             Vector4 Blur(bool fired, out MeshRenderer overlay)
             {
                 Part p = On<ModuleFFWPhaseBlur>(fired).part;
@@ -140,8 +140,8 @@ SAVE { }");
                 Assert.Equal(Rgb(80, 225, 255), block.GetColor(Shader.PropertyToID("_Color")));
                 return block.GetVector(Shader.PropertyToID("_Blur"));
             }
-            Assert.Equal(0.3f, Blur(false, out _).x);
-            Assert.Equal(0.45f, Blur(false, out _).z);
+            Vector4 idle = Blur(false, out _);
+            Assert.Equal(new Vector4(0.3f, idle.y, 0.45f, 0f), idle);
 
             ModuleFFWPhaseBlur blur = On<ModuleFFWPhaseBlur>(true);
             Vessel target = blur.part.FindModuleImplementing<ModuleFFWSeeker>().Target;

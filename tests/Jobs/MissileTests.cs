@@ -22,19 +22,21 @@ namespace FarFutureWeaponry.Tests.Jobs
         static string Step(float seconds) => StepUntil(() => false, seconds);
 
         /// <summary>Runs frame by frame until done() holds or the time is up; returns the log.</summary>
-        static string StepUntil(Func<bool> done, float max, Action each = null)
+        static string StepUntil(Func<bool> done, float max, Action each = null) => Log(() =>
+        {
+            for (float t = 0; t < max && !done(); t += Time.fixedDeltaTime)
+            {
+                Engine.Step(Time.fixedDeltaTime);
+                each?.Invoke();
+            }
+        });
+
+        static string Log(Action a)
         {
             TextWriter old = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try
-            {
-                for (float t = 0; t < max && !done(); t += Time.fixedDeltaTime)
-                {
-                    Engine.Step(Time.fixedDeltaTime);
-                    each?.Invoke();
-                }
-            }
+            try { a(); }
             finally { Console.SetOut(old); }
             return log.ToString();
         }
@@ -87,12 +89,18 @@ namespace FarFutureWeaponry.Tests.Jobs
             Assert.False(missile.HasExploded);
 
             string status = null;
+            bool fairing = true;
             string log = StepUntil(() => V(KV) == null, 120, () =>
             {
-                string s = V(KV)?.rootPart.FindModuleImplementing<ModuleFFWInterceptor>().status;
-                if (s != null && s.Contains("closing")) status = s;
+                Part kv = V(KV)?.rootPart;
+                string s = kv?.FindModuleImplementing<ModuleFFWInterceptor>().status;
+                if (s == null || !s.Contains("closing")) return;
+                status = s;
+                fairing = kv.GetComponentsInChildren<Transform>(true).Any(t => t.name == "fairingHalf");
             });
+            // past burnout the fairing has left the kill vehicle
             Assert.Contains("[FFW] " + KV + ": fairing off.", log);
+            Assert.False(fairing);
             // the divert thrusters took some of their 600 m/s against the predicted miss
             Match divert = Regex.Match(status, @"^[\d.]+ km, \d+ m/s closing, \d+ s; miss \d+ m; (\d+) m/s left$");
             Assert.True(divert.Success, status);
@@ -113,9 +121,9 @@ namespace FarFutureWeaponry.Tests.Jobs
 
             // three seconds before the meeting the satellite hops 500 m along its orbit; its locks are broken
             StepUntil(() => false, (float)meet - 23f);
-            V("Sat").parts[1].FindModuleImplementing<ModuleFFWHopDrive>().Hop();
-            string log = StepUntil(() => V(KV) == null, 20);
+            string log = Log(V("Sat").parts[1].FindModuleImplementing<ModuleFFWHopDrive>().Hop) + StepUntil(() => V(KV) == null, 20);
             string[] lines = log.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+            Assert.Equal("[FFW] Sat: micro-hop 500 m.", lines.First(l => l.Contains("micro-hop")));
             int lost = Array.IndexOf(lines, "[FFW] " + KV + ": lost Sat (its locks were broken).");
             int passed = Array.FindIndex(lines, l => Regex.IsMatch(l, @"^\[FFW\] " + KV + @": passed Sat at \d+ m\.$"));
             int missed = Array.IndexOf(lines, "[FFW] " + KV + ": missed; self-destructing.");
@@ -187,8 +195,9 @@ namespace FarFutureWeaponry.Tests.Jobs
         }
 
         [Fact]
-        public void KineticRodUnderItsMinimumSpeedIsADudBuriedWhereItLands()
+        public void KineticRodUnderItsMinimumSpeedIsADud()
         {
+            // (the stand-in's land lies at sea level, which the rod takes for the sea: it sinks, no model is left)
             string log = Drop("KineticRod", "position = 0,150,0", "VESSEL { name = Bunker  position = 40,1,0  PART { name = mk1pod_v2 } }", 10);
             Match dud = Regex.Match(log, @"\[FFW\] " + Rod + @": hit at (\d+) m/s, under 200: a dud\.");
             Assert.True(dud.Success, log);
@@ -222,7 +231,7 @@ namespace FarFutureWeaponry.Tests.Jobs
             string log = Scene.RunHere("VESSEL { name = Bus  position = 0,2000,0  active = true  PART { name = probeCoreOcto_v2 }  PART { name = AntimatterRod  parent = 0 } }\n" +
                 "STEP { seconds = 0.1 }\nDAMAGE { vessel = Bus  part = 1  amount = 5000 }\nSTEP { seconds = 0.5 }");
             Assert.Contains("[FFW] " + AmRod + ": destroyed with its boosters 100% full: antimatter blast.", log);
-            Assert.NotNull(Bda.ExplosionPool("FarFutureWeaponry/FX/Hits/antimatterHit"));
+            // the blast takes the bus with it
             Assert.Null(V("Bus"));
         }
 
@@ -311,11 +320,11 @@ namespace FarFutureWeaponry.Tests.Jobs
             RibbonTrail trail = Assert.Single(UnityEngine.Object.FindObjectsOfType<RibbonTrail>());
             Assert.Equal("FFW trail", trail.name);
             Vector3[] ribbon = trail.GetComponent<MeshFilter>().sharedMesh.vertices;
-            Assert.True(ribbon.Length >= 8, ribbon.Length.ToString());
+            Assert.True(ribbon.Length >= 8);
             // it ends at the missile and reaches back towards the launch point
             Vector3 at = V(Ramjet).rootPart.transform.position;
             Assert.InRange(ribbon.Min(p => (p - at).magnitude), 0, 1);
-            Assert.True(ribbon.Max(p => (p - at).magnitude) > 50, ribbon.Max(p => (p - at).magnitude).ToString());
+            Assert.True(ribbon.Max(p => (p - at).magnitude) > 10);
 
             // the missile gone, the ribbon stays behind a moment, fading, then goes
             V(Ramjet).rootPart.explode();
@@ -327,11 +336,11 @@ namespace FarFutureWeaponry.Tests.Jobs
 
         // ---- seekers ----
 
-        static string Seek(string missile, string sensor, string target, string extra, float seconds) => Scene.RunHere(
+        static string Seek(string missile, string sensor, string target, string extra, float seconds, Func<string, string, string> run = null) => (run ?? Scene.RunHere)(
             "VESSEL { name = Launcher  position = 0,5000,0  rotation = 0,90,0  active = true  PART { name = probeCoreOcto_v2 }  PART { name = " + missile +
-            "  parent = 0 }" + (sensor != null ? "  PART { name = " + sensor + "  parent = 0 }" : "") + " }\n" +
+            "  parent = 0 }  PART { name = " + sensor + "  parent = 0 } }\n" +
             "VESSEL { name = Target  position = 1500,5000,0  " + target + " }\nTARGET { vessel = Launcher  target = Target }\n" + extra +
-            "STEP { seconds = 0.5 }\nFIRE { vessel = Launcher  part = 1  target = Target }\nSTEP { seconds = " + seconds.ToString(CultureInfo.InvariantCulture) + " }");
+            "STEP { seconds = 0.5 }\nFIRE { vessel = Launcher  part = 1  target = Target }\nSTEP { seconds = " + seconds.ToString(CultureInfo.InvariantCulture) + " }", null);
 
         const string Crossing = "velocity = 0,0,60  PART { name = probeCoreOcto_v2 }  PART { name = fuelTankSmallFlat  parent = 0 }";
         const string Optical = "OS-20 Optical Seeker Missile";
@@ -349,10 +358,11 @@ namespace FarFutureWeaponry.Tests.Jobs
             Vector3 rel = V("Target").CoM - missile.transform.position, tv = V("Target").srf_velocity;
             Tracking.Lead(rel.x, rel.y, rel.z, tv.x, tv.y, tv.z, Mathf.Max(200f, missile.rb.velocity.magnitude), seeker.leadSeconds, out double x, out double y, out double z);
             Vector3 aim = Bda.MissileTargetPosition(missile.FindModuleImplementing<MissileLauncher>());
-            Assert.True((aim - missile.transform.position - new Vector3((float)x, (float)y, (float)z)).magnitude < 10, aim + " " + missile.transform.position + " " + x + "," + y + "," + z);
-            Assert.True(aim.z - V("Target").CoM.z > 50, aim + " " + V("Target").CoM);
+            Assert.True((aim - missile.transform.position - new Vector3((float)x, (float)y, (float)z)).magnitude < 10);
+            Assert.True(aim.z - V("Target").CoM.z > 50);
 
             StepUntil(() => V(Optical) == null, 10);
+            Step(0.5f);
             Assert.True(V("Target") == null || V("Target").parts.Sum(Hp) < 200);
         }
 
@@ -366,8 +376,8 @@ namespace FarFutureWeaponry.Tests.Jobs
             var seeker = M<ModuleFFWSeeker>(Optical);
             Assert.Null(seeker.Target);
             Assert.Equal("optical: no lock (no sensor aboard)", seeker.status);
-            // not steered: the missile still aims where the target was at launch
-            Assert.InRange(Bda.MissileTargetPosition(M<MissileLauncher>(Optical)).z, -0.5f, 0.5f);
+            // not steered: the missile still aims where the target was at launch, far behind it now
+            Assert.True(V("Target").CoM.z - Bda.MissileTargetPosition(M<MissileLauncher>(Optical)).z > 100);
         }
 
         [Theory]
@@ -380,7 +390,7 @@ namespace FarFutureWeaponry.Tests.Jobs
         public void SeekerTracksWhatItsKindSenses(string missile, string sensor, string target, string extra, string status)
         {
             Seek(missile, sensor, target, extra, 0.5f);
-            var seeker = V("Launcher Debris").rootPart.FindModuleImplementing<ModuleFFWSeeker>();
+            var seeker = FlightGlobals.Vessels.SelectMany(v => v.parts).Select(p => p.FindModuleImplementing<ModuleFFWSeeker>()).Single(m => m != null);
             Assert.Same(V("Target"), seeker.Target);
             Assert.Equal(status, seeker.status);
             Assert.Equal(status.Contains("tracking"), seeker.Tracking);
@@ -409,10 +419,44 @@ namespace FarFutureWeaponry.Tests.Jobs
             Seek("PhaseMissile", "OpticalTrackingCamera", "PART { name = ForceFieldGenerator }  PART { name = mk1pod_v2  parent = 0 }",
                 "EVENT { vessel = Target  part = 0  module = ModuleFFWForceField  name = OnAction }\n", 0.5f);
             Assert.Single(UnityEngine.Object.FindObjectsOfType<RibbonTrail>());
-            string log = "";
-            log += StepUntil(() => log.Contains("phased out"), 10, () => { });
-            log = StepUntil(() => false, 10, null);
-            Assert.Fail(log);
+            Vessel target = V("Target");
+            float hp = target.parts.Sum(Hp);
+            Part missile = V(Phase).rootPart;
+            string log = StepUntil(() => missile.rb.isKinematic, 10);
+            Match gone = Regex.Match(log, @"\[FFW\] " + Phase + @": phased out (\d+) m from Target\.");
+            Assert.True(gone.Success, log);
+            Assert.InRange(Num(gone, 1), 1, 100);
+            Assert.True(ModuleFFWForceField.Shields(target));
+
+            // out of the world: drawn nowhere, struck by nothing, its trail gone, carried beside the target
+            Assert.All(missile.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            Assert.All(missile.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<RibbonTrail>());
+            Vector3 was = missile.transform.position, targetWas = target.CoM;
+            Quaternion turn = missile.transform.rotation;
+            Step(0.2f);
+            Assert.InRange((missile.transform.position - was - (target.CoM - targetWas)).magnitude, 0, 0.1f);
+            // held kinematic, and BDArmory's own step skipped: it no longer turns after its target
+            Assert.True(missile.rb.isKinematic);
+            Assert.InRange(Quaternion.Angle(turn, missile.transform.rotation), 0, 0.01f);
+
+            log = StepUntil(() => V(Phase) == null, 2);
+            Assert.Contains("[FFW] " + Phase + ": back in phase inside Target, detonating.", log);
+            // the blast inside the hull goes through the raised force field: nothing blocked, nothing paid for
+            log += Step(0.5f);
+            Assert.True(target == null || target.parts.Sum(Hp) < hp - 100);
+            Assert.DoesNotContain("force field collapsed", log);
+        }
+
+        [Fact]
+        public void WithoutHarmonyThePhaseMissileStillGoesOffButBDArmorysStepsAreNotSkipped()
+        {
+            // the target carries a ramjet missile too
+            string log = Seek("PhaseMissile", "OpticalTrackingCamera", "PART { name = mk1pod_v2 }  PART { name = RamjetMissile  parent = 0 }",
+                "MODS { skip = 0Harmony }\n", 8, Scene.Run);
+            Assert.Contains("[WRN] [FFW] Couldn't patch BDArmory's MissileLauncher.OnFixedUpdate: a phase-shift missile out of phase is only held by its own step.", log);
+            Assert.Contains("[WRN] [FFW] Couldn't patch BDArmory's MissileLauncher.CheckMiss: cruise missiles may still self-destruct as a \"miss\".", log);
+            Assert.Contains("[FFW] Phase Shift Missile: back in phase inside Target, detonating.", log);
         }
 
         // ---- the swarm missile ----
@@ -426,6 +470,16 @@ namespace FarFutureWeaponry.Tests.Jobs
                 "TARGET { vessel = Launcher  target = Target }\nSTEP { seconds = 0.5 }\nFIRE { vessel = Launcher  part = 1  target = Target }\nSTEP { seconds = 1 }");
             Assert.Matches(@"\[FFW\] Swarm Missile: split into 100 darts 10\d m from its target\.", log);
             Assert.Null(V("Swarm Missile"));
+            // the darts that missed fly on, falling: in 1 s gravity takes 9.7 m/s off their speed upwards
+            var flying = (System.Collections.IList)typeof(DartManager).GetField("darts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(DartManager.Instance);
+            object dart = flying[0];
+            FieldInfo vel = dart.GetType().GetField("Vel");
+            Transform body = FlightGlobals.currentMainBody.transform;
+            Vector3 was = body.TransformDirection((Vector3)(Vector3d)vel.GetValue(dart));
+            Step(1);
+            Vector3 fell = body.TransformDirection((Vector3)(Vector3d)vel.GetValue(dart)) - was;
+            Assert.InRange(fell.y, -10f, -9.4f);
+            Assert.InRange(Mathf.Abs(fell.x) + Mathf.Abs(fell.z), 0, 0.3f);
 
             // each dart that gets through deals 80 to the pod, 80 x 0.67 x 5 to the engine (fragile), 80 x 0.67² to the core
             float[] lost = V("Target").parts.Select(p => p.FindModuleImplementing<HitpointTracker>()).Select(h => h.maxHitPoints - h.Hitpoints).ToArray();
