@@ -115,26 +115,7 @@ public partial class Kerbal : MonoBehaviour
     /// <summary>A unit cube mesh, shared by the kerbals' pieces.</summary>
     private static Mesh Cube()
     {
-        if (cube != null) return cube;
-        var verts = new List<Vector3>();
-        var tris = new List<int>();
-        Vector3[] normals = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
-        foreach (Vector3 n in normals)
-        {
-            var u = new Vector3(n.y, n.z, n.x);
-            Vector3 v = Vector3.Cross(n, u);
-            int b = verts.Count;
-            verts.Add((n - u - v) * 0.5f);
-            verts.Add((n - u + v) * 0.5f);
-            verts.Add((n + u + v) * 0.5f);
-            verts.Add((n + u - v) * 0.5f);
-            tris.AddRange(new[] { b, b + 2, b + 1, b, b + 3, b + 2 });
-        }
-        cube = new Mesh { name = "kerbal piece" };
-        cube.SetVertices(verts);
-        cube.SetTriangles(tris, 0);
-        cube.RecalculateNormals();
-        cube.RecalculateBounds();
+        if (cube == null) cube = PartLoader.CubeMesh();
         return cube;
     }
 }

@@ -128,7 +128,7 @@ public partial class PartLoader
         return model;
     }
 
-    private static Mesh CubeMesh()
+    internal static Mesh CubeMesh()
     {
         var verts = new List<Vector3>();
         var tris = new List<int>();

@@ -449,7 +449,7 @@ namespace FarFutureWeaponry.Tests.Jobs
         }
 
         [Fact]
-        public void WithoutHarmonyThePhaseMissileStillGoesOffButBDArmorysStepsAreNotSkipped()
+        public void WithoutHarmonyTheMissilePatchesAreMissingAndThePhaseMissileStillGoesOff()
         {
             // the target carries a ramjet missile too
             string log = Seek("PhaseMissile", "OpticalTrackingCamera", "PART { name = mk1pod_v2 }  PART { name = RamjetMissile  parent = 0 }",
