@@ -7,6 +7,7 @@ using BDArmory.Radar;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -31,20 +32,8 @@ namespace FarFutureWeaponry.Tests.Jobs
             return Step(seconds);
         }
 
-        static string Step(float seconds)
-        {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Engine.Step(seconds); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
-
-        static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
         static Vector3 Vel(string name) => V(name).rootPart.rb.velocity;
-        static float Hp(Part p) => p.FindModuleImplementing<HitpointTracker>().Hitpoints;
-        static float Hp(string name) => V(name).parts.Sum(p => Hp(p));
+        static float Hp(string name) => V(name).parts.Sum(p => Game.Hp(p));
         static double Ec(string name) => V(name).parts.Sum(p => p.Resources.Get("ElectricCharge")?.amount ?? 0);
 
         /// <summary>The named module of a vessel's part as the log's SAVE wrote it.</summary>
@@ -201,8 +190,8 @@ namespace FarFutureWeaponry.Tests.Jobs
             // BDArmory damage doesn't reach a stopped craft; a shielded one takes it
             BDArmory.StandIn.Damage(V("Runner").parts[0], 50f);
             BDArmory.StandIn.Damage(V("Shielded").parts[0], 50f);
-            Assert.Equal(100f, Hp(V("Runner").parts[0]));
-            Assert.Equal(50f, Hp(V("Shielded").parts[0]));
+            Assert.Equal(100f, Game.Hp(V("Runner").parts[0]));
+            Assert.Equal(50f, Game.Hp(V("Shielded").parts[0]));
 
             // the field lets go: the rocket flies on
             Step(9f);

@@ -6,6 +6,7 @@ using FarFutureWeaponry.Core;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -499,8 +500,6 @@ STEP { seconds = 0.1 }");
         }
 
         // ---- helpers ----
-
-        private static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
 
         private static Part P(string vessel, int index) => V(vessel).parts[index];
 

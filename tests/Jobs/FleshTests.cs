@@ -5,6 +5,7 @@ using System.Linq;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -21,18 +22,6 @@ namespace FarFutureWeaponry.Tests.Jobs
                               "  PART { name = mk1pod_v2  parent = 0  crew = Bill Kerman }  PART { name = probeCoreOcto_v2  parent = 0 }  PART { name = batteryPack  parent = 0 } }\n";
 
         static string Chance(float c) => "SETTINGS { possessionChance = " + c.ToString(CultureInfo.InvariantCulture) + " }\n";
-
-        static string Step(float seconds)
-        {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Engine.Step(seconds); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
-
-        static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
 
         static Kerbal K(string name) => HighLogic.CurrentGame.CrewRoster[name].KerbalRef;
 

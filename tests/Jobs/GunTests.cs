@@ -9,6 +9,7 @@ using BDArmory.Weapons;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -273,13 +274,9 @@ STEP { seconds = 0.4 }"));
 
         // ---- helpers ----
 
-        static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
-
         static Part P(string vessel, int index) => V(vessel).parts[index];
 
         static T M<T>(string vessel, int index) where T : PartModule => P(vessel, index).FindModuleImplementing<T>();
-
-        static float Hp(Part p) => p.FindModuleImplementing<HitpointTracker>().Hitpoints;
 
         static GameObject[] Named(string name) =>
             UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).Select(t => t.gameObject).ToArray();
@@ -296,15 +293,5 @@ STEP { seconds = 0.4 }"));
             public int GetHashCode(Vector3 v) => 0;
         }
 
-        /// <summary>Runs the game left by a scene on for that long; returns the log.</summary>
-        static string Step(float seconds)
-        {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Engine.Step(seconds); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
     }
 }

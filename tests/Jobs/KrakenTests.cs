@@ -6,25 +6,13 @@ using BDArmory.Damage;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
     /// <summary>The K.R.A.K.E.N. warhead: the glitch that shakes a craft, tears a share off, bends the rest and lets go.</summary>
     public class KrakenTests
     {
-        static string Step(float seconds)
-        {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Engine.Step(seconds); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
-
-        static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
-
-        static float Hp(Part p) => p.FindModuleImplementing<HitpointTracker>().Hitpoints;
 
         /// <summary>Whether 10 points of damage to the part get through.</summary>
         static bool Hurts(Part p)

@@ -10,6 +10,7 @@ using FarFutureWeaponry.Core;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -41,9 +42,7 @@ namespace FarFutureWeaponry.Tests.Jobs
             return log.ToString();
         }
 
-        static Vessel V(string name) => FlightGlobals.Vessels.Find(v => v != null && v.vesselName == name);
         static T M<T>(string vessel) where T : class => V(vessel).rootPart.FindModuleImplementing<T>();
-        static float Hp(Part p) => p.FindModuleImplementing<HitpointTracker>().Hitpoints;
         static double Num(Match m, int g) => double.Parse(m.Groups[g].Value, CultureInfo.InvariantCulture);
 
         // ---- the interceptor: a launch site on the ground, a satellite in an 80 km orbit coming up behind it ----
