@@ -304,7 +304,7 @@ namespace FarFutureWeaponry
             }
 
             // If the ground is closer than anything the ray hit, the rod hits the ground.
-            if (GroundAhead(pos, dir, first != null ? least : reach, out var at))
+            if (GroundAhead(pos, dir, first != null ? least - 1f : reach, out var at))
             {
                 Impact(at, dir, (float)vessel.srf_velocity.magnitude, null);
                 return true;
