@@ -1,4 +1,4 @@
-// Stand-in for KSP's BaseField/BaseEvent/BaseAction lists: a module's [KSPField]s, [KSPEvent]s and [KSPAction]s found by reflection.
+// Stand-in for KSP's BaseField/BaseEvent lists: a module's [KSPField]s and [KSPEvent]s found by reflection.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ using System.Reflection;
 public partial class BaseField
 {
     public readonly string name;
-    public string guiName;
     public bool guiActive;
     public bool guiActiveEditor;
     public bool isPersistant;
@@ -18,7 +17,6 @@ public partial class BaseField
     public BaseField(KSPField attr, FieldInfo field, object host)
     {
         name = field.Name;
-        guiName = string.IsNullOrEmpty(attr.guiName) ? field.Name : attr.guiName;
         guiActive = attr.guiActive;
         guiActiveEditor = attr.guiActiveEditor;
         isPersistant = attr.isPersistant;
@@ -65,23 +63,15 @@ public partial class BaseEvent
     public readonly string name;
     public string guiName;
     public bool guiActive;
-    public bool guiActiveEditor;
     public bool active;
-    private readonly MethodInfo method;
-    private readonly object host;
 
-    public BaseEvent(KSPEvent attr, MethodInfo method, object host)
+    public BaseEvent(KSPEvent attr, MethodInfo method)
     {
         name = method.Name;
         guiName = string.IsNullOrEmpty(attr.guiName) ? method.Name : attr.guiName;
         guiActive = attr.guiActive;
-        guiActiveEditor = attr.guiActiveEditor;
         active = attr.active;
-        this.method = method;
-        this.host = host;
     }
-
-    public void Invoke() => method.Invoke(host, null);
 }
 
 public partial class BaseEventList : IEnumerable<BaseEvent>
@@ -94,7 +84,7 @@ public partial class BaseEventList : IEnumerable<BaseEvent>
             foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
                 var attr = (KSPEvent)Attribute.GetCustomAttribute(m, typeof(KSPEvent));
-                if (attr != null && m.GetParameters().Length == 0 && this[m.Name] == null) events.Add(new BaseEvent(attr, m, host));
+                if (attr != null && m.GetParameters().Length == 0 && this[m.Name] == null) events.Add(new BaseEvent(attr, m));
             }
     }
 
@@ -103,47 +93,4 @@ public partial class BaseEventList : IEnumerable<BaseEvent>
     public IEnumerator<BaseEvent> GetEnumerator() => events.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => events.GetEnumerator();
-}
-
-/// <summary>One [KSPAction]: a method taking a KSPActionParam.</summary>
-public partial class BaseAction
-{
-    public readonly string name;
-    public string guiName;
-    public bool active = true;
-    private readonly MethodInfo method;
-    private readonly object host;
-
-    public BaseAction(KSPAction attr, MethodInfo method, object host)
-    {
-        name = method.Name;
-        guiName = attr.guiName;
-        this.method = method;
-        this.host = host;
-    }
-
-    public void Invoke(KSPActionParam param) => method.Invoke(host, new object[] { param });
-}
-
-public partial class BaseActionList : IEnumerable<BaseAction>
-{
-    private readonly List<BaseAction> actions = new List<BaseAction>();
-
-    public BaseActionList(object host)
-    {
-        for (Type t = host.GetType(); t != null && t != typeof(object); t = t.BaseType)
-            foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                var attr = (KSPAction)Attribute.GetCustomAttribute(m, typeof(KSPAction));
-                ParameterInfo[] ps = m.GetParameters();
-                if (attr != null && ps.Length == 1 && ps[0].ParameterType == typeof(KSPActionParam) && this[m.Name] == null)
-                    actions.Add(new BaseAction(attr, m, host));
-            }
-    }
-
-    public BaseAction this[string name] => actions.Find(a => a.name == name);
-
-    public IEnumerator<BaseAction> GetEnumerator() => actions.GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => actions.GetEnumerator();
 }

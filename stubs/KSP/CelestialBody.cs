@@ -14,7 +14,6 @@ public partial class CelestialBody : MonoBehaviour
     public double gravParameter = 3.5316e12;
     public bool atmosphere = true;
     public double atmosphereDepth = 70000;
-    public double atmospherePressureSeaLevel = 101.325;
     public bool ocean = true;
 
     /// <summary>The body's centre, in world space.</summary>
@@ -96,13 +95,6 @@ public partial class CelestialBody : MonoBehaviour
         Vector3d r = pos - position;
         double m = r.magnitude;
         return m > 1 ? r * (-gravParameter / (m * m * m)) : Vector3d.zero;
-    }
-
-    /// <summary>Static pressure (kPa) at an altitude; none above the atmosphere.</summary>
-    public double GetPressure(double altitude)
-    {
-        if (!atmosphere || altitude >= atmosphereDepth) return 0;
-        return atmospherePressureSeaLevel * Math.Exp(-Math.Max(0, altitude) / ScaleHeight);
     }
 
     /// <summary>Air density (kg/m³) at an altitude.</summary>

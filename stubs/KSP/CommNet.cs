@@ -19,7 +19,6 @@ namespace CommNet
 
     public partial class CommLink
     {
-        public CommNode start;
         public CommNode end;
     }
 
@@ -70,7 +69,7 @@ namespace CommNet
             {
                 var path = new CommPath();
                 if (IsConnected)
-                    path.Add(new CommLink { start = new CommNode { displayName = vessel.vesselName }, end = Home });
+                    path.Add(new CommLink { end = Home });
                 return path;
             }
         }

@@ -25,9 +25,6 @@ public partial class FlightCtrlState
         wheelThrottle = st.wheelThrottle;
         wheelSteer = st.wheelSteer;
     }
-
-    public override string ToString() =>
-        string.Format("pitch {0:0.##}, yaw {1:0.##}, roll {2:0.##}, throttle {3:0.##}", pitch, yaw, roll, mainThrottle);
 }
 
 /// <summary>A handler that may change a vessel's controls before they act (Vessel.OnFlyByWire).</summary>

@@ -17,7 +17,6 @@ public partial class KSPField : Attribute
 public partial class KSPEvent : Attribute
 {
     public bool guiActive;
-    public bool guiActiveEditor;
     public bool active = true;
     public string guiName = "";
 

@@ -94,9 +94,7 @@ public partial class Part : MonoBehaviour
 
     private void Awake()
     {
-        // A copy of a prefab has its resources deep-copied: they point back at the copy.
         if (Resources == null) Resources = new PartResourceList();
-        foreach (PartResource r in Resources) r.part = this;
     }
 
     private void Start()
@@ -223,11 +221,6 @@ public partial class Part : MonoBehaviour
     public double RequestResource(string resourceName, double demand)
     {
         return RequestResource(resourceName, demand, ResourceFlowMode.NULL);
-    }
-
-    public double RequestResource(int resourceID, double demand)
-    {
-        return RequestResource(resourceID, demand, ResourceFlowMode.NULL);
     }
 
     public double RequestResource(int resourceID, double demand, ResourceFlowMode flowMode)
@@ -416,7 +409,6 @@ public partial class Part : MonoBehaviour
 public partial class PartJoint : MonoBehaviour
 {
     public Part Host;
-    public Part Target;
     public List<ConfigurableJoint> joints = new List<ConfigurableJoint>();
 
     public ConfigurableJoint Joint => joints.Count > 0 ? joints[0] : null;
@@ -425,7 +417,6 @@ public partial class PartJoint : MonoBehaviour
     {
         var pj = host.gameObject.AddComponent<PartJoint>();
         pj.Host = host;
-        pj.Target = target;
         var j = host.gameObject.AddComponent<ConfigurableJoint>();
         j.connectedBody = target.rb;
         j.anchor = Vector3.zero;

@@ -29,7 +29,6 @@ public partial class PartModule : MonoBehaviour
     [NonSerialized] private Part owner;
     [NonSerialized] private BaseFieldList fields;
     [NonSerialized] private BaseEventList events;
-    [NonSerialized] private BaseActionList actions;
 
     public Part part
     {
@@ -38,7 +37,6 @@ public partial class PartModule : MonoBehaviour
             if (owner == null) owner = GetComponent<Part>();
             return owner;
         }
-        set { owner = value; }
     }
 
     public Vessel vessel => part != null ? part.vessel : null;
@@ -48,8 +46,6 @@ public partial class PartModule : MonoBehaviour
     public BaseFieldList Fields => fields ?? (fields = new BaseFieldList(this));
 
     public BaseEventList Events => events ?? (events = new BaseEventList(this));
-
-    public BaseActionList Actions => actions ?? (actions = new BaseActionList(this));
 
     public virtual void OnStart(StartState state)
     {

@@ -20,7 +20,6 @@ public partial class PartResource
     public string resourceName;
     public double amount;
     public double maxAmount;
-    public Part part;
 
     public PartResourceDefinition info => PartResourceLibrary.Instance.GetDefinition(resourceName);
 }
@@ -41,7 +40,7 @@ public partial class PartResourceList : IEnumerable<PartResource>
         PartResource r = Get(name);
         if (r == null)
         {
-            r = new PartResource { resourceName = name, part = part };
+            r = new PartResource { resourceName = name };
             list.Add(r);
         }
         r.amount = amount;

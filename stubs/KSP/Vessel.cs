@@ -281,8 +281,6 @@ public partial class Vessel : MonoBehaviour, ITargetable
     /// <summary>Air density here (kg/m³).</summary>
     public double atmDensity => mainBody != null ? mainBody.GetDensityAt(altitude) : 0;
 
-    public double staticPressurekPa => mainBody != null ? mainBody.GetPressure(altitude) : 0;
-
     /// <summary>Dynamic pressure ½ρv² (kPa).</summary>
     public double dynamicPressurekPa => 0.5 * atmDensity * srf_velocity.sqrMagnitude / 1000;
 
@@ -644,11 +642,8 @@ public partial class ActionGroupList
 /// <summary>Stand-in for KSP's VesselAutopilot: SAS's attitude holding (nothing holds attitude here).</summary>
 public partial class VesselAutopilot
 {
-    public bool Enabled { get; private set; }
-
     public void Disable()
     {
-        Enabled = false;
     }
 }
 

@@ -7,8 +7,6 @@ namespace UnityEngine
     /// <summary>One clip's playback state on an Animation.</summary>
     public sealed partial class AnimationState
     {
-        public string name { get; set; }
-
         public float speed { get; set; } = 1f;
     }
 

@@ -45,14 +45,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) this.data[(start + i) % this.data.Length] = data[i];
             return true;
         }
-
-        /// <summary>Reads interleaved samples from offsetSamples (a frame index), wrapping past the end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
     }
 
     /// <summary>

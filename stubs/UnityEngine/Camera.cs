@@ -12,7 +12,7 @@ namespace UnityEngine
         public static CameraCallback onPreCull;
 
         /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
 
         public RenderTexture targetTexture { get; set; }
 

@@ -16,11 +16,6 @@ namespace UnityEngine
         public float xMax { get { return x + width; } }
 
         public float yMax { get { return y + height; } }
-
-        public override string ToString()
-        {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
-        }
     }
 
     public enum TextAnchor
@@ -97,7 +92,7 @@ namespace UnityEngine
 
     public sealed partial class GUISkin : Object
     {
-        public GUIStyle label { get; set; } = new GUIStyle { normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
+        public GUIStyle label { get; } = new GUIStyle { normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
     }
 
     /// <summary>Immediate-mode drawing: the state is kept, nothing is drawn.</summary>
@@ -105,7 +100,7 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = Color.white;
 
-        public static GUISkin skin { get; set; } = new GUISkin { name = "GameSkin" };
+        public static GUISkin skin { get; } = new GUISkin { name = "GameSkin" };
 
         public static void DrawTexture(Rect position, Texture image)
         {

@@ -46,7 +46,6 @@ namespace UnityEngine
         public Shader shader
         {
             get { return ownShader; }
-            set { ownShader = value; }
         }
 
         public Color color
@@ -64,13 +63,11 @@ namespace UnityEngine
         public Vector2 mainTextureScale
         {
             get { return GetTextureScale(MainTexId); }
-            set { SetTextureScale(MainTexId, value); }
         }
 
         public Vector2 mainTextureOffset
         {
             get { return GetTextureOffset(MainTexId); }
-            set { SetTextureOffset(MainTexId, value); }
         }
 
         /// <summary>Whether the shader declares the property (values set on others are kept but not "had").</summary>
@@ -88,7 +85,6 @@ namespace UnityEngine
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
 
         public void SetVector(int nameID, Vector4 value) { vectors[nameID] = value; }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
 
         public Vector4 GetVector(int nameID)
         {
@@ -106,13 +102,10 @@ namespace UnityEngine
             return Shader.IdToName(nameID) == "_Shininess" ? 0.078125f : 0f;
         }
 
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-
         public void SetTexture(int nameID, Texture value) { textures[nameID] = value; }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
 
         public Texture GetTexture(int nameID) { return textures.TryGetValue(nameID, out Texture t) ? t : null; }
-        public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
 
         public void SetTextureScale(string name, Vector2 value) { SetTextureScale(Shader.PropertyToID(name), value); }
 
@@ -130,15 +123,11 @@ namespace UnityEngine
             textureST[nameID] = new Vector4(st.x, st.y, value.x, value.y);
         }
 
-        public Vector2 GetTextureScale(string name) { return GetTextureScale(Shader.PropertyToID(name)); }
-
         Vector2 GetTextureScale(int nameID)
         {
             Vector4 st = TextureST(nameID);
             return new Vector2(st.x, st.y);
         }
-
-        public Vector2 GetTextureOffset(string name) { return GetTextureOffset(Shader.PropertyToID(name)); }
 
         Vector2 GetTextureOffset(int nameID)
         {

@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public Color GetColor(int nameID) { return vectors.TryGetValue(nameID, out Vector4 v) ? (Color)v : new Color(0f, 0f, 0f, 0f); }
         public Vector4 GetVector(int nameID) { return vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero; }
-        public float GetFloat(int nameID) { return floats.TryGetValue(nameID, out float f) ? f : 0f; }
 
         public void Clear()
         {

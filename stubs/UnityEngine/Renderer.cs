@@ -40,17 +40,6 @@ namespace UnityEngine
             set { slots = (Material[])(value ?? new Material[0]).Clone(); }
         }
 
-        /// <summary>This renderer's own copy of its first material, made on first use like Unity does.</summary>
-        public Material material
-        {
-            get
-            {
-                if (slots.Length == 0 || slots[0] == null) return null;
-                return Own(0);
-            }
-            set { sharedMaterial = value; }
-        }
-
         /// <summary>This renderer's own copies of all its materials (made once per slot).</summary>
         public Material[] materials
         {
@@ -62,7 +51,6 @@ namespace UnityEngine
                 }
                 return (Material[])slots.Clone();
             }
-            set { sharedMaterials = value; }
         }
 
         Material Own(int i)
@@ -138,7 +126,6 @@ namespace UnityEngine
                 }
                 return own;
             }
-            set { shared = value; }
         }
     }
 
@@ -153,9 +140,9 @@ namespace UnityEngine
 
     public partial class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
 
-        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform[] bones { get; } = new Transform[0];
 
         internal override Bounds WorldBounds()
         {
@@ -222,11 +209,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
 
         public Vector3 GetPosition(int index) { return points[index]; }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < points.Count; i++) points[i] = positions[i];
-        }
 
         internal override Bounds WorldBounds()
         {

@@ -78,19 +78,6 @@ namespace UnityEngine
             pixels[y * width + x] = color;
         }
 
-        /// <summary>The pixel at (x, y); outside the texture it wraps or clamps by wrapMode.</summary>
-        public Color GetPixel(int x, int y)
-        {
-            return pixels[Wrap(y, height) * width + Wrap(x, width)];
-        }
-
-        int Wrap(int i, int size)
-        {
-            if (wrapMode == TextureWrapMode.Clamp) return Mathf.Clamp(i, 0, size - 1);
-            int m = i % size;
-            return m < 0 ? m + size : m;
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels needs " + pixels.Length + " colours, got " + colors.Length + ".");

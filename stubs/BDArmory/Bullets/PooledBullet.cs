@@ -20,8 +20,6 @@ namespace BDArmory.Bullets
             get { return transform.position; }
             set { transform.position = value; }
         }
-        /// <summary>Where the round was before this step's move.</summary>
-        public Vector3 previousPosition { get; private set; }
 
         private Vector3 startPosition;
         private Vessel sourceVessel;
@@ -32,7 +30,7 @@ namespace BDArmory.Bullets
             string modelPath, string soundPath)
         {
             bullet = info;
-            currentPosition = previousPosition = startPosition = position;
+            currentPosition = startPosition = position;
             currentVelocity = velocity;
             transform.rotation = Quaternion.LookRotation(velocity);
             timeAlive = 0f;
@@ -49,7 +47,6 @@ namespace BDArmory.Bullets
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PreCollisions()
         {
-            previousPosition = currentPosition;
             timeAlive += Time.fixedDeltaTime;
             if (Time.time > timeToLiveUntil) Stop();
         }
