@@ -84,19 +84,6 @@ namespace UnityEngine
 
         static float NonZero(float f) { return Math.Abs(f) < 1e-6f ? 1e-6f : f; }
 
-        /// <summary>The world box around a local box's eight corners.</summary>
-        internal Bounds LocalBoxToWorld(Bounds box)
-        {
-            Vector3 c = box.center, e = box.extents;
-            Bounds b = new Bounds(transform.TransformPoint(c - e), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                Vector3 corner = c + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
-                b.Encapsulate(transform.TransformPoint(corner));
-            }
-            return b;
-        }
-
         internal Vector3 ClosestPointOnLocalBox(Bounds box, Vector3 p)
         {
             return transform.TransformPoint(box.ClosestPoint(transform.InverseTransformPoint(p)));
@@ -109,7 +96,7 @@ namespace UnityEngine
 
         Bounds Local { get { return new Bounds(Vector3.zero, size); } }
 
-        internal override Bounds WorldBounds() { return LocalBoxToWorld(Local); }
+        internal override Bounds WorldBounds() { return transform.TransformBounds(Local); }
 
         internal override Vector3 ClosestPointWorld(Vector3 p) { return ClosestPointOnLocalBox(Local, p); }
 

@@ -79,32 +79,27 @@ namespace UnityEngine
             RunStarts();
             if (Time.deltaTime > 0f)
             {
-                foreach (MonoBehaviour mb in Live<MonoBehaviour>())
-                {
-                    if (Running(mb)) mb.SendMessageByName("FixedUpdate");
-                }
+                SendToRunning("FixedUpdate");
                 Rigidbody.Simulate(Time.deltaTime);
                 Coroutines.RunPhase(Coroutine.Wait.FixedUpdate);
             }
             RunStarts();
-            foreach (MonoBehaviour mb in Live<MonoBehaviour>())
-            {
-                if (Running(mb)) mb.SendMessageByName("Update");
-            }
+            SendToRunning("Update");
             Coroutines.RunPhase(Coroutine.Wait.NextFrame);
-            foreach (MonoBehaviour mb in Live<MonoBehaviour>())
-            {
-                if (Running(mb)) mb.SendMessageByName("LateUpdate");
-            }
+            SendToRunning("LateUpdate");
             OnPreCull();
             RunDestroys();
             Cleanup();
             Time.EndFrame();
         }
 
-        static bool Running(MonoBehaviour mb)
+        /// <summary>Sends a message to every started, enabled script on an active object.</summary>
+        static void SendToRunning(string message)
         {
-            return !mb.destroyed && mb.started && mb.enabled && mb.gameObject.activeInHierarchy;
+            foreach (MonoBehaviour mb in Live<MonoBehaviour>())
+            {
+                if (!mb.destroyed && mb.started && mb.enabled && mb.gameObject.activeInHierarchy) mb.SendMessageByName(message);
+            }
         }
 
         static void RunStarts()

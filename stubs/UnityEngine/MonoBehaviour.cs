@@ -33,8 +33,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal bool HasMessage(string message) { return Messages.Find(GetType(), message) != null; }
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             return Coroutines.Start(this, routine);

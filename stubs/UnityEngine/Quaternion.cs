@@ -80,7 +80,7 @@ namespace UnityEngine
         {
             get
             {
-                // Entries of R = Ry * Rx * Rz, read off the turned axes. of R = Ry * Rx * Rz.
+                // Entries of R = Ry * Rx * Rz, read off the turned axes.
                 Vector3 f = this * Vector3.forward;
                 Vector3 u = this * Vector3.up;
                 Vector3 r = this * Vector3.right;

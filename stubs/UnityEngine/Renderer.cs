@@ -84,22 +84,6 @@ namespace UnityEngine
         {
             return new Bounds(transform.position, Vector3.zero);
         }
-
-        /// <summary>The axis-aligned world box around a local box placed by this renderer's transform.</summary>
-        internal Bounds ToWorld(Bounds local)
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 min = local.min, max = local.max;
-            Vector3 lo = Vector3.zero, hi = Vector3.zero;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 corner = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
-                Vector3 w = m.MultiplyPoint3x4(corner);
-                lo = i == 0 ? w : Vector3.Min(lo, w);
-                hi = i == 0 ? w : Vector3.Max(hi, w);
-            }
-            return new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
     }
 
     public partial class MeshFilter : Component
@@ -134,7 +118,7 @@ namespace UnityEngine
         internal override Bounds WorldBounds()
         {
             Mesh m = GetComponent<MeshFilter>()?.sharedMesh;
-            return m != null ? ToWorld(m.bounds) : base.WorldBounds();
+            return m != null ? transform.TransformBounds(m.bounds) : base.WorldBounds();
         }
     }
 
@@ -146,7 +130,7 @@ namespace UnityEngine
 
         internal override Bounds WorldBounds()
         {
-            return sharedMesh != null ? ToWorld(sharedMesh.bounds) : base.WorldBounds();
+            return sharedMesh != null ? transform.TransformBounds(sharedMesh.bounds) : base.WorldBounds();
         }
     }
 

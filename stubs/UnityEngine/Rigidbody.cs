@@ -1,6 +1,7 @@
 // Stand-in for Unity's Rigidbody and ForceMode: a body whose forces accumulate until the physics step integrates them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -137,14 +138,11 @@ namespace UnityEngine
         /// </summary>
         internal static void Simulate(float dt)
         {
-            List<Rigidbody> bodies = Engine.Live<Rigidbody>().FindAll(rb => rb.gameObject.activeInHierarchy);
-            List<Pose> poses = new List<Pose>();
-            foreach (Rigidbody rb in bodies) poses.Add(rb.Integrate(dt));
-            for (int i = 0; i < bodies.Count; i++) poses[i].depth = Depth(bodies[i].transform);
-            List<int> order = new List<int>();
-            for (int i = 0; i < bodies.Count; i++) order.Add(i);
-            order.Sort((a, b) => poses[a].depth != poses[b].depth ? poses[a].depth.CompareTo(poses[b].depth) : a.CompareTo(b));
-            foreach (int i in order)
+            // Parents first; OrderBy is stable, so bodies at one depth keep their creation order.
+            List<Rigidbody> bodies = Engine.Live<Rigidbody>().FindAll(rb => rb.gameObject.activeInHierarchy)
+                .OrderBy(rb => Depth(rb.transform)).ToList();
+            List<Pose> poses = bodies.ConvertAll(rb => rb.Integrate(dt));
+            for (int i = 0; i < bodies.Count; i++)
             {
                 if (poses[i].moved) bodies[i].transform.SetPositionAndRotation(poses[i].position, poses[i].rotation);
             }
@@ -155,7 +153,6 @@ namespace UnityEngine
             internal bool moved;
             internal Vector3 position;
             internal Quaternion rotation;
-            internal int depth;
         }
 
         static int Depth(Transform t)

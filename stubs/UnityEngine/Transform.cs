@@ -109,6 +109,21 @@ namespace UnityEngine
             return Vector3.Scale(Inverse(localScl), Quaternion.Inverse(localRot) * (inParent - localPos));
         }
 
+        /// <summary>The axis-aligned world box around a local box's eight corners.</summary>
+        internal Bounds TransformBounds(Bounds local)
+        {
+            Vector3 min = local.min, max = local.max;
+            Vector3 lo = Vector3.zero, hi = Vector3.zero;
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 corner = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
+                Vector3 w = TransformPoint(corner);
+                lo = i == 0 ? w : Vector3.Min(lo, w);
+                hi = i == 0 ? w : Vector3.Max(hi, w);
+            }
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
@@ -126,11 +141,7 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            if (newParent == parentTransform) return;
-            for (Transform t = newParent; t != null; t = t.parentTransform)
-            {
-                if (t == this) return;
-            }
+            if (newParent == parentTransform || (newParent != null && newParent.IsChildOf(this))) return;
             GameObject go = gameObject;
             bool wasActive = go.activeInHierarchy;
             Vector3 worldPos = position;
