@@ -30,7 +30,7 @@ namespace BDArmory
             }
             MissileLauncher missile = part.FindModuleImplementing<MissileLauncher>();
             if (missile == null) return false;
-            missile.targetVessel = target != null ? TargetInfo.For(target) : null;
+            missile.targetVessel = TargetInfo.For(target);
             missile.FireMissile();
             return true;
         }
@@ -41,7 +41,7 @@ namespace BDArmory
             foreach (Part p in vessel.parts)
                 foreach (MissileFire m in p.FindModulesImplementing<MissileFire>())
                 {
-                    m.SetTarget(target != null ? TargetInfo.For(target) : null);
+                    m.SetTarget(TargetInfo.For(target));
                     managers++;
                 }
             return managers;

@@ -48,14 +48,13 @@ namespace BDArmory.Bullets
         public void PreCollisions()
         {
             timeAlive += Time.fixedDeltaTime;
-            if (Time.time > timeToLiveUntil) Stop();
+            if (Time.time > timeToLiveUntil) gameObject.SetActive(false);
         }
 
         /// <summary>Strikes the first thing along this step's path.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoCollisions()
         {
-            if (!gameObject.activeSelf) return;
             Vector3 step = currentVelocity * Time.fixedDeltaTime;
             if (Hits.First(currentPosition, step, step.magnitude, sourceVessel, out RaycastHit hit)) Impact(hit);
         }
@@ -63,7 +62,6 @@ namespace BDArmory.Bullets
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PostCollisions()
         {
-            if (!gameObject.activeSelf) return;
             currentVelocity += (Vector3)FlightGlobals.getGeeForceAtPosition(currentPosition) * Time.fixedDeltaTime;
             currentPosition += currentVelocity * Time.fixedDeltaTime;
             if (currentVelocity != Vector3.zero) transform.rotation = Quaternion.LookRotation(currentVelocity);
@@ -90,15 +88,10 @@ namespace BDArmory.Bullets
                 }
                 p.AddDamage(damage);
             }
-            Stop();
-        }
-
-        private void Stop()
-        {
-            PooledBulletManager.Untrack(this);
             gameObject.SetActive(false);
         }
 
+        // A spent or struck round goes inactive, back to the pool, and leaves the manager.
         private void OnDisable()
         {
             PooledBulletManager.Untrack(this);
@@ -122,7 +115,8 @@ namespace BDArmory.Bullets
             if (Instance != null) Instance.activeBullets.Remove(b);
         }
 
-        // Every round takes its first step, then every round strikes, then every round moves.
+        // Every round takes its first step, then every round strikes, then every round moves; a round gone inactive
+        // (spent or struck) takes no further part.
         private void FixedUpdate()
         {
             activeBullets.RemoveWhere(b => b == null);

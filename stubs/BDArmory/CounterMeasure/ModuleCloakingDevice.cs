@@ -43,8 +43,8 @@ namespace BDArmory.CounterMeasure
         private void FixedUpdate()
         {
             if (!HighLogic.LoadedSceneIsFlight || vessel == null) return;
-            float dt = Time.fixedDeltaTime;
-            if (enabling && (level += dt / Mathf.Max(0.01f, fadeTime)) >= 1f)
+            float dt = Time.fixedDeltaTime, fade = dt / Mathf.Max(0.01f, fadeTime);
+            if (enabling && (level += fade) >= 1f)
             {
                 level = 1f;
                 enabling = false;
@@ -52,7 +52,7 @@ namespace BDArmory.CounterMeasure
                 VesselCloakInfo.Register(this);
                 Debug.Log($"[BDArmory.ModuleCloakingDevice]: {vessel.vesselName} is cloaked.");
             }
-            else if (disabling && (level -= dt / Mathf.Max(0.01f, fadeTime)) <= 0f)
+            else if (disabling && (level -= fade) <= 0f)
             {
                 level = 0f;
                 disabling = false;

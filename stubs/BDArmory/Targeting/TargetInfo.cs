@@ -7,9 +7,10 @@ namespace BDArmory.Targeting
     {
         public Vessel Vessel { get; set; }
 
-        /// <summary>The vessel's TargetInfo, added the first time it is asked for (the stand-in's own).</summary>
+        /// <summary>The vessel's TargetInfo, added the first time it is asked for; null for no vessel (the stand-in's own).</summary>
         internal static TargetInfo For(Vessel v)
         {
+            if (v == null) return null;
             var info = v.gameObject.GetComponent<TargetInfo>();
             if (info == null)
             {
