@@ -33,6 +33,14 @@ public static partial class AssemblyLoader
         return Find(typeof(AssemblyLoader).Assembly, typeName);
     }
 
+    /// <summary>Every type of the loaded assemblies, in load order: where addons, scenarios and settings pages are found.</summary>
+    internal static IEnumerable<System.Type> LoadedTypes()
+    {
+        foreach (LoadedAssembly a in loadedAssemblies)
+            foreach (System.Type t in a.assembly.GetTypes())
+                yield return t;
+    }
+
     private static System.Type Find(Assembly asm, string typeName)
     {
         System.Type t = asm.GetType(typeName);

@@ -80,12 +80,8 @@ namespace CommNet
             range = 0;
             if (vessel == null) return double.PositiveInfinity;
             double power = 0;
-            foreach (Part p in vessel.parts)
-            {
-                if (p == null) continue;
-                foreach (ModuleDataTransmitter t in p.FindModulesImplementing<ModuleDataTransmitter>())
-                    if (t.CanComm()) power = Math.Max(power, t.antennaPower);
-            }
+            foreach (ModuleDataTransmitter t in vessel.FindPartModulesImplementing<ModuleDataTransmitter>())
+                if (t.CanComm()) power = Math.Max(power, t.antennaPower);
             if (power <= 0) return double.PositiveInfinity;
             range = Math.Sqrt(power * HomePower);
             CelestialBody body = vessel.mainBody;

@@ -1,5 +1,6 @@
 // Stand-in for KSP's flight-scene odds and ends: cameras, settings, cheats, part bounds, particle emitters, loose pieces, buildings.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -119,16 +120,22 @@ public partial class PartGeometryUtil
     /// <summary>The box around the part's renderers (its position when it has none).</summary>
     public static Bounds GetPartRendererBound(Part p)
     {
-        var b = new Bounds(p.transform.position, Vector3.zero);
+        return Enclose(p.FindModelComponents<Renderer>().Where(r => r != null).Select(r => r.bounds), out Bounds b)
+            ? b : new Bounds(p.transform.position, Vector3.zero);
+    }
+
+    /// <summary>The box around all the boxes; false (and an empty box) when there are none.</summary>
+    internal static bool Enclose(IEnumerable<Bounds> boxes, out Bounds b)
+    {
+        b = new Bounds();
         bool any = false;
-        foreach (Renderer r in p.FindModelComponents<Renderer>())
+        foreach (Bounds x in boxes)
         {
-            if (r == null) continue;
-            if (!any) b = r.bounds;
-            else b.Encapsulate(r.bounds);
+            if (!any) b = x;
+            else b.Encapsulate(x);
             any = true;
         }
-        return b;
+        return any;
     }
 }
 

@@ -20,10 +20,9 @@ public partial class GameParameters
 
     public GameParameters()
     {
-        foreach (AssemblyLoader.LoadedAssembly a in AssemblyLoader.loadedAssemblies)
-            foreach (Type t in a.assembly.GetTypes())
-                if (typeof(CustomParameterNode).IsAssignableFrom(t) && !t.IsAbstract)
-                    customParams.Add((CustomParameterNode)Activator.CreateInstance(t));
+        foreach (Type t in AssemblyLoader.LoadedTypes())
+            if (typeof(CustomParameterNode).IsAssignableFrom(t) && !t.IsAbstract)
+                customParams.Add((CustomParameterNode)Activator.CreateInstance(t));
     }
 
     public T CustomParams<T>() where T : CustomParameterNode

@@ -35,15 +35,12 @@ public partial class AddonLoader
         if (scene == GameScenes.MAINMENU) startup = KSPAddon.Startup.MainMenu;
         else if (scene == GameScenes.FLIGHT) startup = KSPAddon.Startup.Flight;
         else return;
-        foreach (AssemblyLoader.LoadedAssembly a in AssemblyLoader.loadedAssemblies)
+        foreach (Type t in AssemblyLoader.LoadedTypes())
         {
-            foreach (Type t in a.assembly.GetTypes())
-            {
-                var attr = (KSPAddon)Attribute.GetCustomAttribute(t, typeof(KSPAddon));
-                if (attr == null || attr.startup != startup || !typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
-                if (attr.once && !created.Add(t)) continue;
-                new GameObject(t.Name).AddComponent(t);
-            }
+            var attr = (KSPAddon)Attribute.GetCustomAttribute(t, typeof(KSPAddon));
+            if (attr == null || attr.startup != startup || !typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
+            if (attr.once && !created.Add(t)) continue;
+            new GameObject(t.Name).AddComponent(t);
         }
     }
 

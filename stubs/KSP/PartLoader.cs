@@ -120,12 +120,19 @@ public partial class PartLoader
     private static GameObject PlaceholderModel()
     {
         var model = new GameObject("model");
-        var cube = new GameObject("cube");
+        GameObject cube = CubePiece("cube", "placeholder");
         cube.transform.SetParent(model.transform, false);
-        cube.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
-        cube.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Emissive/Diffuse")) { name = "placeholder" };
         cube.AddComponent<BoxCollider>().size = Vector3.one;
         return model;
+    }
+
+    /// <summary>A placeholder piece: a unit cube mesh and its renderer, with a material of that name.</summary>
+    private static GameObject CubePiece(string name, string materialName)
+    {
+        var piece = new GameObject(name);
+        piece.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
+        piece.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Emissive/Diffuse")) { name = materialName };
+        return piece;
     }
 
     internal static Mesh CubeMesh()

@@ -14,9 +14,8 @@ public partial class PartLoader
         for (int i = 1; i < models.Length; i++)
         {
             string url = models[i].GetValue("model") ?? "";
-            var piece = new GameObject(url.Substring(url.LastIndexOf('/') + 1));
-            piece.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
-            piece.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Emissive/Diffuse")) { name = piece.name };
+            string file = url.Substring(url.LastIndexOf('/') + 1);
+            GameObject piece = CubePiece(file, file);
             Vector3 position = Vector3.zero, rotation = Vector3.zero, scale = Vector3.one;
             models[i].TryGetValue("position", ref position);
             models[i].TryGetValue("rotation", ref rotation);

@@ -76,31 +76,28 @@ public partial class ScenarioRunner
     {
         Game game = HighLogic.CurrentGame;
         GameObject runner = null;
-        foreach (AssemblyLoader.LoadedAssembly a in AssemblyLoader.loadedAssemblies)
+        foreach (Type t in AssemblyLoader.LoadedTypes())
         {
-            foreach (Type t in a.assembly.GetTypes())
+            var attr = (KSPScenario)Attribute.GetCustomAttribute(t, typeof(KSPScenario));
+            if (attr == null || !typeof(ScenarioModule).IsAssignableFrom(t) || Array.IndexOf(attr.tgtScenes, scene) < 0) continue;
+            ProtoScenarioModule proto = game.scenarios.Find(p => p.moduleName == t.Name);
+            if (proto == null)
             {
-                var attr = (KSPScenario)Attribute.GetCustomAttribute(t, typeof(KSPScenario));
-                if (attr == null || !typeof(ScenarioModule).IsAssignableFrom(t) || Array.IndexOf(attr.tgtScenes, scene) < 0) continue;
-                ProtoScenarioModule proto = game.scenarios.Find(p => p.moduleName == t.Name);
-                if (proto == null)
-                {
-                    // AddToAllGames, the only creation option here: a game without a saved node gets a fresh one
-                    var node = new ConfigNode("SCENARIO");
-                    node.AddValue("name", t.Name);
-                    proto = new ProtoScenarioModule(node);
-                    game.scenarios.Add(proto);
-                }
-                if (runner == null) runner = new GameObject("ScenarioRunner");
-                proto.moduleRef = (ScenarioModule)runner.AddComponent(t);
-                try
-                {
-                    proto.moduleRef.Load(proto.node);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
+                // AddToAllGames, the only creation option here: a game without a saved node gets a fresh one
+                var node = new ConfigNode("SCENARIO");
+                node.AddValue("name", t.Name);
+                proto = new ProtoScenarioModule(node);
+                game.scenarios.Add(proto);
+            }
+            if (runner == null) runner = new GameObject("ScenarioRunner");
+            proto.moduleRef = (ScenarioModule)runner.AddComponent(t);
+            try
+            {
+                proto.moduleRef.Load(proto.node);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
             }
         }
     }

@@ -24,6 +24,7 @@
 //   part.Die() / part.explode() / v.Die()        destruction (children split off as vessels of their own).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CommNet;
 using UnityEngine;
 
@@ -158,22 +159,10 @@ public partial class Vessel : MonoBehaviour, ITargetable
     private static Bounds LocalBounds(Part p)
     {
         p.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-        bool any = false;
-        var b = new Bounds(Vector3.zero, Vector3.one);
-        foreach (Collider c in p.GetComponentsInChildren<Collider>(true))
-        {
-            if (!any) b = c.bounds;
-            else b.Encapsulate(c.bounds);
-            any = true;
-        }
-        if (!any)
-            foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
-            {
-                if (!any) b = r.bounds;
-                else b.Encapsulate(r.bounds);
-                any = true;
-            }
-        return b;
+        if (PartGeometryUtil.Enclose(p.GetComponentsInChildren<Collider>(true).Select(c => c.bounds), out Bounds b)
+            || PartGeometryUtil.Enclose(p.GetComponentsInChildren<Renderer>(true).Select(r => r.bounds), out b))
+            return b;
+        return new Bounds(Vector3.zero, Vector3.one);
     }
 
     /// <summary>Where the k-th child sits in its parent's frame: the first below it, the rest around its sides.</summary>
@@ -292,18 +281,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
     {
         get
         {
-            bool any = false;
-            var b = new Bounds();
-            foreach (Part p in parts)
-            {
-                if (p == null) continue;
-                foreach (Collider c in p.GetComponentsInChildren<Collider>())
-                {
-                    if (!any) b = c.bounds;
-                    else b.Encapsulate(c.bounds);
-                    any = true;
-                }
-            }
+            PartGeometryUtil.Enclose(parts.Where(p => p != null).SelectMany(p => p.GetComponentsInChildren<Collider>()).Select(c => c.bounds), out Bounds b);
             return b.size;
         }
     }
@@ -481,7 +459,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
     private void UpdateOrbit()
     {
         if (mainBody == null) return;
-        orbit.UpdateFromStateVectors((CoMD - mainBody.position).xzy, obt_velocity.xzy, mainBody, Planetarium.GetUniversalTime());
+        TotalMass(out Vector3d com, out Vector3d vel);
+        orbit.UpdateFromStateVectors((com - mainBody.position).xzy, (vel + mainBody.getRFrmVel(com)).xzy, mainBody, Planetarium.GetUniversalTime());
     }
 
     /// <summary>
@@ -606,7 +585,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
             }
             if (!any) lowest = Math.Min(lowest, mainBody.GetAltitude(p.transform.position) - 0.5);
         }
-        double ground = mainBody.TerrainAltitude(latitude, longitude);
+        double ground = mainBody.TerrainAltitude(mainBody.GetLatitude(com), mainBody.GetLongitude(com));
         double sink = ground - lowest;
         if (sink < -0.01) return false;
         if (sink > 0)
