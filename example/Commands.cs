@@ -80,36 +80,30 @@ namespace FfwHost
                     args = new object[] { new KSPActionParam(KSPActionGroup.None, type) };
                 }
                 else continue;
-                try
-                {
-                    mi.Invoke(m, args);
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e);
-                }
+                Invoke(mi, m, args);
                 return;
             }
             Scene.Say("EVENT: no module " + moduleName + " with an event or action " + method + " on " + part.partInfo?.name + ".");
         }
 
-        /// <summary>The BDArmory stand-in's entry (BDArmory.StandIn) of that name, or null without BDArmory.</summary>
-        private MethodInfo StandIn(string name)
-        {
-            return bdarmory?.GetType("BDArmory.StandIn")?.GetMethod(name, BindingFlags.Public | BindingFlags.Static);
-        }
-
+        /// <summary>Calls the BDArmory stand-in's entry (BDArmory.StandIn) of that name; null without BDArmory.</summary>
         private object CallStandIn(string name, params object[] args)
         {
-            MethodInfo mi = StandIn(name);
+            MethodInfo mi = bdarmory?.GetType("BDArmory.StandIn")?.GetMethod(name, BindingFlags.Public | BindingFlags.Static);
             if (mi == null)
             {
                 Scene.Say(name + ": BDArmory is not installed.");
                 return null;
             }
+            return Invoke(mi, null, args);
+        }
+
+        /// <summary>Calls the method as the game would: what it throws is logged, and null returned.</summary>
+        private static object Invoke(MethodInfo mi, object target, object[] args)
+        {
             try
             {
-                return mi.Invoke(null, args);
+                return mi.Invoke(target, args);
             }
             catch (TargetInvocationException e)
             {

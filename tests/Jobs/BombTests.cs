@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using BDArmory.Bullets;
 using BDArmory.Damage;
@@ -34,12 +32,6 @@ namespace FarFutureWeaponry.Tests.Jobs
 
         static Vector3 Vel(string name) => V(name).rootPart.rb.velocity;
         static float Hp(string name) => V(name).parts.Sum(p => Game.Hp(p));
-        static double Ec(string name) => V(name).parts.Sum(p => p.Resources.Get("ElectricCharge")?.amount ?? 0);
-
-        /// <summary>The named module of a vessel's part as the log's SAVE wrote it.</summary>
-        static ConfigNode Saved(string log, string vessel, int part, string module) =>
-            ConfigNode.Parse(log.Substring(log.IndexOf("GAME", StringComparison.Ordinal))).GetNodes("GAME")[0].GetNodes("FLIGHTSTATE")[0]
-                .GetNodes("VESSEL").Single(v => v.GetValue("name") == vessel).GetNodes("PART")[part].GetNodes("MODULE").Single(m => m.GetValue("name") == module);
 
         [Fact]
         public void GravityWellPullsWhatIsInRangeAtAccelGThenBlasts()
@@ -297,7 +289,7 @@ namespace FarFutureWeaponry.Tests.Jobs
             foreach ((string name, double e, int c, int n, bool on) in new[] { ("Target", ec, crew, parts, antennas), ("Outside", 150.0, 1, 3, true) })
             {
                 Vessel v = V(name);
-                Assert.Equal(e, Ec(name), 3);
+                Assert.Equal(e, Ec(v), 3);
                 Assert.Equal(c, v.GetCrewCount());
                 Assert.Equal(n, v.parts.Count);
                 Assert.All(v.FindPartModulesImplementing<ModuleDataTransmitter>(), t => Assert.Equal(on, t.isEnabled && t.enabled));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using FarFutureWeaponry.Core;
@@ -501,16 +500,9 @@ STEP { seconds = 0.1 }");
 
         // ---- helpers ----
 
-        private static Part P(string vessel, int index) => V(vessel).parts[index];
-
-        private static T M<T>(string vessel, int index) where T : PartModule => P(vessel, index).FindModuleImplementing<T>();
-
         /// <summary>The missile in flight (a vessel of its own).</summary>
         private static PartModule Missile() =>
             FlightGlobals.Vessels.SelectMany(v => v.parts).Select(Bda.FindMissile).First(m => m != null && Bda.MissileFired(m));
-
-        private static double Ec(Vessel v) =>
-            v.parts.SelectMany(p => p.Resources).Where(r => r.resourceName == "ElectricCharge").Sum(r => r.amount);
 
         private static Renderer[] Hull(Vessel v) =>
             v.parts.SelectMany(p => p.transform.Find("model").GetComponentsInChildren<Renderer>()).ToArray();
@@ -519,8 +511,6 @@ STEP { seconds = 0.1 }");
             v.parts.SelectMany(p => p.FindModulesImplementing<ModuleDataTransmitter>()).ToArray();
 
         private static bool Hologram(GameObject g) => g.name.StartsWith("FFW hologram ") && char.IsDigit(g.name.Last());
-
-        private static int Count(string text, string what) => (text.Length - text.Replace(what, "").Length) / what.Length;
 
         private static object Get(object o, string field) =>
             o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
@@ -534,21 +524,10 @@ STEP { seconds = 0.1 }");
         }
 
         /// <summary>Does something to the game left by a scene (as an EVENT would), then runs it on; returns the log.</summary>
-        private static string Do(Action act, float seconds)
+        private static string Do(Action act, float seconds) => Log(() =>
         {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                act?.Invoke();
-                Engine.Step(seconds);
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return log.ToString();
-        }
+            act?.Invoke();
+            Engine.Step(seconds);
+        });
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using FfwHost;
 using UnityEngine;
@@ -24,14 +23,6 @@ namespace FarFutureWeaponry.Tests.Jobs
         static string Chance(float c) => "SETTINGS { possessionChance = " + c.ToString(CultureInfo.InvariantCulture) + " }\n";
 
         static Kerbal K(string name) => HighLogic.CurrentGame.CrewRoster[name].KerbalRef;
-
-        /// <summary>The GAME node that the scene's last SAVE printed.</summary>
-        static ConfigNode Saved(string log)
-        {
-            int at = log.IndexOf('\n', log.LastIndexOf(" SAVE")) + 1;
-            int end = log.IndexOf("\n> ", at);
-            return ConfigNode.Parse(end < 0 ? log.Substring(at) : log.Substring(at, end - at)).GetNodes("GAME")[0];
-        }
 
         static ConfigNode Flesh(ConfigNode game) => game.GetNodes("SCENARIO").First(s => s.GetValue("name") == "FleshScenario");
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BDArmory.Bullets;
 using BDArmory.Damage;
@@ -274,14 +273,8 @@ STEP { seconds = 0.4 }"));
 
         // ---- helpers ----
 
-        static Part P(string vessel, int index) => V(vessel).parts[index];
-
-        static T M<T>(string vessel, int index) where T : PartModule => P(vessel, index).FindModuleImplementing<T>();
-
         static GameObject[] Named(string name) =>
             UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).Select(t => t.gameObject).ToArray();
-
-        static int Count(string text, string what) => (text.Length - text.Replace(what, "").Length) / what.Length;
 
         static IEqualityComparer<Vector3> Near(float within) => new VectorNear(within);
 

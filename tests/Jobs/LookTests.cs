@@ -4,6 +4,7 @@ using System.Linq;
 using FfwHost;
 using UnityEngine;
 using Xunit;
+using static FarFutureWeaponry.Tests.Jobs.Game;
 
 namespace FarFutureWeaponry.Tests.Jobs
 {
@@ -83,9 +84,7 @@ SAVE { }");
             AssertRusted(hulk.part, hulk.rust);
             Assert.Single(log.Split('\n'), l => l.Contains("[FFW] Mk1 Command Pod on Hulk: rusting (no rust shader: colour tint)."));
 
-            ConfigNode game = ConfigNode.Parse(log.Substring(log.IndexOf("GAME", StringComparison.Ordinal))).GetNodes("GAME")[0];
-            ConfigNode saved = game.GetNodes("FLIGHTSTATE")[0].GetNodes("VESSEL").Single(v => v.GetValue("name") == "Hulk")
-                .GetNodes("PART")[0].GetNodes("MODULE").Single(m => m.GetValue("name") == "ModuleFFWRust");
+            ConfigNode saved = Saved(log, "Hulk", 0, "ModuleFFWRust");
             Assert.Equal(hulk.rust, float.Parse(saved.GetValue("rust"), System.Globalization.CultureInfo.InvariantCulture));
 
             Scene.RunHere("VESSEL { name = Hulk  position = 0,1,0  PART { name = mk1pod_v2 " + saved + " } }  STEP { seconds = 0.1 }");

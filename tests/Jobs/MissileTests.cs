@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -31,16 +30,6 @@ namespace FarFutureWeaponry.Tests.Jobs
                 each?.Invoke();
             }
         });
-
-        static string Log(Action a)
-        {
-            TextWriter old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
 
         static T M<T>(string vessel) where T : class => V(vessel).rootPart.FindModuleImplementing<T>();
         static double Num(Match m, int g) => double.Parse(m.Groups[g].Value, CultureInfo.InvariantCulture);

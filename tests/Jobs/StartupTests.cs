@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using FfwHost;
 using UnityEngine;
@@ -71,19 +70,9 @@ namespace FarFutureWeaponry.Tests.Jobs
             }
             Renderer[] mod = Bubbles("ForceFieldGenerator"), stock = Bubbles("mk1pod_v2");
 
-            TextWriter old = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                IconGlass.Fix();
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
+            string log = Game.Log(IconGlass.Fix);
 
-            Assert.Contains("[FFW] Part icons: 1 glass renderer(s) left out (see-through).", output.ToString());
+            Assert.Contains("[FFW] Part icons: 1 glass renderer(s) left out (see-through).", log);
             Assert.False(mod[1].enabled);
             Assert.True(mod[0].enabled);
             Assert.True(stock[1].enabled);
