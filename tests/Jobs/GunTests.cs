@@ -201,6 +201,33 @@ STEP { seconds = 1 }"));
             Assert.Equal("99", M<ModuleFFWContainment>("A", 1).rounds);
         }
 
+        [Fact]
+        public void CannonThatCannotPayAShotTakesNoAntimatter()
+        {
+            Scene.RunHere(With("AntimatterCannon  MODULE { name = ModuleWeapon  ChargeTime = 0  requestResourceAmount = 0.25 }", @"
+FIRE { vessel = A  part = 1  seconds = 1 }
+STEP { seconds = 1 }"));
+            Assert.Equal(0.1, P("A", 1).Resources.Get("Antimatter").amount, 6);
+            Assert.Equal("Contained (1 EC/s)", M<ModuleFFWContainment>("A", 1).status);
+        }
+
+        [Fact]
+        public void CannonShellsStrikeACraftFallingWithTheGun()
+        {
+            // Gunner's shells reach Hulk while both fall; Quick's shots at Slug change the order the rounds are stepped in.
+            Scene.RunHere(@"
+VESSEL { name = Gunner  position = 0,6000,0  active = true  PART { name = probeCoreOcto_v2 }  PART { name = AntimatterCannon  parent = 0 } }
+VESSEL { name = Hulk  position = 900,6000,0  PART { name = liquidEngine  MODULE { name = HitpointTracker  maxHitPoints = 90000 } } }
+VESSEL { name = Quick  position = 0,6000,1500  PART { name = probeCoreOcto_v2 }
+         PART { name = AntimatterCannon  parent = 0  MODULE { name = ModuleWeapon  ChargeTime = 0.7  roundsPerMinute = 30 } } }
+VESSEL { name = Slug  position = -600,6000,1500  PART { name = mk1pod_v2  MODULE { name = HitpointTracker  maxHitPoints = 90000 } } }
+STEP { seconds = 0.2 }
+FIRE { vessel = Gunner  part = 1  target = Hulk  seconds = 6 }
+FIRE { vessel = Quick  part = 1  target = Slug  seconds = 1.2 }
+STEP { seconds = 8 }");
+            Assert.True(Hp(P("Hulk", 0)) < 90000);
+        }
+
         [Theory]
         [InlineData(0.1f, 0f, 1f)]      // within the hold after the last shot
         [InlineData(0.5f, 0f, 0.6875f)] // 0.25 s into the 0.8 s fade

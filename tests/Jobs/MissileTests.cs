@@ -458,6 +458,7 @@ namespace FarFutureWeaponry.Tests.Jobs
                 "TARGET { vessel = Launcher  target = Target }\nSTEP { seconds = 0.5 }\nFIRE { vessel = Launcher  part = 1  target = Target }\nSTEP { seconds = 1 }");
             Assert.Matches(@"\[FFW\] Swarm Missile: split into 100 darts 10\d m from its target\.", log);
             Assert.Null(V("Swarm Missile"));
+            Assert.Equal(100, Hp(V("Launcher").rootPart));   // the darts are the warhead: no blast by the launcher
             // the darts that missed fly on, falling: in 1 s gravity takes 9.7 m/s off their speed upwards
             var flying = (System.Collections.IList)typeof(DartManager).GetField("darts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(DartManager.Instance);
             object dart = flying[0];

@@ -55,8 +55,7 @@ namespace BDArmory.Bullets
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoCollisions()
         {
-            Vector3 step = currentVelocity * Time.fixedDeltaTime;
-            if (Hits.First(currentPosition, step, step.magnitude, sourceVessel, out RaycastHit hit)) Impact(hit);
+            if (Hits.Path(currentPosition, currentVelocity, sourceVessel, out RaycastHit hit)) Impact(hit);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

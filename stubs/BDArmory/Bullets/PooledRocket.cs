@@ -46,8 +46,7 @@ namespace BDArmory.Bullets
             if (age < thrustTime) rb.AddForce(transform.forward * thrust, ForceMode.Force);
             rb.AddForce((Vector3)FlightGlobals.getGeeForceAtPosition(transform.position), ForceMode.Acceleration);
             if (rb.velocity != Vector3.zero) transform.rotation = Quaternion.LookRotation(rb.velocity);
-            Vector3 step = rb.velocity * Time.fixedDeltaTime;
-            if (Hits.First(transform.position, step, step.magnitude, sourceVessel, out RaycastHit hit)) Burst(hit.point, Hits.PartOf(hit));
+            if (Hits.Path(transform.position, rb.velocity, sourceVessel, out RaycastHit hit)) Burst(hit.point, Hits.PartOf(hit));
             else if (age > lifeTime) Burst(transform.position, null);
         }
 

@@ -113,9 +113,7 @@ namespace BDArmory.Weapons
             if (eWeaponType == WeaponTypes.Laser && !pulseLaser)
             {
                 // A steady beam is paid, heats and strikes every step.
-                float need = requestResourceAmount * dt;
-                bool paid = need <= 0f || part.RequestResource(ammoName, (double)need) >= need * 0.999f;
-                if (!paid) { HideBeam(); return; }
+                if (!Pay(requestResourceAmount * dt)) { HideBeam(); return; }
                 LaserBeam(vessel.vesselName);
                 Fired(heatPerShot * dt);
                 return;
@@ -155,8 +153,7 @@ namespace BDArmory.Weapons
         // One shot from every fire transform, if the ammunition is there.
         private bool Shoot()
         {
-            if (requestResourceAmount > 0f && part.RequestResource(ammoName, (double)requestResourceAmount) < requestResourceAmount * 0.999f)
-                return false;
+            if (!Pay(requestResourceAmount)) return false;
             Vector3 own = part.Rigidbody != null ? part.Rigidbody.velocity : Vector3.zero;
             string title = part.partInfo.title;
             foreach (Transform tf in fireTransforms)
@@ -180,6 +177,16 @@ namespace BDArmory.Weapons
             if (eWeaponType == WeaponTypes.Laser) LaserBeam(vessel.vesselName);
             Fired(heatPerShot);
             return true;
+        }
+
+        // A shot (or a step of a beam) is paid in full or takes nothing: what a short request took goes back.
+        private bool Pay(float need)
+        {
+            if (need <= 0f) return true;
+            double taken = part.RequestResource(ammoName, (double)need);
+            if (taken >= need * 0.999f) return true;
+            part.RequestResource(ammoName, -taken);
+            return false;
         }
 
         private void Fired(float addedHeat)

@@ -78,11 +78,10 @@ namespace BDArmory.Weapons.Missiles
             if (homing && vessel.atmDensity > 0.0)
                 rb.velocity = Vector3.RotateTowards(rb.velocity, transform.forward * rb.velocity.magnitude, maxTurnRateDps * Mathf.Deg2Rad * dt, 0f);
             float nearest = Mathf.Clamp(Vector3.Dot(to, closing) / Mathf.Max(1e-6f, closing.sqrMagnitude), 0f, dt);
-            Vector3 step = rb.velocity * dt;
             bool armed = blastPower > 0f || part.FindModuleImplementing<BDWarheadBase>() != null;
             // Its launcher is never struck.
             if (homing && (to - closing * nearest).magnitude <= blastRadius
-                || armed && Hits.First(transform.position, step, step.magnitude, vessel, out RaycastHit _, SourceVessel))
+                || armed && Hits.Path(transform.position, rb.velocity, vessel, out RaycastHit _, SourceVessel))
             {
                 Detonate();
                 return;
