@@ -126,12 +126,12 @@ public partial class PartLoader
         return model;
     }
 
-    /// <summary>A placeholder piece: a unit cube mesh and its renderer, with a material of that name.</summary>
-    private static GameObject CubePiece(string name, string materialName)
+    /// <summary>A placeholder piece: a unit cube mesh and its renderer, with a material of that name (and shader).</summary>
+    private static GameObject CubePiece(string name, string materialName, string shader = null)
     {
         var piece = new GameObject(name);
         piece.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
-        piece.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Emissive/Diffuse")) { name = materialName };
+        piece.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find(shader ?? "KSP/Emissive/Diffuse")) { name = materialName };
         return piece;
     }
 

@@ -5,8 +5,8 @@ public partial class PartLoader
 {
     /// <summary>
     /// The PART's MODEL nodes after the first: each missing model stands as a transform named after its file, holding
-    /// a unit cube (mesh and renderer), under the transform its parent value names (else the model), at its
-    /// position, rotation (Euler degrees) and scale.
+    /// a unit cube (mesh and renderer, of the shader its shader value names), under the transform its parent value
+    /// names (else the model), at its position, rotation (Euler degrees) and scale.
     /// </summary>
     private static void PlaceholderPieces(ConfigNode node, Transform model)
     {
@@ -15,7 +15,7 @@ public partial class PartLoader
         {
             string url = models[i].GetValue("model") ?? "";
             string file = url.Substring(url.LastIndexOf('/') + 1);
-            GameObject piece = CubePiece(file, file);
+            GameObject piece = CubePiece(file, file, models[i].GetValue("shader"));
             Vector3 position = Vector3.zero, rotation = Vector3.zero, scale = Vector3.one;
             models[i].TryGetValue("position", ref position);
             models[i].TryGetValue("rotation", ref rotation);

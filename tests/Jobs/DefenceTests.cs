@@ -31,6 +31,7 @@ STEP { seconds = 2 }");
             Assert.Equal("cloaked", cloak.status);
             Assert.InRange(Ec(a), 510 - 20.5, 510 - 19.5);
             Assert.All(Hull(a), r => Assert.False(r.enabled));
+            Assert.Equal(2, Overlay(a, "FFW cloak").Count(r => r.enabled));
             Assert.True(ModuleFFWCloak.IsCloaked(a));
             Assert.Equal("optical: can't see A", M<ModuleFFWSensor>("B", 1).status);
             Assert.True((bool)Get(bda, "cloakEnabled"));
@@ -41,6 +42,7 @@ STEP { seconds = 2 }");
             Assert.Contains("[FFW] A: cloak off.", log);
             Assert.Equal("off", cloak.status);
             Assert.All(Hull(a), r => Assert.True(r.enabled));
+            Assert.Empty(Overlay(a, "FFW cloak"));
             Assert.False(ModuleFFWCloak.IsCloaked(a));
             Assert.False((bool)Get(bda, "cloakEnabled"));
             Assert.StartsWith("optical: tracking A", M<ModuleFFWSensor>("B", 1).status);
@@ -100,6 +102,7 @@ STEP { seconds = 0.5 }");
             var field = M<ModuleFFWForceField>("A", 1);
             PartModule hp = P("A", 0).Modules["HitpointTracker"];
             Assert.Equal("up", field.status);
+            Assert.Equal(2, Overlay(V("A"), "FFW force field").Length);
             Assert.True(ModuleFFWForceField.Shields(V("A")));
             Assert.Equal(840f, (float)Get(hp, "Hitpoints"));
             Assert.Equal(1.04f, field.LastEvent, 2);
@@ -307,6 +310,8 @@ STEP { seconds = 1.5 }");
             PartModule pod = Bda.FindTargetingCamera(cam);
             Do(() => pod.GetType().GetMethod("ToggleCamera").Invoke(pod, null), 3);
             Assert.Equal(a, Bda.CameraLockedVessel(pod));
+            // the pod's camera shows the target marked
+            Assert.True(Assert.Single(Overlay(a, "FFW target highlight")).enabled);
         }
 
         [Theory]
@@ -504,8 +509,14 @@ STEP { seconds = 0.1 }");
         private static PartModule Missile() =>
             FlightGlobals.Vessels.SelectMany(v => v.parts).Select(Bda.FindMissile).First(m => m != null && Bda.MissileFired(m));
 
-        private static Renderer[] Hull(Vessel v) =>
+        private static Renderer[] Hull(Vessel v) => Renderers(v).Where(r => !r.name.StartsWith("FFW ")).ToArray();
+
+        /// <summary>The renderers of a vessel's models, the mod's overlays among them.</summary>
+        private static Renderer[] Renderers(Vessel v) =>
             v.parts.SelectMany(p => p.transform.Find("model").GetComponentsInChildren<Renderer>()).ToArray();
+
+        /// <summary>The renderers of the overlay of that name on each of the vessel's parts.</summary>
+        private static Renderer[] Overlay(Vessel v, string name) => Renderers(v).Where(r => r.name == name).ToArray();
 
         private static ModuleDataTransmitter[] Antennas(Vessel v) =>
             v.parts.SelectMany(p => p.FindModulesImplementing<ModuleDataTransmitter>()).ToArray();

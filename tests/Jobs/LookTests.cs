@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FfwHost;
 using UnityEngine;
 using Xunit;
@@ -43,31 +45,21 @@ STEP {{ seconds = {after} }}";
             return k;
         }
 
-        /// <summary>Runs as if the shader bundle had given FfwShaders that shader (the stand-in's bundle holds none).</summary>
-        static void WithShader(Action<Shader> set, string name, Action run)
-        {
-            set(Shader.Find(name));
-            try
-            {
-                run();
-            }
-            finally
-            {
-                set(null);
-            }
-        }
-
         // ---- rust ----
 
+        /// <summary>The part wears the bundle's rust overlay at that rust (none at 0).</summary>
         static void AssertRusted(Part p, float rust)
         {
-            Color c = p.FindModelComponents<Renderer>().First().sharedMaterial.GetColor("_Color");
-            Assert.Equal(new[] { 1 - 0.304f * rust, 1 - 0.512f * rust, 1 - 0.64f * rust, 1 }, new[] { c.r, c.g, c.b, c.a },
-                (x, y) => Math.Abs(x - y) < 1e-5f);
+            Renderer[] overlays = p.FindModelComponents<Renderer>().Where(r => r.name == "FFW rust").ToArray();
+            if (rust == 0) { Assert.Empty(overlays); return; }
+            var block = new MaterialPropertyBlock();
+            Assert.Single(overlays).GetPropertyBlock(block);
+            Assert.Equal("FarFutureWeaponry/RustOverlay", overlays[0].sharedMaterial.shader.name);
+            Assert.Equal(rust, float.Parse(Regex.Match(block.ToString(), @"_Rust=([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture), 0.001f);
         }
 
         [Fact]
-        public void TachyonHitsRustThePartThroughItsOwnMaterialsAndTheRustSurvivesASaveAndLoad()
+        public void TachyonHitsRustThePartThroughTheRustOverlayAndTheRustSurvivesASaveAndLoad()
         {
             string log = Scene.RunHere(@"
 VESSEL { name = Gunner  position = 0,1,0  active = true  PART { name = DecayCannon } }
@@ -82,7 +74,6 @@ SAVE { }");
             Assert.True(hits >= 2, "hits: " + hits);
             Assert.Equal(1 - Math.Pow(0.95, hits), hulk.rust, 5);
             AssertRusted(hulk.part, hulk.rust);
-            Assert.Single(log.Split('\n'), l => l.Contains("[FFW] Mk1 Command Pod on Hulk: rusting (no rust shader: colour tint)."));
 
             ConfigNode saved = Saved(log, "Hulk", 0, "ModuleFFWRust");
             Assert.Equal(hulk.rust, float.Parse(saved.GetValue("rust"), System.Globalization.CultureInfo.InvariantCulture));
@@ -104,20 +95,12 @@ SAVE { }");
 
         // ---- black hole core, phase blur ----
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void BlackHoleCoreTakesTheBundlesShaderElseKeepsItsLook(bool bundle)
+        [Fact]
+        public void BlackHoleCoreTakesTheBundlesShader()
         {
-            const string scene = "VESSEL { name = Bomb  position = 0,1,0  PART { name = BlackHoleBomb } }  STEP { seconds = 0.1 }";
-            WithShader(s => FfwShaders.BlackHole = s, bundle ? "FarFutureWeaponry/BlackHole" : null, () => Scene.RunHere(scene));
+            Scene.RunHere("VESSEL { name = Bomb  position = 0,1,0  PART { name = BlackHoleBomb } }  STEP { seconds = 0.1 }");
             Renderer core = Modules<ModuleFFWBlackHole>().Single().part.FindModelTransform("core").GetComponent<Renderer>();
             Material m = core.sharedMaterial;
-            if (!bundle)
-            {
-                Assert.Equal("KSP/Emissive/Diffuse", m.shader.name);
-                return;
-            }
             Assert.Equal("FarFutureWeaponry/BlackHole", m.shader.name);
             Assert.Equal(new Vector4(0.18f, 0.36f, 0.42f, 0.35f), m.GetVector("_Shape"));
             Assert.Equal(new Vector4(1.2f, 2.5f, 0f, 0f), m.GetVector("_Swirl"));
@@ -127,8 +110,7 @@ SAVE { }");
         [Fact]
         public void PhaseBlurThickensOnceItsMissileFiresAndAsItClosesOnTheTarget()
         {
-            WithShader(s => FfwShaders.PhaseBlur = s, "FarFutureWeaponry/PhaseBlur", () => Scene.RunHere(
-                Missiles("PhaseMissile", 1.5f, "PART { name = OpticalTrackingCamera  parent = 0 }", "700,1,0")));
+            Scene.RunHere(Missiles("PhaseMissile", 1.5f, "PART { name = OpticalTrackingCamera  parent = 0 }", "700,1,0"));
             Vector4 Blur(bool fired, out MeshRenderer overlay)
             {
                 Part p = On<ModuleFFWPhaseBlur>(fired).part;
@@ -224,7 +206,7 @@ SAVE { }");
         [Fact]
         public void GlitchOverlayGhostsFullyOnceItsMissileFires()
         {
-            WithShader(s => FfwShaders.Glitch = s, "FarFutureWeaponry/KrakenGlitch", () => Scene.RunHere(Missiles("KrakenMissile", 0.5f)));
+            Scene.RunHere(Missiles("KrakenMissile", 0.5f));
             float Ghost(bool fired)
             {
                 var block = new MaterialPropertyBlock();

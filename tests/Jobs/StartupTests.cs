@@ -49,10 +49,14 @@ namespace FarFutureWeaponry.Tests.Jobs
         [Fact]
         public void IconGlassLeavesOutTheSeeThroughRenderersOfTheModsIcons()
         {
-            Scene.RunHere("");
-            // The start ran over every icon: the placeholder art has no glass, so every icon renderer is still on.
-            Assert.All(PartLoader.LoadedPartsList.Where(p => p.iconPrefab != null),
-                p => Assert.All(p.iconPrefab.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled)));
+            string start = Scene.RunHere("");
+            // The start ran over every icon: of the placeholder art only the tachyon bomb's hourglass glass is see-through;
+            // its icon leaves the glass out, the part keeps it.
+            Assert.Contains("[FFW] Part icons: 1 glass renderer(s) left out (see-through).", start);
+            Assert.Equal(new[] { "ChronosGlass" }, PartLoader.LoadedPartsList.Where(p => p.iconPrefab != null)
+                .SelectMany(p => p.iconPrefab.GetComponentsInChildren<Renderer>(true)).Where(r => !r.enabled).Select(r => r.name));
+            Assert.True(PartLoader.getPartInfoByName("TachyonFieldBomb").partPrefab.GetComponentsInChildren<Renderer>(true)
+                .Single(r => r.name == "ChronosGlass").enabled);
 
             // Art with a see-through bubble, on one of the mod's parts and on a stock part.
             var glass = new Material(Shader.Find("KSP/Alpha/Translucent")) { name = "bubble" };

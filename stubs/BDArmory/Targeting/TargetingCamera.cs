@@ -30,7 +30,7 @@ namespace BDArmory.Targeting
                 targetCamRenderTexture = new RenderTexture(res, res, 24, RenderTextureFormat.ARGB32);
                 targetCamRenderTexture.Create();
             }
-            if (cameras == null) cameras = new[] { new GameObject("TargetCam").AddComponent<Camera>() };
+            if (cameras == null) cameras = new[] { new GameObject("TGP Near Camera").AddComponent<Camera>() };
             foreach (Camera c in cameras)
             {
                 c.transform.SetParent(parentTransform, false);
