@@ -9,13 +9,15 @@
 //          bodies; MovePosition/MoveRotation), 4. coroutines waiting on WaitForFixedUpdate   (2-4 skipped at timeScale 0),
 //       5. pending Start again (scripts added meanwhile), 6. Update, 7. other coroutines (yield null, WaitForSeconds,
 //          a nested Coroutine), 8. LateUpdate, 9. Camera.onPreCull per camera (the OnPreCull partial method, U2's),
-//       10. due Destroy calls (Object.Destroy, after its delay), 11. Time advances by fixedDeltaTime * timeScale.
+//       10. due Destroy calls (Object.Destroy, after its delay), 11. OnGUI, once, as a Repaint event (after the
+//          scene's rendering and the frame's destroys, as in Unity; GUI.Label and GUI.DrawTexture record what it
+//          drew in Engine.Labels and Engine.Textures, cleared first), 12. Time advances by fixedDeltaTime * timeScale.
 //   Engine.LoadScene()  destroys every GameObject whose root is not marked DontDestroyOnLoad (a scene change).
 //   Engine.Reset()      destroys everything, drops pending destroys and coroutines, resets Time and reseeds Random.
 // Messages go to instance methods without parameters, whatever their visibility; an exception in one is logged
 // (Debug.LogException) and the frame goes on. Awake and OnEnable come at AddComponent (or Instantiate) on an active
 // object, or when the object becomes active; OnDisable/OnDestroy at deactivation/destruction (OnDestroy only for
-// scripts that had their Awake). OnGUI is never called.
+// scripts that had their Awake). OnGUI goes to started, enabled scripts on active objects, as Update does.
 // Instantiate copies a component's fields as Unity serializes them: public ones that are not [NonSerialized] or
 // readonly; values, strings, arrays and List<T> copied, UnityEngine.Object references into the cloned hierarchy
 // remapped to the clone, [Serializable] classes deep-copied, other classes left at the clone's own initial value.
@@ -90,6 +92,7 @@ namespace UnityEngine
             OnPreCull();
             RunDestroys();
             Cleanup();
+            OnGUI();
             Time.EndFrame();
         }
 

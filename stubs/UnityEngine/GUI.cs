@@ -1,4 +1,6 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUISkin, Event, Rect): styles are data, drawing does nothing.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUISkin, Event, Rect): styles are data, drawing is only recorded.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public partial struct Rect
@@ -48,7 +50,7 @@ namespace UnityEngine
         Layout = 8
     }
 
-    /// <summary>The GUI event being handled; OnGUI is never called here, so it is always a repaint.</summary>
+    /// <summary>The GUI event being handled; OnGUI is called once per frame here, as a repaint.</summary>
     public sealed partial class Event
     {
         static readonly Event repaint = new Event { type = EventType.Repaint };
@@ -95,7 +97,7 @@ namespace UnityEngine
         public GUIStyle label { get; } = new GUIStyle { normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
     }
 
-    /// <summary>Immediate-mode drawing: the state is kept, nothing is drawn.</summary>
+    /// <summary>Immediate-mode drawing: the state is kept; nothing is drawn, but each call goes to the frame's record.</summary>
     public static partial class GUI
     {
         public static Color color { get; set; } = Color.white;
@@ -104,10 +106,29 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image)
         {
+            Engine.Textures.Add((position, color));
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
+            Engine.Labels.Add((text, position, style.normal.textColor));
+        }
+    }
+
+    public static partial class Engine
+    {
+        /// <summary>What the last frame's OnGUI pass drew: each label's text, rect and colour (its style's normal textColor).</summary>
+        public static readonly List<(string text, Rect rect, Color color)> Labels = new List<(string, Rect, Color)>();
+
+        /// <summary>What the last frame's OnGUI pass drew: each texture's rect and colour (GUI.color).</summary>
+        public static readonly List<(Rect rect, Color color)> Textures = new List<(Rect, Color)>();
+
+        /// <summary>The GUI pass of a frame: the record is cleared, then every running script's OnGUI, as a repaint.</summary>
+        static void OnGUI()
+        {
+            Labels.Clear();
+            Textures.Clear();
+            SendToRunning("OnGUI");
         }
     }
 }
