@@ -45,6 +45,9 @@ namespace FfwHost
                 case "SAVE":
                     Console.Write(Save().ToString());
                     break;
+                case "SCREEN":
+                    Console.Write(Drawn());
+                    break;
                 default:
                     Scene.Say("unknown command " + node.name + ".");
                     break;
@@ -206,8 +209,10 @@ namespace FfwHost
                 case null: return "null";
                 case float f: return Scene.F(f);
                 case double d: return Scene.F(d);
+                case Vector2 v: return "(" + Scene.F(v.x) + ", " + Scene.F(v.y) + ")";
                 case Vector3 v: return Scene.F(v);
                 case Vector3d v: return Scene.F(v);
+                case Rect r: return "(" + Scene.F(r.x) + ", " + Scene.F(r.y) + ", " + Scene.F(r.width) + ", " + Scene.F(r.height) + ")";
                 case Color c: return "(" + Scene.F(c.r) + ", " + Scene.F(c.g) + ", " + Scene.F(c.b) + ", " + Scene.F(c.a) + ")";
                 case string s: return "\"" + s + "\"";
                 case UnityEngine.Object u: return u == null ? "null" : u.name;
@@ -279,6 +284,32 @@ namespace FfwHost
                 case Rigidbody rb:
                     sb.Append(" mass ").Append(Scene.F(rb.mass)).Append(" velocity ").Append(Scene.F(rb.velocity)).Append(rb.isKinematic ? " kinematic" : "");
                     break;
+            }
+            return sb.ToString();
+        }
+
+        // ---- SCREEN ----
+
+        /// <summary>What the last frame's OnGUI drew (labels, textures) and the flight UI's panels.</summary>
+        private static string Drawn()
+        {
+            var sb = new StringBuilder();
+            sb.Append("SCREEN t=").Append(Scene.F(Time.time)).Append(" s\n");
+            foreach (var (text, rect, color) in Engine.Labels)
+                sb.Append("  label \"").Append(text).Append("\" rect ").Append(Value(rect)).Append(" color ").Append(Value(color)).Append('\n');
+            foreach (var (rect, color) in Engine.Textures)
+                sb.Append("  texture rect ").Append(Value(rect)).Append(" color ").Append(Value(color)).Append('\n');
+            KSP.UI.UIMasterController ui = KSP.UI.UIMasterController.Instance;
+            if (ui == null) return sb.ToString();
+            foreach (Canvas canvas in new[] { ui.mainCanvas, ui.appCanvas })
+            {
+                foreach (Transform panel in canvas.transform)
+                {
+                    if (!(panel is RectTransform rt)) continue;
+                    CanvasGroup group = rt.GetComponent<CanvasGroup>();
+                    sb.Append("  panel ").Append(canvas.name).Append('/').Append(rt.name).Append(" position ").Append(Value(rt.anchoredPosition))
+                        .Append(" scale ").Append(Scene.F(rt.localScale)).Append(" alpha ").Append(Scene.F(group != null ? group.alpha : 1f)).Append('\n');
+                }
             }
             return sb.ToString();
         }

@@ -35,6 +35,9 @@ namespace FfwHost
     /// TARGET { vessel = A  target = B }              A's target and its weapon managers' guard target
     /// DAMAGE { vessel = B  part = 0  amount = 500 }  BDArmory damage, as a hit deals it
     /// REPORT { }  TREE { vessel = A  part = 1 }  SAVE { }
+    /// SCREEN { }                                     what the last frame's OnGUI drew (each label's text, rect and
+    ///                                                colour, each texture's rect and colour) and the flight UI's
+    ///                                                panels (position, scale, alpha)
     /// </code>
     /// A part is named by its vessel's name in the scene and its index among that VESSEL's PARTs (it stays that
     /// part after a split); a vessel made in play (debris, a launched missile) by its name and its parts' order.

@@ -35,16 +35,18 @@ public partial class FlightGlobals : MonoBehaviour
     /// <summary>The active vessel's target.</summary>
     public ITargetable VesselTarget => ActiveVessel != null ? ActiveVessel.targetObject : null;
 
-    /// <summary>Starts flight's world: the main body, the FlightGlobals object and the flight camera (replacing any earlier ones).</summary>
+    /// <summary>Starts flight's world: the main body, the FlightGlobals object, the flight camera and the flight UI (replacing any earlier ones).</summary>
     public static FlightGlobals Create()
     {
         if (fetch != null) DestroyImmediate(fetch.gameObject);
         if (currentMainBody != null) DestroyImmediate(currentMainBody.gameObject);
         if (FlightCamera.fetch != null) DestroyImmediate(FlightCamera.fetch.gameObject);
+        if (KSP.UI.UIMasterController.Instance != null) DestroyImmediate(KSP.UI.UIMasterController.Instance.gameObject);
         var go = new GameObject("FlightGlobals");
         fetch = go.AddComponent<FlightGlobals>();
         fetch.mainBody = CelestialBody.Create();
         FlightCamera.Create();
+        KSP.UI.UIMasterController.Create();
         return fetch;
     }
 

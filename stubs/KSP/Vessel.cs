@@ -5,7 +5,8 @@
 //                                                origin, surface collider on layer 15) and FlightGlobals, whose
 //                                                FixedUpdate steps every vessel (gravity, FlyByWire) and advances
 //                                                Planetarium's universal time; after each physics step the vessels
-//                                                are made rigid again and rest on the ground.
+//                                                are made rigid again and rest on the ground; then the flight camera
+//                                                and the flight UI (UIMasterController, its canvases' panels).
 //   Vessel.Create(name, parts, position, rotation, velocity)
 //                                                builds a vessel from parts (root first; set part.parent on the
 //                                                others before): lays the parts out (first child below its parent,

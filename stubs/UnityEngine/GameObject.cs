@@ -18,6 +18,18 @@ namespace UnityEngine
             AddComponentInternal(typeof(Transform));
         }
 
+        /// <summary>A GameObject with these components; a RectTransform among them takes the Transform's place.</summary>
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            Engine.Register(this);
+            AddComponentInternal(Array.IndexOf(components, typeof(RectTransform)) >= 0 ? typeof(RectTransform) : typeof(Transform));
+            foreach (Type t in components)
+            {
+                if (t != typeof(RectTransform)) AddComponent(t);
+            }
+        }
+
         /// <summary>A GameObject without a Transform yet; Instantiate fills it in.</summary>
         internal GameObject(string name, bool bare)
         {

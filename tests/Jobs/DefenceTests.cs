@@ -421,6 +421,22 @@ STEP { seconds = 1 }");
             Assert.Null(V("X"));
         }
 
+        [Fact]
+        public void SelfDestructCountdownShowsOnScreenForTheActiveCraftAndOneNearbyNotOneFarOff()
+        {
+            string craft = "PART { name = probeCoreOcto_v2 }  PART { name = SelfDestructButton  parent = 0 } }\n";
+            string arm = "  part = 1  module = ModuleFFWSelfDestruct  name = ToggleAction }\n";
+            string log = Scene.RunHere("VESSEL { name = X  position = 0,1,0  active = true  " + craft + "VESSEL { name = Near  position = 500,1,0  " + craft
+                + "VESSEL { name = Far  position = 5000,1,0  " + craft + "EVENT { vessel = X" + arm + "EVENT { vessel = Near" + arm + "EVENT { vessel = Far" + arm
+                + "STEP { seconds = 1 }\nSCREEN { }\nSTEP { seconds = 1 }\nSCREEN { }");
+            Assert.Equal(2, Count(log, "label \"SELF-DESTRUCT\""));
+            Assert.Equal(2, Count(log, "label \"NEAR: SELF-DESTRUCT\""));
+            Assert.DoesNotContain("FAR: SELF-DESTRUCT", log);
+            Assert.Equal(2, Count(log, "label \"4.0\""));
+            Assert.Equal(2, Count(log, "label \"3.0\""));
+            Assert.True(log.LastIndexOf("label \"4.0\"") < log.IndexOf("label \"3.0\""));
+        }
+
         [Theory]
         [InlineData("Cancel")]
         [InlineData("ToggleAction")]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BDArmory.Damage;
 using FfwHost;
+using KSP.UI;
 using UnityEngine;
 using Xunit;
 using static FarFutureWeaponry.Tests.Jobs.Game;
@@ -23,6 +24,28 @@ namespace FarFutureWeaponry.Tests.Jobs
         /// <summary>Where each part sits in its vessel's root frame.</summary>
         static Dictionary<Part, Vector3> Shape(Vessel v) =>
             v.parts.ToDictionary(p => p, p => Quaternion.Inverse(v.rootPart.transform.rotation) * (p.transform.position - v.rootPart.transform.position));
+
+        [Fact]
+        public void AHitOnTheActiveCraftDrawsScanlinesAndJittersTheFlightUiThenPutsItBack()
+        {
+            Scene.RunHere("VESSEL { name = A  position = 0,1000,0  rotation = 0,90,0  PART { name = KrakenMissile } }\n" +
+                          "VESSEL { name = B  position = 60,1000,0  active = true  PART { name = mk1pod_v2 }  PART { name = fuelTankSmallFlat } }\n" +
+                          "FIRE { vessel = A  part = 0  target = B  seconds = 0 }");
+            RectTransform[] panels = new[] { UIMasterController.Instance.mainCanvas, UIMasterController.Instance.appCanvas }
+                .SelectMany(c => c.transform.Cast<RectTransform>()).ToArray();
+            Vector2[] at = panels.Select(p => p.anchoredPosition).ToArray();
+
+            // the glitch starts 1.2 s after the hit, about 2.3 s after launch: bars each frame, panels thrown off within a few
+            Step(3.8f);
+            Assert.NotEmpty(Engine.Textures);
+            Assert.Contains(Enumerable.Range(0, 25), _ => Step(0.02f) != null && panels.Where((p, i) => !p.anchoredPosition.Equals(at[i])).Any());
+
+            // 3 s on, the bars are gone and the panels back where they were
+            Step(3);
+            Assert.Empty(Engine.Textures);
+            Assert.Equal(at, panels.Select(p => p.anchoredPosition));
+            Assert.All(panels, p => Assert.Null(p.GetComponent<CanvasGroup>()));
+        }
 
         [Fact]
         public void TheGlitchShakesTearsOffAndBendsACraftHeldUnbreakableThenLetsGo()
