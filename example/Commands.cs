@@ -38,9 +38,15 @@ namespace FfwHost
                     Console.Write(Report());
                     break;
                 case "TREE":
-                    Part part = FindPart(node);
-                    if (part == null) Scene.Say("TREE: no such part.");
-                    else Console.Write(Tree(part.gameObject));
+                    string objectName = node.GetValue("object");
+                    if (objectName != null)
+                        foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name == objectName))
+                            Console.Write(Tree(t.gameObject));
+                    else if (FindPart(node) is Part part) Console.Write(Tree(part.gameObject));
+                    else Scene.Say("TREE: no such part.");
+                    break;
+                case "IVA":
+                    Iva(node.GetValue("crew"));
                     break;
                 case "SAVE":
                     Console.Write(Save().ToString());
@@ -54,7 +60,7 @@ namespace FfwHost
             }
         }
 
-        // ---- EVENT, FIRE, TARGET, DAMAGE ----
+        // ---- EVENT, FIRE, TARGET, DAMAGE, IVA ----
 
         /// <summary>Invokes a module's KSPEvent (no parameters) or KSPAction (a KSPActionParam) by method name.</summary>
         private void Event(ConfigNode node)
@@ -153,6 +159,14 @@ namespace FfwHost
             else CallStandIn("Damage", part, amount);
         }
 
+        /// <summary>The IVA view through a crew member of the active vessel, the way the player's key goes into it.</summary>
+        private static void Iva(string crew)
+        {
+            Kerbal kerbal = FlightGlobals.ActiveVessel?.GetVesselCrew().Find(c => c.name == crew)?.KerbalRef;
+            if (kerbal == null) Scene.Say("IVA: " + crew + " isn't aboard the active vessel.");
+            else if (!CameraManager.Instance.SetCameraIVA(kerbal, true)) Scene.Say("IVA: refused.");
+        }
+
         // ---- REPORT ----
 
         /// <summary>Every vessel: its parts with position, velocity, hitpoints, temperature, resources, crew, and every module's KSPFields.</summary>
@@ -172,6 +186,10 @@ namespace FfwHost
                     .Append(", velocity ").Append(Scene.F(v.srf_velocity)).Append(", altitude ").Append(Scene.F(v.altitude)).Append(" m");
                 Vessel target = v.targetObject?.GetVessel();
                 if (target != null) sb.Append(", target ").Append(target.vesselName);
+                FlightCtrlState c = v.ctrlState;
+                if (c.pitch != 0 || c.yaw != 0 || c.roll != 0 || c.mainThrottle != 0)
+                    sb.Append(", controls pitch ").Append(Scene.F(c.pitch)).Append(" yaw ").Append(Scene.F(c.yaw)).Append(" roll ").Append(Scene.F(c.roll))
+                        .Append(" throttle ").Append(Scene.F(c.mainThrottle));
                 sb.Append('\n');
                 for (int i = 0; i < v.parts.Count; i++)
                 {

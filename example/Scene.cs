@@ -34,7 +34,10 @@ namespace FfwHost
     ///                                                runs it), or its missile launches at B
     /// TARGET { vessel = A  target = B }              A's target and its weapon managers' guard target
     /// DAMAGE { vessel = B  part = 0  amount = 500 }  BDArmory damage, as a hit deals it
+    /// IVA { crew = Jebediah Kerman }                 the IVA view through that crew member of the active vessel
     /// REPORT { }  TREE { vessel = A  part = 1 }  SAVE { }
+    ///                                                (REPORT gives a vessel's controls when any is set; TREE { object =
+    ///                                                NAME } each root object of that name)
     /// SCREEN { }                                     what the last frame's OnGUI drew (each label's text, rect and
     ///                                                colour, each texture's rect and colour) and the flight UI's
     ///                                                panels (position, scale, alpha)

@@ -35,7 +35,7 @@ public partial class FlightGlobals : MonoBehaviour
     /// <summary>The active vessel's target.</summary>
     public ITargetable VesselTarget => ActiveVessel != null ? ActiveVessel.targetObject : null;
 
-    /// <summary>Starts flight's world: the main body, the FlightGlobals object, the flight camera and the flight UI (replacing any earlier ones).</summary>
+    /// <summary>Starts flight's world: the main body, the FlightGlobals object, the flight camera and the flight UI (replacing any earlier ones); flight ids start again.</summary>
     public static FlightGlobals Create()
     {
         if (fetch != null) DestroyImmediate(fetch.gameObject);
@@ -45,6 +45,7 @@ public partial class FlightGlobals : MonoBehaviour
         var go = new GameObject("FlightGlobals");
         fetch = go.AddComponent<FlightGlobals>();
         fetch.mainBody = CelestialBody.Create();
+        Vessel.nextFlightID = 1;
         FlightCamera.Create();
         KSP.UI.UIMasterController.Create();
         return fetch;

@@ -71,7 +71,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
     private Vector3d lastVelocity;
     private bool dying;
 
-    private static uint nextFlightID = 1;
+    /// <summary>The next flight id to try; each flight starts again from 1.</summary>
+    internal static uint nextFlightID = 1;
 
     public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
 
@@ -129,7 +130,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
         {
             v.parts.Add(p);
             p.vessel = v;
-            if (p.flightID == 0) p.flightID = nextFlightID++;
+            if (p.flightID == 0) p.flightID = FreeFlightID(parts);
             if (p.persistentId == 0) p.persistentId = p.flightID;
             p.rb = p.GetComponent<Rigidbody>() ?? p.gameObject.AddComponent<Rigidbody>();
             p.rb.useGravity = false;
@@ -317,6 +318,15 @@ public partial class Vessel : MonoBehaviour, ITargetable
             Part p = GetReferenceTransformPart();
             return p != null ? p.transform : transform;
         }
+    }
+
+    /// <summary>The next flight id that no part in flight, nor of these, holds (a loaded part keeps its own).</summary>
+    private static uint FreeFlightID(IList<Part> parts)
+    {
+        while (parts.Any(q => q.flightID == nextFlightID)
+               || FlightGlobals.Vessels.Any(v => v != null && v.parts.Any(q => q != null && q.flightID == nextFlightID)))
+            nextFlightID++;
+        return nextFlightID++;
     }
 
     // ---- crew ----

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FfwHost;
 using UnityEngine;
 using Xunit;
@@ -141,11 +142,13 @@ namespace FarFutureWeaponry.Tests.Jobs
         {
             // a probe core outranks a crewed pod; a pod without its crew doesn't count, and then the flesh flies
             string log = Scene.RunHere("SCENARIO { name = FleshScenario  possessed = Jebediah Kerman }\n" +
-                                       "VESSEL { name = B  position = 0,1000,0  PART { name = mk1pod_v2  crew = Jebediah Kerman }  " + others + " }  STEP { seconds = 1 }");
+                                       "VESSEL { name = B  position = 0,1000,0  PART { name = mk1pod_v2  crew = Jebediah Kerman }  " + others + " }  STEP { seconds = 1 }  REPORT { }");
 
             Assert.Contains("[FFW] B: " + line + ".", log);
             Assert.Same(V("B").parts[control], V("B").GetReferenceTransformPart());
-            Assert.Equal(control == 0 ? 1 : 0, V("B").ctrlState.mainThrottle);
+            // the flesh's hand on the controls: full throttle; a clean command part leaves them be
+            Assert.Equal(control == 0, Regex.IsMatch(log, @"VESSEL B[^\n]*, controls pitch \S+ yaw \S+ roll \S+ throttle 1\r?\n"));
+            Assert.Equal(control == 0, log.Contains(", controls "));
         }
 
         [Theory]
@@ -175,23 +178,24 @@ namespace FarFutureWeaponry.Tests.Jobs
         [Fact]
         public void APossessedKerbalsEyesAreRefusedOrRedirected()
         {
-            Scene.RunHere("SCENARIO { name = FleshScenario  possessed = Jebediah Kerman }\n" + Chance(1) + Missile + Crewed + "STEP { seconds = 0.1 }");
-            CameraManager cm = CameraManager.Instance;
-
             // looking through Jeb's eyes gives Bill's
-            Assert.True(cm.SetCameraIVA(K("Jebediah Kerman"), true));
-            Assert.Same(K("Bill Kerman"), cm.IVACameraActiveKerbal);
+            string log = Scene.RunHere("SCENARIO { name = FleshScenario  possessed = Jebediah Kerman }\n" + Chance(1) + Missile + Crewed +
+                                       "STEP { seconds = 0.1 }  IVA { crew = Jebediah Kerman }");
+            Assert.Contains("[Camera] IVA: Bill Kerman", log);
+            CameraManager cm = CameraManager.Instance;
 
             // Bill taken over while the view is his: back to the flight view (its message 3 s after the last)
             Step(3);
             BDArmory.StandIn.Fire(V("A").parts[0], V("B"), 0);
-            string log = Step(4);
+            log = Step(4);
             Assert.Contains("[Screen] <color=#ff5040>The Living Flesh has your Kerbal's eyes.</color>", log);
             Assert.Equal(CameraManager.CameraMode.Flight, cm.currentCameraMode);
 
             // with nobody healthy aboard the view is refused
-            Assert.False(cm.SetCameraIVA(K("Jebediah Kerman"), true));
-            Assert.Equal(CameraManager.CameraMode.Flight, cm.currentCameraMode);
+            log = Scene.RunHere("SCENARIO { name = FleshScenario  possessed = Jebediah Kerman  possessed = Bill Kerman }\n" + Crewed +
+                                "STEP { seconds = 0.1 }  IVA { crew = Jebediah Kerman }");
+            Assert.Contains("[host] IVA: refused.", log);
+            Assert.Equal(CameraManager.CameraMode.Flight, CameraManager.Instance.currentCameraMode);
         }
 
         [Fact]
@@ -207,7 +211,10 @@ namespace FarFutureWeaponry.Tests.Jobs
             ConfigNode saved = game.GetNodes("FLIGHTSTATE")[0].GetNodes("VESSEL").Single(v => v.GetValue("name") == "B");
             string parts = string.Concat(saved.GetNodes("PART").Select(p => "PART { name = " + p.GetValue("name") + "  uid = " + p.GetValue("uid") +
                 (p.HasValue("parent") ? "  parent = " + p.GetValue("parent") : "") + string.Concat(p.GetValues("crew").Select(c => "  crew = " + c)) + " }\n"));
-            log = Scene.RunHere(flesh.ToString() + "VESSEL { name = B  position = 0,1000,0\n" + parts + "}\nSTEP { seconds = 25 }  SAVE { }");
+            // a craft made later takes ids that no part in flight holds
+            log = Scene.RunHere(flesh.ToString() + "VESSEL { name = B  position = 0,1000,0\n" + parts + "}\nSTEP { seconds = 1 }\n" +
+                                "VESSEL { name = Clean  position = 0,1000,300  PART { name = probeCoreOcto_v2 }  PART { name = batteryPack } }\nSTEP { seconds = 24 }  SAVE { }");
+            Assert.All(V("Clean").parts, p => Assert.Null(p.transform.Find("FFW Living Flesh")));
 
             Assert.Contains("[FFW] B: control handed to OKTO Probe Core (its pilot is possessed).", log);
             Assert.DoesNotContain(": Living Flesh (", log);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BDArmory.Bullets;
 using BDArmory.Damage;
 using BDArmory.FX;
@@ -27,13 +28,14 @@ namespace FarFutureWeaponry.Tests.Jobs
         [InlineData(true)]
         public void HeavyLaserHeatsEveryPartOfTheCraftItHoldsUnlessShielded(bool shielded)
         {
-            Scene.RunHere(With("HeavyLaser", $@"
+            string log = Scene.RunHere(With("HeavyLaser", $@"
 VESSEL {{ name = B  position = 300,2000,0
          PART {{ name = liquidEngine }}  PART {{ name = {(shielded ? "ForceFieldGenerator" : "probeCoreOcto_v2")}  parent = 0 }}  PART {{ name = batteryPack  parent = 0 }} }}
 {(shielded ? "EVENT { vessel = B  part = 1  module = ModuleFFWForceField  name = OnAction }" : "")}
 STEP {{ seconds = 1 }}
 FIRE {{ vessel = A  part = 1  target = B  seconds = 1 }}
-STEP {{ seconds = 0.2 }}"));
+STEP {{ seconds = 0.2 }}
+TREE {{ object = FFW plasma strand }}"));
             // The shooter's own parts are never heated: they show what every part would read unheated.
             double ambient = P("A", 0).temperature;
             Assert.Equal(ambient, P("A", 1).temperature, 0.001);
@@ -49,9 +51,9 @@ STEP {{ seconds = 0.2 }}"));
             Assert.InRange(held, 0.19f, 0.21f);
             float rate = M<ModuleFFWHeavyLaser>("A", 1).heatPerSecond;
             Assert.All(V("B").parts, p => Assert.Equal(rate * held, p.temperature - ambient, 0.05));
-            LineRenderer[] strands = Named("FFW plasma strand").Select(g => g.GetComponent<LineRenderer>()).ToArray();
-            Assert.Equal(3, strands.Length);
-            Assert.All(strands, s => Assert.True(s.enabled && s.positionCount == 48));
+            // Its three strands, drawn, 48 points each.
+            Assert.Equal(3, Count(log, "TREE FFW plasma strand\n"));
+            Assert.Equal(3, Regex.Matches(log, @"- LineRenderer \[[^\n]* points 48 ").Count);
         }
 
         // ---- the tractor beam ----
