@@ -11,18 +11,13 @@ namespace UnityEngine
         [NonSerialized] bool selfActive = true;
         [NonSerialized] internal bool keepOnLoad;
 
-        public GameObject(string name)
+        public GameObject(string name) : this(name, Type.EmptyTypes)
         {
-            this.name = name;
-            Engine.Register(this);
-            AddComponentInternal(typeof(Transform));
         }
 
         /// <summary>A GameObject with these components; a RectTransform among them takes the Transform's place.</summary>
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name, params Type[] components) : this(name, true)
         {
-            this.name = name;
-            Engine.Register(this);
             AddComponentInternal(Array.IndexOf(components, typeof(RectTransform)) >= 0 ? typeof(RectTransform) : typeof(Transform));
             foreach (Type t in components)
             {
