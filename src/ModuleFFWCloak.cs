@@ -67,6 +67,8 @@ namespace FarFutureWeaponry
     private readonly HashSet<Renderer> reported = new HashSet<Renderer>();
     private bool interiors = true;
     private PartModule bdaCloak;
+    /// <summary>The vessel this module last ran on.</summary>
+    private Vessel drawnFor;
     private UnityEngine.Color colour;
 
     // BDArmory's cloak module, driven by field so we never depend on its type.
@@ -170,6 +172,15 @@ namespace FarFutureWeaponry
       }
 
       ReconcileBda();
+
+      // A part decoupled or undocked onto another vessel lets go of the one it left: its entries
+      // there, and the renderers it hid on that vessel's parts.
+      if (drawnFor != null && drawnFor != vessel)
+      {
+        if (owners.TryGetValue(drawnFor, out var left) && left == this) { owners.Remove(drawnFor); cloaked.Remove(drawnFor); }
+        Show();
+      }
+      drawnFor = vessel;
 
       // The first active module to find no live owner takes the vessel.
       if (active) { cloaked.Add(vessel); if (!owners.TryGetValue(vessel, out var o) || o == null) owners[vessel] = this; }
