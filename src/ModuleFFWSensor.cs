@@ -196,7 +196,7 @@ namespace FarFutureWeaponry {
                 // the aimTransform's parent must face within aimLimit of the target
                 var outer = (aim != null) ? aim.parent : null;
                 // With no aim transform, or one with no parent, this always passes. When it fails,
-                // the pivot goes back to rest and the aim lies back along its parent.
+                // the aim lies back along its parent while the pivot still slews.
                 bool aimOk = (aim == null || outer == null) || Vector3.Angle(outer.forward, to) <= aimLimit;
 
                 // pivotTransform slews in yaw only, within gimbalLimit of its rest forward.
@@ -204,7 +204,7 @@ namespace FarFutureWeaponry {
                 // A target less than 1 m off the mount's up axis gives no usable yaw, so the pivot
                 // stays at rest. Vector3.Angle never exceeds 180, so a gimbalLimit of 180 lets
                 // through any direction.
-                if (aimOk && flat.sqrMagnitude > 1f && Vector3.Angle(forward * Vector3.forward, flat) <= gimbalLimit)
+                if (flat.sqrMagnitude > 1f && Vector3.Angle(forward * Vector3.forward, flat) <= gimbalLimit)
                     goal = Quaternion.LookRotation(flat, mount.up);
 
                 if (aimOk && aim != null) aimDir = Targets.Position(target) - aim.position;   // where to point, whether the pivot can get there or not
