@@ -65,6 +65,25 @@ STEP { seconds = 1 }");
             Assert.All(Hull(V("A")), r => Assert.True(r.enabled));
         }
 
+        [Fact]
+        public void ACloakDecoupledFromItsCraftLetsGoOfIt()
+        {
+            Scene.RunHere(@"
+VESSEL { name = A  position = 0,1,0  active = true
+         PART { name = probeCoreOcto_v2 }  PART { name = CloakingDevice  parent = 0 }  PART { name = CloakingDevice  parent = 0 } }
+EVENT { vessel = A  part = 1  module = ModuleFFWCloak  name = OnAction }
+STEP { seconds = 1 }");
+            Vessel a = V("A");
+            Do(() => P("A", 1).decouple(), 1);
+            Assert.True(ModuleFFWCloak.IsCloaked(V("A Debris")));
+            Assert.False(ModuleFFWCloak.IsCloaked(a));
+            Assert.All(Hull(a), r => Assert.True(r.enabled));
+
+            Do(() => M<ModuleFFWCloak>("A", 1).OnAction(null), 2);
+            Assert.True(ModuleFFWCloak.IsCloaked(a));
+            Assert.Equal(2, Overlay(a, "FFW cloak").Count(r => r.enabled));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -312,6 +331,18 @@ STEP { seconds = 1.5 }");
             Assert.Equal(a, Bda.CameraLockedVessel(pod));
             // the pod's camera shows the target marked
             Assert.True(Assert.Single(Overlay(a, "FFW target highlight")).enabled);
+        }
+
+        [Fact]
+        public void SensorPivotTurnsToATargetBehindItsAimsReach()
+        {
+            Scene.RunHere(@"
+VESSEL { name = A  position = 0,1,0  PART { name = mk1pod_v2  crew = Bill Kerman } }
+VESSEL { name = B  position = 100,1,600  active = true  PART { name = probeCoreOcto_v2 }  PART { name = OpticalTrackingCamera  parent = 0 } }
+TARGET { vessel = B  target = A }
+STEP { seconds = 1.5 }");
+            Transform pivot = P("B", 1).FindModelTransform("pivot");
+            Assert.True(Vector3.Angle(pivot.forward, Vector3.ProjectOnPlane(V("A").CoM - pivot.position, pivot.up)) < 1f);
         }
 
         [Theory]
