@@ -148,8 +148,8 @@ namespace FarFutureWeaponry
                 Vector3d rT = to.getRelativePositionAtUT(now + t);
                 double miss;
                 Vector3d v = Lambert(r0, rT, t, seed, out miss);
-                // a solve that didn't converge resets the next seed to the starter
-                if (miss > 50 || double.IsNaN(v.x)) { seed = Vector3d.zero; continue; }
+                // a solve that didn't converge (a NaN miss included) resets the next seed to the starter
+                if (!(miss <= 50) || double.IsNaN(v.x)) { seed = Vector3d.zero; continue; }
                 seed = v;
                 if (!Clear(r0, v, t)) continue;
                 double dv = (v - v0).magnitude;
