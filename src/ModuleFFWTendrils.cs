@@ -127,7 +127,7 @@ namespace FarFutureWeaponry
 
                 // Width tapers from 1 at the root to 0.28 at the tip. Example: radius 0.05 gives
                 // 0.1 m at the root and 0.028 m at the tip.
-                float taper = Mathf.Lerp(1f, 0.28f, (float)i / (segments - 1));
+                float taper = Mathf.Lerp(1f, 0.28f, (float)i / Mathf.Max(1, segments - 1));
                 GameObject s = Piece("tendril segment", FleshGrowth.segment, jt);
                 s.transform.localScale = new Vector3(radius * 2f * taper, segLen, radius * 2f * taper);
                 t.Joints[i] = jt;
@@ -230,7 +230,7 @@ namespace FarFutureWeaponry
                 {
                     // s runs from 0 at the root to 1 at the tip, so sway grows from 0.3× to 1.3×
                     // along the tendril.
-                    float s = (float)i / (n - 1);
+                    float s = (float)i / Mathf.Max(1, n - 1);
                     // The -0.75 rad lag per joint sends the sway down the tendril as a travelling
                     // wave.
                     float w = now * freq * t.Speed - i * 0.75f + t.Phase;
