@@ -68,14 +68,14 @@ namespace FarFutureWeaponry
         }
 
         /// <summary>
-        /// Leaves only the mesh: every renderer that is not a MeshRenderer, and every component
-        /// other than transforms, mesh filters and mesh renderers, is removed, so the copy does
-        /// nothing but draw.
+        /// Leaves only the mesh: every renderer that is not a MeshRenderer or is switched off, and
+        /// every component other than transforms, mesh filters and mesh renderers, is removed, so
+        /// the copy does nothing but draw what the model showed.
         /// </summary>
         private static void Strip(GameObject go)
         {
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
-                if (!(r is MeshRenderer)) Object.DestroyImmediate(r);
+                if (!(r is MeshRenderer) || !r.enabled) Object.DestroyImmediate(r);
             foreach (Component c in go.GetComponentsInChildren<Component>(true))
             {
                 // a component destroyed earlier in this loop compares equal to null
