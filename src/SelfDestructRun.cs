@@ -294,10 +294,14 @@ namespace FarFutureWeaponry
                 // Same rect as the header: the header sits at the top, the large timer at the
                 // bottom.
                 shadow = new GUIStyle(style) { alignment = TextAnchor.LowerCenter };
-                black = new Texture2D(1, 1);
-                // The pixel is white, so GUI.color alone sets each fill's colour.
-                black.SetPixel(0, 0, Color.white);
-                black.Apply();
+                // The texture is shared by every countdown, so it is built once.
+                if (black == null)
+                {
+                    black = new Texture2D(1, 1);
+                    // The pixel is white, so GUI.color alone sets each fill's colour.
+                    black.SetPixel(0, 0, Color.white);
+                    black.Apply();
+                }
             }
             style.fontSize = Mathf.RoundToInt(24f * scale);
             shadow.fontSize = Mathf.RoundToInt(52f * scale);
