@@ -179,6 +179,7 @@ namespace FarFutureWeaponry
       {
         if (owners.TryGetValue(drawnFor, out var left) && left == this) { owners.Remove(drawnFor); cloaked.Remove(drawnFor); }
         Show();
+        ClearOverlays();
       }
       drawnFor = vessel;
 
