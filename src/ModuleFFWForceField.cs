@@ -34,6 +34,8 @@ namespace FarFutureWeaponry
         readonly Vector3[] hitLocal = new Vector3[4];
         int nextHit;
         Color colour;
+        /// <summary>The vessel this module last ran on.</summary>
+        Vessel shielded;
 
         /// <summary>
         /// One registered field per vessel. Whichever module is up overwrites it each tick, and a
@@ -94,6 +96,10 @@ namespace FarFutureWeaponry
                     ScreenMessages.PostScreenMessage("Force field: Harmony isn't installed, so it can't block damage.", 5f, ScreenMessageStyle.UPPER_CENTER);
             }
 
+            // A part decoupled or undocked onto another vessel drops its entry for the one it left.
+            if (shielded != null && shielded != vessel && fields.TryGetValue(shielded, out var left) && left == this)
+            { fields.Remove(shielded); ClearOverlays(); }
+            shielded = vessel;
             if (up) fields[vessel] = this;
             else { ModuleFFWForceField f; if (fields.TryGetValue(vessel, out f) && f == this) fields.Remove(vessel); }
 

@@ -135,6 +135,19 @@ STEP { seconds = 0.5 }");
         }
 
         [Fact]
+        public void AForceFieldDecoupledFromItsCraftNoLongerShieldsIt()
+        {
+            Scene.RunHere(@"
+VESSEL { name = A  position = 0,1,0  active = true  PART { name = mk1pod_v2 }  PART { name = ForceFieldGenerator  parent = 0 } }
+EVENT { vessel = A  part = 1  module = ModuleFFWForceField  name = OnAction }
+STEP { seconds = 1 }");
+            Vessel a = V("A");
+            Do(() => P("A", 1).decouple(), 0.5f);
+            Assert.True(ModuleFFWForceField.Shields(V("A Debris")));
+            Assert.False(ModuleFFWForceField.Shields(a));
+        }
+
+        [Fact]
         public void ForceFieldCollapsesWhenAHitCostsMoreThanTheCharge()
         {
             string log = Scene.RunHere(@"
