@@ -20,9 +20,9 @@ namespace FarFutureWeaponry.Core
         {
             // At full rust v is 0.8, giving multipliers of about (0.70, 0.49, 0.36).
             double v = 0.8 * Clamp01(level);
-            r = 1.0 + -0.38 * v;
-            g = 1.0 + -0.64 * v;
-            b = 1.0 + -0.80 * v;
+            r = 1.0 - 0.38 * v;
+            g = 1.0 - 0.64 * v;
+            b = 1.0 - 0.80 * v;
         }
 
         // Smoothness factor: 1 when fresh, down to 0.1 at full rust.
