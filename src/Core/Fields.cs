@@ -164,7 +164,7 @@ namespace FarFutureWeaponry.Core
 					double u = Clamp01(t / enc);
 					// The lens shrinks from R to 0.1R over the hold. Strength ramps in over 0.25 s
 					// and rises from 35% to the full 0.6.
-					l.LensRadius = R * (1 - PulseTime * u * u);
+					l.LensRadius = R * (1 - 0.9 * u * u);
 					l.LensStrength = held ? GravityLens * Smooth(0, 0.25, t) * (0.35 + 0.65 * u) : 0;
 					l.CoreShare = GravityCore;
 					if (held)
@@ -182,8 +182,8 @@ namespace FarFutureWeaponry.Core
 						l.Flash = 3 * Math.Exp(-r / 0.12);
 						l.FlashRadius = 0.5 * R;
 						l.RingRadius = R * (0.05 + 1.6 * (1 - (1 - q) * (1 - q)));
-						l.RingAmp = SlowDown * Math.Pow(1 - q, SlowDown);
-						l.SphereRadius = l.RingRadius * PulseTime;
+						l.RingAmp = 1.2 * Math.Pow(1 - q, 1.2);
+						l.SphereRadius = l.RingRadius * 0.9;
 						l.SphereAlpha = 0.6 * Math.Pow(1 - q, 1.5);
 					}
 					break;
@@ -198,8 +198,8 @@ namespace FarFutureWeaponry.Core
 					// The compression ring at detonation; when the pull ends it
 					// breaks out wide and bright before the lens vanishes.
 					if (t < enc) Ring(ref l, R, t - 0.1, 1.0);
-					else Ring(ref l, R, t - enc, SlowDown);
-					if (t > 1.0 && held) InwardRings(ref l, 1.3 * R, t - 1.0, SlowDown, 0.6);
+					else Ring(ref l, R, t - enc, 1.2);
+					if (t > 1.0 && held) InwardRings(ref l, 1.3 * R, t - 1.0, 1.2, 0.6);
 					l.Flash = 3 * Math.Exp(-t / 0.25)
 						+ (t >= enc ? 2 * Math.Exp(-(t - enc) / 0.2) : 0);
 					l.FlashRadius = t >= enc ? 0.6 * R : 0.4 * R;
@@ -213,9 +213,9 @@ namespace FarFutureWeaponry.Core
 					// fading: 1.24R at 3.5 s.
 					l.SphereRadius = w <= 1 ? R * Math.Pow(w, 0.6) : R * (1 + 0.6 * (w - 1));
 					l.SphereAlpha = t < RinseSpread
-						? PulseTime : PulseTime * (1 - Smooth(0, RinseFade, t - RinseSpread));
+						? 0.9 : 0.9 * (1 - Smooth(0, RinseFade, t - RinseSpread));
 					l.Killing = t <= RinseSpread;
-					l.Flash = RinseSpread * Math.Exp(-t / 0.2);
+					l.Flash = 2.5 * Math.Exp(-t / 0.2);
 					l.FlashRadius = 0.1 * R;
 					break;
 				}
