@@ -120,7 +120,7 @@ namespace FarFutureWeaponry.Core
 			if (t <= 0) return 1;
 			if (t < SlowDown) return 1 - Smooth(0, SlowDown, t);
 			if (t < duration) return 0;
-			return Smooth(duration, duration + 2, t);
+			return Smooth(duration, duration + SpeedUp, t);
 		}
 
 		// Time elapsed on the slowed clock: the integral of the slow-down's speed
@@ -141,7 +141,7 @@ namespace FarFutureWeaponry.Core
 			if (t <= 0) return 0;
 			if (t < duration) return Inside(t);
 			// Runs the slow-down integral back from 0.6 to 0 over two seconds.
-			if (t < duration + 2) return Inside(SlowDown * (1 - (t - duration) / 2));
+			if (t < duration + SpeedUp) return Inside(SlowDown * (1 - (t - duration) / SpeedUp));
 			return 0;
 		}
 
