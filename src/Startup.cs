@@ -58,11 +58,11 @@ namespace FarFutureWeaponry
                             "no lenses, flashes or weapon looks)");
 
             // ModuleManager (patches) and the build stamp
-            bool huge = false;
+            bool hasModuleManager = false;
             // a prefix match, so any assembly whose name starts with ModuleManager counts
             foreach (var loaded in AssemblyLoader.loadedAssemblies)
-                if (loaded.name.StartsWith("ModuleManager")) { huge = true; break; }
-            if (!huge)
+                if (loaded.name.StartsWith("ModuleManager")) { hasModuleManager = true; break; }
+            if (!hasModuleManager)
             {
                 Log.Warn("ModuleManager is not installed.");
                 missing.Add("ModuleManager (patches)");
