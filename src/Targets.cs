@@ -52,7 +52,7 @@ namespace FarFutureWeaponry
             foreach (Part p in v.parts)
                 foreach (PartModule m in p.Modules)
                     if (m is ModuleDataTransmitter && m.isEnabled &&
-                        ((MonoBehaviour)m).enabled)
+                        m.enabled)
                         return true;
             return false;
         }
