@@ -52,16 +52,16 @@ namespace FarFutureWeaponry
 
             // the bounds start as the model's position, with no size, so that point is always
             // inside
-            Bounds boundsInFrame = new Bounds(model.position, Vector3.zero);
+            Bounds worldBounds = new Bounds(model.position, Vector3.zero);
             foreach (Renderer r in whole.GetComponentsInChildren<Renderer>())
-                boundsInFrame.Encapsulate(r.bounds);
+                worldBounds.Encapsulate(r.bounds);
             // an extents magnitude of 3 gives 1.5; a very small model still gets 0.2
-            halfHeight = Mathf.Max(0.2f, boundsInFrame.extents.magnitude * 0.5f);
+            halfHeight = Mathf.Max(0.2f, worldBounds.extents.magnitude * 0.5f);
 
             pieces = new GameObject("FFW tachyon bomb fragments");
             pieces.transform.SetPositionAndRotation(model.position, model.rotation);
 
-            BuildFragments(seed, boundsInFrame);
+            BuildFragments(seed, worldBounds);
             // with no pieces to throw, the whole model is shown at once
             SetWhole(fragments.Count == 0);
             pieces.SetActive(fragments.Count > 0);
@@ -121,7 +121,7 @@ namespace FarFutureWeaponry
             // vertices are taken into the pieces' own frame, which was set to the model's pose
             Matrix4x4 toFrame = pieces.transform.worldToLocalMatrix;
             List<(int, int, int, int, int)> tris = new List<(int, int, int, int, int)>();   // source mesh, submesh, 3 vertex indices
-            List<float> centroidDirections = new List<float>();
+            List<float> centroids = new List<float>();
             var worldVerts = new List<Vector3[]>();
             var worldNormals = new List<Vector3[]>();
             var worldUvs = new List<Vector2[]>();
@@ -159,7 +159,7 @@ namespace FarFutureWeaponry
                         Vector3 c = (wv[t[k]] + wv[t[k + 1]] + wv[t[k + 2]]) / 3f;
                         // flat x, y, z triples: triangle i's centroid sits at 3i, 3i + 1 and 3i +
                         // 2
-                        centroidDirections.Add(c.x); centroidDirections.Add(c.y); centroidDirections.Add(c.z);
+                        centroids.Add(c.x); centroids.Add(c.y); centroids.Add(c.z);
                     }
                 }
             }
@@ -167,13 +167,13 @@ namespace FarFutureWeaponry
             if (tris.Count == 0) return;
 
             // read as one cluster per triangle; only clusters 0 to FragmentCount - 1 become pieces
-            int[] cluster = Core.Shatter.Assign(centroidDirections.ToArray(), FragmentCount, seed);
+            int[] cluster = Core.Shatter.Assign(centroids.ToArray(), FragmentCount, seed);
             // seeded as Assign is, so one part always scatters the same way
             System.Random rng = new System.Random(seed);
             float scatter = Mathf.Max(0.5f, worldBounds.extents.magnitude);
             Vector3 center = Vector3.zero;
             for (int i = 0; i < tris.Count; i++)
-                center += new Vector3(centroidDirections[i * 3], centroidDirections[i * 3 + 1], centroidDirections[i * 3 + 2]);
+                center += new Vector3(centroids[i * 3], centroids[i * 3 + 1], centroids[i * 3 + 2]);
             // a plain mean of the triangle centroids, not weighted by area
             center /= tris.Count;
 
@@ -189,7 +189,7 @@ namespace FarFutureWeaponry
                     var key = (tris[i].Item1, tris[i].Item2);
                     if (!byMat.TryGetValue(key, out List<int> list)) byMat[key] = list = new List<int>();
                     list.Add(i);
-                    sum += new Vector3(centroidDirections[i * 3], centroidDirections[i * 3 + 1], centroidDirections[i * 3 + 2]);
+                    sum += new Vector3(centroids[i * 3], centroids[i * 3 + 1], centroids[i * 3 + 2]);
                     count++;
                 }
                 // a cluster no triangle fell into makes no piece and no fragment
