@@ -298,7 +298,7 @@ namespace FarFutureWeaponry
             if (!landed && dt > 0f)
             {
                 Vector3 at = Visuals.FromFrame(anchor);
-                Vector3 gravity = (Vector3)FlightGlobals.getGeeForceAtPosition((Vector3d)at);
+                Vector3 gravity = (Vector3)FlightGlobals.getGeeForceAtPosition(at);
                 velocity += gravity * dt;
                 Vector3 move = velocity * dt;
                 // the model's own centre holds a halfHeight lift off the ground. the ray starts
@@ -322,7 +322,7 @@ namespace FarFutureWeaponry
                 // keep falling
                 CelestialBody body = FlightGlobals.currentMainBody;
                 // below sea level on an ocean world the dud stops where it is
-                if (body != null && body.ocean && body.GetAltitude((Vector3d)at) < 0d) landed = true;
+                if (body != null && body.ocean && body.GetAltitude(at) < 0d) landed = true;
                 anchor = Visuals.ToFrame(at);
             }
 
