@@ -273,13 +273,12 @@ namespace FarFutureWeaponry
                 Vector3 at = Visuals.FromFrame(anchor);
                 pieces.transform.SetPositionAndRotation(at, rotation);
                 whole.transform.SetPositionAndRotation(at, rotation);
-                float s = spread;
                 foreach (Fragment f in fragments)
                 {
                     // spread 0 puts every piece at home, the assembled shape; spread 1 puts it at
                     // Home + Fly. with scatter 2, Fly is 3 to 6 units long
-                    f.T.localPosition = f.Home + f.Fly * s;
-                    f.T.localRotation = Quaternion.AngleAxis(f.SpinDegrees * s, f.SpinAxis);
+                    f.T.localPosition = f.Home + f.Fly * spread;
+                    f.T.localRotation = Quaternion.AngleAxis(f.SpinDegrees * spread, f.SpinAxis);
                 }
                 if (together)
                 {
