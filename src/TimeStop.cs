@@ -10,7 +10,7 @@ namespace FarFutureWeaponry
     internal sealed class TimeStop
     {
         private readonly Dictionary<Part, Motion> parts = new Dictionary<Part, Motion>();
-        private readonly List<(PartModule m, bool instance, bool enabled)> modules = new List<(PartModule, bool, bool)>();
+        private readonly List<(PartModule m, bool enabled, bool isEnabled)> modules = new List<(PartModule, bool, bool)>();
         private readonly List<(AudioSource s, float pitch)> sounds = new List<(AudioSource, float)>();
         private readonly HashSet<AudioSource> paused = new HashSet<AudioSource>();
         private readonly List<(AnimationState a, float speed)> anims = new List<(AnimationState, float)>();
@@ -237,12 +237,12 @@ namespace FarFutureWeaponry
             if (speed < 0.05 && !modulesOff)
             {
                 modulesOff = true;
-                foreach ((PartModule m, _, bool ins) in modules)
+                foreach ((PartModule m, _, bool isEnabled) in modules)
                     if (m != null)
                     {
                         // Kept for the save patch: a save during the stop writes this value, not
                         // false.
-                        Suppressed[m] = ins;
+                        Suppressed[m] = isEnabled;
                         ((Behaviour)m).enabled = false;
                         m.isEnabled = false;
                     }
@@ -250,11 +250,11 @@ namespace FarFutureWeaponry
             else if (speed > 0.5 && modulesOff)
             {
                 modulesOff = false;
-                foreach ((PartModule m, bool en, bool ins) in modules)
+                foreach ((PartModule m, bool en, bool isEnabled) in modules)
                     if (m != null)
                     {
                         ((Behaviour)m).enabled = en;
-                        m.isEnabled = ins;
+                        m.isEnabled = isEnabled;
                         Suppressed.Remove(m);
                     }
             }
@@ -327,11 +327,11 @@ namespace FarFutureWeaponry
                 if (!p.rb.isKinematic) p.rb.angularVelocity = kv.Value.Ang;
             }
             if (modulesOff)
-                foreach ((PartModule m, bool en, bool ins) in modules)
+                foreach ((PartModule m, bool en, bool isEnabled) in modules)
                     if (m != null)
                     {
                         ((Behaviour)m).enabled = en;
-                        m.isEnabled = ins;
+                        m.isEnabled = isEnabled;
                         Suppressed.Remove(m);
                     }
             modulesOff = false;
