@@ -40,14 +40,14 @@ namespace FarFutureWeaponry
         /// A material shared by several renderers is recorded once per property, so it is scaled
         /// and restored once.
         /// </summary>
-        private readonly HashSet<System.ValueTuple<Material, int>> scrollSeen = new HashSet<System.ValueTuple<Material, int>>();
+        private readonly HashSet<(Material, int)> scrollSeen = new HashSet<(Material, int)>();
         private sealed class Scroll { internal Material M; internal int Id; internal float Base, Written; }
 
         /// <summary>Modules that keep running through a stop: the weapons' own.</summary>
         private static readonly HashSet<string> KeepRunning = new HashSet<string> { "ModuleFFWBomb", "ModuleFFWTachyonShield" };
 
         /// <summary>The velocity a body at the given position has at rest; motion relative to it is what a stop scales.</summary>
-        public static System.Func<UnityEngine.Vector3, Vector3d> RestVelocity;
+        public static System.Func<Vector3, Vector3d> RestVelocity;
 
         /// <summary>Whether the last physics frame stopped the parts (made them kinematic), so the next frame at
         /// any speed hands them back to the physics.</summary>
@@ -184,7 +184,7 @@ namespace FarFutureWeaponry
             bool stop = speed < 0.01;
             float dt = TimeWarp.fixedDeltaTime;
 
-            foreach (System.Collections.Generic.KeyValuePair<Part, Motion> kv in parts)
+            foreach (KeyValuePair<Part, Motion> kv in parts)
             {
                 Part p = kv.Key;
                 Motion m = kv.Value;
@@ -316,7 +316,7 @@ namespace FarFutureWeaponry
             speed = 1;
             if (Vessel != null && holding.TryGetValue(Vessel, out TimeStop cur) && cur == this)
                 holding.Remove(Vessel);
-            foreach (System.Collections.Generic.KeyValuePair<Part, Motion> kv in parts)
+            foreach (KeyValuePair<Part, Motion> kv in parts)
             {
                 Part p = kv.Key;
                 if (p == null || p.rb == null) continue;
