@@ -86,8 +86,8 @@ namespace FarFutureWeaponry
         /// Orbit methods work in the y/z-swapped frame. Vectors go back through .xzy before any
         /// force or rotation uses them.
         /// </summary>
-        private Vector3d MyPos() => ((Vector3d)vessel.CoMD - vessel.mainBody.position).xzy;
-        private Vector3d MyVel() => ((Vector3d)vessel.obt_velocity).xzy;
+        private Vector3d MyPos() => (vessel.CoMD - vessel.mainBody.position).xzy;
+        private Vector3d MyVel() => vessel.obt_velocity.xzy;
 
         /// <summary>Target's orbit around this body: its loaded rigidbody while in physics range (freshest), else CommNet's orbit.</summary>
         private Orbit TargetOrbit()
@@ -101,7 +101,7 @@ namespace FarFutureWeaponry
             // While the target is loaded, its live rigidbody state is fresher than its on-rails
             // orbit.
             if (target.loaded && !target.packed)
-                o.UpdateFromStateVectors(((Vector3d)target.CoMD - target.mainBody.position).xzy, ((Vector3d)target.obt_velocity).xzy, target.mainBody, Now);
+                o.UpdateFromStateVectors((target.CoMD - target.mainBody.position).xzy, target.obt_velocity.xzy, target.mainBody, Now);
             else
                 o = new Orbit(target.orbit);
             known = o;
