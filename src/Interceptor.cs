@@ -140,7 +140,6 @@ namespace FarFutureWeaponry
         {
             Orbit to = TargetOrbit();
             if (to == null) return false;
-            CelestialBody b = vessel.mainBody;
             double now = Now, best = double.MaxValue, bestT = -1;
             Vector3d r0 = MyPos(), v0 = MyVel(), bestV = Vector3d.zero, seed = Vector3d.zero;
             for (double t = minMeetSeconds; t <= maxMeetSeconds; t += 10)
@@ -356,13 +355,13 @@ namespace FarFutureWeaponry
         /// </summary>
         private bool Check(float dt, Vector3 relWorld)
         {
-            Vector3 p = KvPos(), T = Targets.Position(target), rv = relWorld;
-            Vector3 REL = T - p;
+            Vector3 p = KvPos();
+            Vector3 REL = Targets.Position(target) - p;
             // Relative travel over 1.5 ticks plus 2 m. At 3000 m/s and dt 0.02 that is 92 m, so
             // the check only runs inside 292 m.
-            float step = rv.magnitude * dt * 1.5f + 2f;
+            float step = relWorld.magnitude * dt * 1.5f + 2f;
             if (REL.magnitude > step + 200f) return false;
-            Vector3 relDir = -rv;
+            Vector3 relDir = -relWorld;
             float needed = relDir.magnitude;
             // Below 1 m/s closing there is no meaningful path to test.
             if (needed < 1f) return false;
