@@ -172,11 +172,11 @@ namespace FarFutureWeaponry
             arc.UpdateFromStateVectors(r0, v, b, Now);
             // Floor radius is the larger of 5 km or 30% of the atmosphere's depth. For a 70 km
             // atmosphere that is 21 km above the surface.
-            double fl = b.Radius + Math.Max(5000, b.atmosphere ? b.atmosphereDepth * 0.3 : 5000);
+            double floor = b.Radius + Math.Max(5000, b.atmosphere ? b.atmosphereDepth * 0.3 : 5000);
             // Samples at 20% to 100% of the flight time. The first tenth is skipped because the
             // launch point itself sits below the floor.
             for (int i = 2; i <= 10; i++)
-                if (arc.getRelativePositionAtUT(Now + t * i / 10d).magnitude < fl) return false;
+                if (arc.getRelativePositionAtUT(Now + t * i / 10d).magnitude < floor) return false;
             return true;
         }
 
@@ -244,10 +244,10 @@ namespace FarFutureWeaponry
             if (meetUT > 0 && el < boostSeconds)
             {
                 // Re-solve the arc to the meet point from the current state, seeded with the last solution
-                Vector3d dv = Lambert(MyPos(), TargetOrbit().getRelativePositionAtUT(meetUT),
+                Vector3d v = Lambert(MyPos(), TargetOrbit().getRelativePositionAtUT(meetUT),
                     Math.Max(1, meetUT - Now), vReq, out double notused);
-                vReq = dv;
-                Vector3d need = dv - MyVel();
+                vReq = v;
+                Vector3d need = v - MyVel();
                 // A NaN solve also clears vReq, so the next re-solve starts from the starter
                 // guess.
                 if (double.IsNaN(need.x) || double.IsInfinity(need.x)) { need = Vector3d.zero; vReq = Vector3d.zero; }
@@ -310,9 +310,9 @@ namespace FarFutureWeaponry
             // point has already passed. The floor on the divisor keeps zero relative speed from
             // dividing by zero.
             double tgo = -Vector3d.Dot(r, v) / Math.Max(1e-6, v.sqrMagnitude);
-            Vector3 Aw = ((Vector3)v.xzy), rwWorld = ((Vector3)r.xzy);
-            face = rwWorld.normalized;
-            if (Check(dt, Aw)) return true;
+            Vector3 vWorld = ((Vector3)v.xzy), rWorld = ((Vector3)r.xzy);
+            face = rWorld.normalized;
+            if (Check(dt, vWorld)) return true;
             if (tgo <= 0)
             {
                 if (approaching && missedAt < 0) { missedAt = Time.time; Log.Info($"{part.partInfo.title}: passed {target.vesselName} at {r.magnitude:0} m."); }
@@ -353,32 +353,32 @@ namespace FarFutureWeaponry
         /// approach within that span, which hits an unloaded target inside its radius and sets off the
         /// fragmentation charge inside proximity range.
         /// </summary>
-        private bool Check(float dt, Vector3 relWorld)
+        private bool Check(float dt, Vector3 relV)
         {
             Vector3 p = KvPos();
-            Vector3 REL = Targets.Position(target) - p;
+            Vector3 rel = Targets.Position(target) - p;
             // Relative travel over 1.5 ticks plus 2 m. At 3000 m/s and dt 0.02 that is 92 m, so
             // the check only runs inside 292 m.
-            float step = relWorld.magnitude * dt * 1.5f + 2f;
-            if (REL.magnitude > step + 200f) return false;
-            Vector3 relDir = -relWorld;
-            float needed = relDir.magnitude;
+            float step = relV.magnitude * dt * 1.5f + 2f;
+            if (rel.magnitude > step + 200f) return false;
+            Vector3 closingV = -relV;
+            float closing = closingV.magnitude;
             // Below 1 m/s closing there is no meaningful path to test.
-            if (needed < 1f) return false;
-            Vector3 dir = relDir / needed;
+            if (closing < 1f) return false;
+            Vector3 dir = closingV / closing;
             if (target.loaded && !target.packed)
             {
                 bool directHit = false;
                 // The ray starts 2 m behind and covers 1.5 ticks of relative travel plus 4 m, so a
                 // contact between ticks isn't skipped.
-                foreach (var hit in Physics.RaycastAll(p - dir * 2f, dir, needed * dt * 1.5f + 4f,
+                foreach (var hit in Physics.RaycastAll(p - dir * 2f, dir, closing * dt * 1.5f + 4f,
                     1 | 524288 | 8388608 | 67108864, QueryTriggerInteraction.Ignore))
                 {
-                    Part biX = hit.collider != null ? hit.collider.GetComponentInParent<Part>() : null;
+                    Part hitPart = hit.collider != null ? hit.collider.GetComponentInParent<Part>() : null;
                     // Only colliders that belong to the target vessel count. Anything else along
                     // the ray is passed over.
-                    if (biX == null || biX.vessel != target) continue;
-                    Hit(hit.point, needed, biX);
+                    if (hitPart == null || hitPart.vessel != target) continue;
+                    Hit(hit.point, closing, hitPart);
                     directHit = true;
                     break;
                 }
@@ -386,14 +386,14 @@ namespace FarFutureWeaponry
             }
             // Time to closest approach along the relative path, clamped to the next 1.5 ticks. The
             // closest point is then measured at that time.
-            float h = Mathf.Clamp(Vector3.Dot(REL, dir) / needed, 0f, dt * 1.5f);
-            float missDist = (REL - relDir * h).magnitude;
-            Vector3 closest = p + relDir * h;
+            float h = Mathf.Clamp(Vector3.Dot(rel, dir) / closing, 0f, dt * 1.5f);
+            float missDist = (rel - closingV * h).magnitude;
+            Vector3 closest = p + closingV * h;
             // An unloaded target has no colliders, so it is treated as a sphere of targetRadius.
-            if (!(target.loaded && !target.packed) && missDist < targetRadius) { Hit(closest, needed, null); return true; }
+            if (!(target.loaded && !target.packed) && missDist < targetRadius) { Hit(closest, closing, null); return true; }
             // Proximity fires only if the closest approach falls inside this window. Otherwise a
             // later tick will come closer.
-            if (missDist < proximity && Vector3.Dot(REL, dir) / needed < dt * 1.5f)
+            if (missDist < proximity && Vector3.Dot(rel, dir) / closing < dt * 1.5f)
             {
                 Frag(closest);
                 return true;
