@@ -192,7 +192,7 @@ namespace FarFutureWeaponry
             var gee = (Vector3)FlightGlobals.getGeeForceAtPosition(pos);
             var target = Target();
             // Below 1 m/s the velocity gives no usable direction, so the nose is used.
-            var thrust = v.sqrMagnitude > 1f ? v.normalized : (Vector3)part.transform.forward;
+            var thrust = v.sqrMagnitude > 1f ? v.normalized : part.transform.forward;
             // A rod with boosters and no GPS target has nothing to steer towards, so it flies straight along
             // the line it was launched on instead of drifting off it.
             if (burnSeconds > 0f && target == null)
