@@ -202,8 +202,8 @@ namespace FarFutureWeaponry
                 // The sideways part of the surface velocity, measured against launchDir, is taken
                 // out of the rigidbody's velocity each step, so only motion along the launch line
                 // is left, and gravity is cancelled just above so the line does not sag.
-                var along = (Vector3)vessel.srf_velocity;
-                rb.velocity -= along - launchDir * Vector3.Dot(along, launchDir);
+                var surfaceVel = (Vector3)vessel.srf_velocity;
+                rb.velocity -= surfaceVel - launchDir * Vector3.Dot(surfaceVel, launchDir);
             }
 
             // The fire is on. With a GPS target it points the burn so that it arrives there; otherwise it burns
@@ -272,10 +272,10 @@ namespace FarFutureWeaponry
             }
 
             // Nose first along where it is going.
-            var target3 = Quaternion.FromToRotation(part.transform.forward, thrust) * rb.rotation;
+            var facing = Quaternion.FromToRotation(part.transform.forward, thrust) * rb.rotation;
             // The nose may turn 720 degrees a second while burning and 360 otherwise; angular
             // velocity is zeroed so physics adds no spin of its own.
-            rb.MoveRotation(Quaternion.RotateTowards(rb.rotation, target3, (Burning ? 720 : 360) * dt));
+            rb.MoveRotation(Quaternion.RotateTowards(rb.rotation, facing, (Burning ? 720 : 360) * dt));
             rb.angularVelocity = Vector3.zero;
         }
 
@@ -297,10 +297,10 @@ namespace FarFutureWeaponry
             Part firstPart = null;
             foreach (var h in hits)
             {
-                var target = h.collider != null ? h.collider.GetComponentInParent<Part>() : null;
+                var hitPart = h.collider != null ? h.collider.GetComponentInParent<Part>() : null;
                 // It can hit anything but itself, and never its own launcher for the first couple of seconds.
-                if (target != null && (target.vessel == vessel || (target.vessel == source && Time.time - firedAt < 2f))) continue;
-                if (h.distance < least) { least = h.distance; first = h; firstPart = target; }
+                if (hitPart != null && (hitPart.vessel == vessel || (hitPart.vessel == source && Time.time - firedAt < 2f))) continue;
+                if (h.distance < least) { least = h.distance; first = h; firstPart = hitPart; }
             }
 
             // If the ground is closer than anything the ray hit, the rod hits the ground.
@@ -314,12 +314,12 @@ namespace FarFutureWeaponry
                 var hit = first.Value;
                 // Against a vessel, what counts is how fast it is moving against that vessel; against anything else,
                 // its speed over the ground.
-                float v0 = firstPart != null
+                float speed = firstPart != null
                     ? (v - (firstPart.Rigidbody != null ? firstPart.Rigidbody.velocity : Vector3.zero)).magnitude
                     : (float)vessel.srf_velocity.magnitude;
                 // A vessel met too slowly is not hit at all.
-                if (firstPart != null && v0 < minSpeed) return false;
-                Impact(hit.point, dir, v0, firstPart);
+                if (firstPart != null && speed < minSpeed) return false;
+                Impact(hit.point, dir, speed, firstPart);
                 return true;
             }
             var body = vessel.mainBody;
@@ -400,9 +400,9 @@ namespace FarFutureWeaponry
                 return;
             }
             // Holds kilogrammes of TNT, as Yield returns; the log divides by 1000 to show tonnes.
-            float kt = (float)Yield(speed);
-            Log.Info($"{part.partInfo.title}: hit {(hit != null ? hit.vessel?.vesselName : "the ground")} at {speed:0} m/s: {kt / 1000f:0.#} t of TNT.");
-            Bda.CreateExplosion(at, kt, blastModelPath, blastSoundPath, sourceName, part.partInfo.title);
+            float kg = (float)Yield(speed);
+            Log.Info($"{part.partInfo.title}: hit {(hit != null ? hit.vessel?.vesselName : "the ground")} at {speed:0} m/s: {kg / 1000f:0.#} t of TNT.");
+            Bda.CreateExplosion(at, kg, blastModelPath, blastSoundPath, sourceName, part.partInfo.title);
             // Die raises OnJustAboutToBeDestroyed, so a rod that still holds booster propellant
             // also makes the antimatter blast in Destroyed after this one.
             part.Die();
