@@ -164,7 +164,7 @@ namespace FarFutureWeaponry
 
             // The roll is how far the part's up is from the local vertical, seen along the roll axis.
             // Twice the displacement is what gets removed, capped at rollRate.
-            var offVal = Mathf.Clamp(Vector3.SignedAngle(Vector3.ProjectOnPlane(part.transform.up, axis)
+            var correction = Mathf.Clamp(Vector3.SignedAngle(Vector3.ProjectOnPlane(part.transform.up, axis)
                 .normalized, upMinusRoll, axis) * 2f,
                     -rollRate, rollRate) * Mathf.Deg2Rad;
 
@@ -172,7 +172,7 @@ namespace FarFutureWeaponry
             // kept. An up 10° off asks for 20°/s; 40° off is capped at the default 60°/s.
             var ang = part.rb.angularVelocity;
             var rollv = axis * Vector3.Dot(ang, axis);
-            part.rb.angularVelocity = ang - rollv + axis * offVal;
+            part.rb.angularVelocity = ang - rollv + axis * correction;
         }
 
         /// <summary>
@@ -221,14 +221,14 @@ namespace FarFutureWeaponry
             if (Vector3.Dot(forward, up) > Mathf.Sin(climbAngle * Mathf.Deg2Rad)) return;
             var axis = Vector3.Cross(forward, climbDir);
             // Vector3.Angle gives degrees, from 0 to 180.
-            var dot = Vector3.Angle(forward, climbDir);
+            var angle = Vector3.Angle(forward, climbDir);
             // A zero axis means forward and climbDir are parallel or opposite; under 0.5° counts
             // as already there.
-            if (axis.sqrMagnitude < 1e-8f || dot < 0.5f) return; // already pointing there
+            if (axis.sqrMagnitude < 1e-8f || angle < 0.5f) return; // already pointing there
 
             // 3°/s for each degree off, capped at climbRate. 10° off gives 30°/s and 30° off hits
             // the default cap of 60°/s, so the turn eases near climbDir.
-            var omega = Mathf.Min(climbRate, dot * 3f) * Mathf.Deg2Rad;
+            var omega = Mathf.Min(climbRate, angle * 3f) * Mathf.Deg2Rad;
 
             // Replaces the whole angular velocity, roll included.
             part.rb.angularVelocity = axis.normalized * omega;
