@@ -52,10 +52,9 @@ public class ModuleFFWDarts : PartModule
         Vector3 tv = Bda.MissileTargetVelocity(missile);
         Vector3 sv = vessel.srf_velocity;
         Vector3 r0 = target - self;
-        double sp = dartSpeed;
         double lx, ly, lz;
         // Lead uses the target's velocity relative to the missile and the dart speed.
-        Tracking.Lead(r0.x, r0.y, r0.z, tv.x - sv.x, tv.y - sv.y, tv.z - sv.z, sp, 5.0, out lx, out ly, out lz);
+        Tracking.Lead(r0.x, r0.y, r0.z, tv.x - sv.x, tv.y - sv.y, tv.z - sv.z, dartSpeed, 5.0, out lx, out ly, out lz);
         var aim = new Vector3((float)lx, (float)ly, (float)lz).normalized;
         var colour = Visuals.ToColor(Rgba.Parse(trailColor, new Rgba(1f, 0.6f, 0.2f, 1f)));
         DartManager.Instance?.Launch(self, vessel.srf_velocity, aim, darts, dartSpeed, spread, damage, fragileMultiplier, penetrations, colour, vessel);
