@@ -133,7 +133,7 @@ namespace FarFutureWeaponry
                         t.Bullet = o;
                         byBullet[o] = t;
                         // First sample is where the shell was BEFORE this frame's integration: begin the trail
-                        // at the muzzle rather than one frame of travel downrange (#7).
+                        // at the muzzle rather than one frame of travel downrange.
                         Vector3 from;
                         if (Bda.BulletMuzzle(o, c.transform.position, alive, out from))
                         {
