@@ -84,7 +84,7 @@ namespace FarFutureWeaponry
                 "({3:N0} MW of heat) until the part explodes.\n" +
                 "1 unit = {4:0.#} t TNT.",
                 ecPerSecond, resourceName, gracePeriod,
-                annihilationRate * 3.6e7 / 1e3,
+                annihilationRate * Core.Antimatter.KJPerUnit / 1e3,
                 Core.Antimatter.TntKgPerUnit / 1e3);
         }
 
