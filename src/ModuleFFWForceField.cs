@@ -124,7 +124,7 @@ namespace FarFutureWeaponry
             overlays.Sync(vessel, FfwShaders.Shield, "FFW force field", true);
             float age = Time.time - upSince;
             float radius = Mathf.Max(5f, vessel.vesselSize.magnitude);
-            Vector3 pear = vessel.CoM;
+            Vector3 centre = vessel.CoM;
             // Ramps 0→1 over 0.6 s when going up, and 1→0 when going down.
             float state = up ? Mathf.Clamp01(age / 0.6f) : 1f - Mathf.Clamp01(age / 0.6f);
 
@@ -145,7 +145,7 @@ namespace FarFutureWeaponry
             {
                 // The wave radius is 0.7 × radius at 0.6 s and keeps growing, since age isn't
                 // clamped. -1 switches the wave off while down. Radius is at least 5.
-                o.Block.SetVector(WaveId, new Vector4(pear.x, pear.y, pear.z, up ? radius * 0.7f * age / 0.6f : -1));
+                o.Block.SetVector(WaveId, new Vector4(centre.x, centre.y, centre.z, up ? radius * 0.7f * age / 0.6f : -1));
                 o.Block.SetVector(StateId, new Vector4(state, Time.time, 0, 0));
                 o.Block.SetColor(ColourId, colour);
                 for (int i = 0; i < 4; i++) o.Block.SetVector(HitIds[i], hits[i]);
