@@ -88,32 +88,32 @@ namespace FarFutureWeaponry
             var baseCol = src != Blank && src.HasProperty("_Color") ? src.color : Color.white;
             // Alpha is forced to 1 so transparency comes only from `opacity`.
             baseCol.a = 1;
-            Material air;
+            Material holo;
             if (FfwShaders.Hologram != null)
             {
-                air = new Material(FfwShaders.Hologram);
+                holo = new Material(FfwShaders.Hologram);
                 if (tex != null)
                 {
-                    air.SetTexture("_MainTex", tex);
-                    air.SetTextureScale("_MainTex", src.mainTextureScale);
-                    air.SetTextureOffset("_MainTex", src.mainTextureOffset);
+                    holo.SetTexture("_MainTex", tex);
+                    holo.SetTextureScale("_MainTex", src.mainTextureScale);
+                    holo.SetTextureOffset("_MainTex", src.mainTextureOffset);
                 }
-                air.SetColor("_BaseColor", baseCol);
-                air.SetColor("_Color", tint);
-                air.SetFloat("_Opacity", opacity);
+                holo.SetColor("_BaseColor", baseCol);
+                holo.SetColor("_Color", tint);
+                holo.SetFloat("_Opacity", opacity);
             }
             else
             {
-                air = new Material(Shader.Find("KSP/Alpha/Translucent") ?? Shader.Find("Legacy Shaders/Transparent/Diffuse"));
-                if (tex != null) air.mainTexture = tex;
+                holo = new Material(Shader.Find("KSP/Alpha/Translucent") ?? Shader.Find("Legacy Shaders/Transparent/Diffuse"));
+                if (tex != null) holo.mainTexture = tex;
                 // Halfway between the base colour and base×tint. For example, white with tint
                 // (0.6, 0.8, 1) gives (0.8, 0.9, 1).
                 Color tinted = Color.Lerp(baseCol, baseCol * tint, 0.5f);
                 tinted.a = opacity;
-                air.color = tinted;
+                holo.color = tinted;
             }
-            mats[src] = air;
-            return air;
+            mats[src] = holo;
+            return holo;
         }
 
         void Begin()
