@@ -32,7 +32,7 @@ namespace FarFutureWeaponry
       if (Time.time < readyAt || vessel == null || vessel.packed) return;
       // Above 5 m/s of surface speed the hop follows the direction of travel. Slower than that, it
       // follows where the craft points.
-      Vector3 dir = vessel.srfSpeed > 5 ? ((Vector3)vessel.srf_velocity).normalized : (Vector3)vessel.ReferenceTransform.up;
+      Vector3 dir = vessel.srfSpeed > 5 ? ((Vector3)vessel.srf_velocity).normalized : vessel.ReferenceTransform.up;
       Vector3 from = vessel.CoM, to = from + dir * distance;
       // Refuse a hop that ends in the ground: above the terrain, and above sea level
       // wherever there is a sea.
@@ -42,7 +42,7 @@ namespace FarFutureWeaponry
       if (body.ocean) floor = Math.Max(floor, 0);
       // The clearance must be at least 5 m or the vessel's size, whichever is larger. A craft 12 m
       // across needs 12 m above the floor.
-      if (alt - floor < Mathf.Max(5f, (float)vessel.vesselSize.magnitude))
+      if (alt - floor < Mathf.Max(5f, vessel.vesselSize.magnitude))
       {
         ScreenMessages.PostScreenMessage("Micro-hop: the way ahead runs into the ground.", 3f,
           ScreenMessageStyle.UPPER_CENTER);
