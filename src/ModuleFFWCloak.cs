@@ -212,8 +212,7 @@ namespace FarFutureWeaponry
       // While BDArmory is mid-fade it is left alone. Otherwise the call would only be made when
       // its state disagrees with ours.
       if (mid || (bool)bdaEnabled.GetValue(bdaCloak) == active) return;
-      var m = t.GetMethod(active ? "EnableCloak" : "DisableCloak");
-      m?.Invoke(bdaCloak, null);
+      t.GetMethod(active ? "EnableCloak" : "DisableCloak")?.Invoke(bdaCloak, null);
     }
 
     private void LateUpdate()
@@ -227,9 +226,8 @@ namespace FarFutureWeaponry
         ClearOverlays();
         return;
       }
-      float stop = rippleSeconds;
       float elapsed = UnityEngine.Time.time - switchedAt;
-      bool ripple = elapsed < stop;
+      bool ripple = elapsed < rippleSeconds;
       bool over = active || ripple;
       Vector3 centre = vessel.CoM;
       if (bdaCloak != null && UnityEngine.Time.time - switchedAt < 3f)
