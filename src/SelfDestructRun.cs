@@ -30,8 +30,8 @@ namespace FarFutureWeaponry
         private readonly List<(Part part, float time)> queue = new List<(Part, float)>();
         private AudioSource audio;
         private GUIStyle style;
-        private GUIStyle shadow;
-        private static Texture2D black;
+        private GUIStyle timerStyle;
+        private static Texture2D white;
 
         /// <summary>
         /// Every run not yet destroyed. OnDestroy removes it again.
@@ -293,18 +293,18 @@ namespace FarFutureWeaponry
                 style = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.UpperCenter, fontStyle = FontStyle.Bold, wordWrap = false };
                 // Same rect as the header: the header sits at the top, the large timer at the
                 // bottom.
-                shadow = new GUIStyle(style) { alignment = TextAnchor.LowerCenter };
+                timerStyle = new GUIStyle(style) { alignment = TextAnchor.LowerCenter };
                 // The texture is shared by every countdown, so it is built once.
-                if (black == null)
+                if (white == null)
                 {
-                    black = new Texture2D(1, 1);
+                    white = new Texture2D(1, 1);
                     // The pixel is white, so GUI.color alone sets each fill's colour.
-                    black.SetPixel(0, 0, Color.white);
-                    black.Apply();
+                    white.SetPixel(0, 0, Color.white);
+                    white.Apply();
                 }
             }
             style.fontSize = Mathf.RoundToInt(24f * scale);
-            shadow.fontSize = Mathf.RoundToInt(52f * scale);
+            timerStyle.fontSize = Mathf.RoundToInt(52f * scale);
 
             float w = 340f * scale, h = 124f * scale;
             float m = 16f * scale;
@@ -315,22 +315,22 @@ namespace FarFutureWeaponry
             Rect box = new Rect(right - w, Screen.height - h - 8f * scale, w, h);
             Color oldColor = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.55f);
-            GUI.DrawTexture(box, black);
+            GUI.DrawTexture(box, white);
             GUI.color = new Color(1f, 0.15f, 0.1f, 0.35f + 0.65f * flashy);
             float line = Mathf.Max(1f, 3f * scale);
-            GUI.DrawTexture(new Rect(box.x, box.y, box.width, line), black);
-            GUI.DrawTexture(new Rect(box.x, box.yMax - line, box.width, line), black);
-            GUI.DrawTexture(new Rect(box.x, box.y, line, box.height), black);
-            GUI.DrawTexture(new Rect(box.xMax - line, box.y, line, box.height), black);
+            GUI.DrawTexture(new Rect(box.x, box.y, box.width, line), white);
+            GUI.DrawTexture(new Rect(box.x, box.yMax - line, box.width, line), white);
+            GUI.DrawTexture(new Rect(box.x, box.y, line, box.height), white);
+            GUI.DrawTexture(new Rect(box.xMax - line, box.y, line, box.height), white);
             GUI.color = oldColor;
 
             Color body = new Color(0.7f, 0.1f, 0.07f);
             Color bright = new Color(1f, 0.55f, 0.45f);
-            style.normal.textColor = shadow.normal.textColor = Color.Lerp(body, bright, flashy);
+            style.normal.textColor = timerStyle.normal.textColor = Color.Lerp(body, bright, flashy);
             string header = mine ? "SELF-DESTRUCT" : shipName.ToUpperInvariant() + ": SELF-DESTRUCT";
             Rect text = new Rect(box.x + m * 0.5f, box.y + m * 0.6f, box.width - m, box.height - m * 1.1f);
             GUI.Label(text, header, style);
-            GUI.Label(text, string.Format("{0:0.0}", left), shadow);
+            GUI.Label(text, string.Format("{0:0.0}", left), timerStyle);
         }
 
         // Left edge of the portrait gallery when it is on screen, otherwise the right edge, so the
