@@ -149,15 +149,15 @@ namespace FarFutureWeaponry
             if (beep != null) return beep;
             const int rate = 44100;
             // 0.13 s at 44100 Hz is 5733 samples; 5 ms fade in, 30 ms fade out.
-            float[] sa = new float[(int)(rate * 0.13f)];
-            for (int i = 0; i < sa.Length; i++)
+            float[] samples = new float[(int)(rate * 0.13f)];
+            for (int i = 0; i < samples.Length; i++)
             {
                 float t = i / (float)rate;
                 float env = Mathf.Min(1f, t / 0.005f) * Mathf.Min(1f, (0.13f - t) / 0.03f);
-                sa[i] = 0.5f * env * (Mathf.Sin(2f * Mathf.PI * 1250f * t) + 0.3f * Mathf.Sin(2f * Mathf.PI * 2500f * t));
+                samples[i] = 0.5f * env * (Mathf.Sin(2f * Mathf.PI * 1250f * t) + 0.3f * Mathf.Sin(2f * Mathf.PI * 2500f * t));
             }
-            beep = AudioClip.Create("FFW beep", sa.Length, 1, rate, false);
-            beep.SetData(sa, 0);
+            beep = AudioClip.Create("FFW beep", samples.Length, 1, rate, false);
+            beep.SetData(samples, 0);
             beep.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return beep;
         }
