@@ -136,11 +136,11 @@ namespace FarFutureWeaponry
             fg.mpb = new MaterialPropertyBlock();
 
             var origin = p.transform.InverseTransformPoint(seat.center);
-            int mass = p.vessel != null ? Mathf.Max(1, p.vessel.parts.Count) : 1;
+            int partCount = p.vessel != null ? Mathf.Max(1, p.vessel.parts.Count) : 1;
             // Smaller ships are likelier to get the extra pass. With 10 parts the chance is 0.55.
             // Past about 61 parts it stays at the 0.09 floor, and a one-part ship is capped at
             // 0.6.
-            bool giant = rng.NextDouble() < Mathf.Clamp(5.5f / mass, 0.09f, 0.6f);
+            bool giant = rng.NextDouble() < Mathf.Clamp(5.5f / partCount, 0.09f, 0.6f);
 
             // 2 to 6 clumps.
             int clumps = 2 + rng.Next(5);
