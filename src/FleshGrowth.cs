@@ -119,14 +119,14 @@ namespace FarFutureWeaponry
                     cols.Add(c);
 
             // With no usable collider the bounds fall back to a half-unit box at the part, giving
-            // a shipSize of about 0.43.
+            // a partSize of about 0.43.
             var seat = new Bounds(p.transform.position, Vector3.one * 0.5f);
             bool any = false;
             foreach (var c in cols) { if (!any) { seat = c.bounds; any = true; } else seat.Encapsulate(c.bounds); }
-            float shipSize = Mathf.Max(0.25f, seat.extents.magnitude);
-            // Colliders filling a 2-unit cube give a shipSize of 1.73 and a blob size of 0.52
+            float partSize = Mathf.Max(0.25f, seat.extents.magnitude);
+            // Colliders filling a 2-unit cube give a partSize of 1.73 and a blob size of 0.52
             // times strength.
-            float blob = Mathf.Clamp(shipSize * 0.3f, 0.12f, 1.2f) * strength;
+            float blob = Mathf.Clamp(partSize * 0.3f, 0.12f, 1.2f) * strength;
 
             var go = new GameObject("FFW Living Flesh");
             go.transform.SetParent(p.transform, false);
@@ -151,17 +151,17 @@ namespace FarFutureWeaponry
 
                 // Each piece is seated on the real geometry from just outside it, firing back
                 // along its heading. A ray that starts inside a surface finds nothing.
-                var at = start + dir * shipSize * 0.5f;
+                var at = start + dir * partSize * 0.5f;
                 var n = dir;
                 float best = float.MaxValue;
-                // The ray starts shipSize * 2 + 1 out and may travel exactly that far, so it can
+                // The ray starts partSize * 2 + 1 out and may travel exactly that far, so it can
                 // reach back to the centre. The nearest hit over all colliders wins. With no hit
-                // the piece keeps the fallback point half a ship size out, facing along the
+                // the piece keeps the fallback point half a part size out, facing along the
                 // heading.
-                var ray = new Ray(start + dir * (shipSize * 2f + 1f), -dir);
+                var ray = new Ray(start + dir * (partSize * 2f + 1f), -dir);
                 foreach (var c in cols)
                 {
-                    if (c.Raycast(ray, out var h, shipSize * 2f + 1f) && h.distance < best)
+                    if (c.Raycast(ray, out var h, partSize * 2f + 1f) && h.distance < best)
                     { best = h.distance; at = h.point; n = h.normal; }
                 }
                 var localAt = go.transform.InverseTransformPoint(at);
@@ -211,13 +211,13 @@ namespace FarFutureWeaponry
 
                     var d = p.transform.TransformDirection(dir);
                     var startArm = p.transform.TransformPoint(origin);
-                    var atArm = startArm + d * shipSize * 0.5f;
+                    var atArm = startArm + d * partSize * 0.5f;
                     var nArm = d;
                     float bestArm = float.MaxValue;
-                    var rayArm = new Ray(startArm + d * (shipSize * 2f + 1f), -d);
+                    var rayArm = new Ray(startArm + d * (partSize * 2f + 1f), -d);
                     foreach (var col in cols)
                     {
-                        if (col.Raycast(rayArm, out var hArm, shipSize * 2f + 1f) && hArm.distance < bestArm)
+                        if (col.Raycast(rayArm, out var hArm, partSize * 2f + 1f) && hArm.distance < bestArm)
                         { bestArm = hArm.distance; atArm = hArm.point; nArm = hArm.normal; }
                     }
                     var localArm = go.transform.InverseTransformPoint(atArm);
