@@ -778,13 +778,13 @@ namespace FarFutureWeaponry
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
             var tris = new List<int>();
-            const int turns = 12, rings = 16;
-            for (int ring = 0; ring <= turns; ring++)
+            const int rings = 12, sides = 16;
+            for (int ring = 0; ring <= rings; ring++)
             {
-                float phi = Mathf.PI * ring / turns;
-                for (int i = 0; i <= rings; i++)
+                float phi = Mathf.PI * ring / rings;
+                for (int i = 0; i <= sides; i++)
                 {
-                    float th = Mathf.PI * 2f * (i % rings) / rings;
+                    float th = Mathf.PI * 2f * (i % sides) / sides;
                     var u = new Vector3(Mathf.Sin(phi) * Mathf.Cos(th), Mathf.Cos(phi), Mathf.Sin(phi) * Mathf.Sin(th));
                     float f = 0.5f;
                     // Base radius 0.5. Each lump adds a cubed bump, up to its weight, towards its
@@ -799,13 +799,13 @@ namespace FarFutureWeaponry
                     verts.Add(v);
                     // u runs 0..2, tiling the texture twice round. The last column repeats the
                     // first position with its own uv, so the seam gets separate vertices.
-                    uvs.Add(new Vector2(i / (float)rings * 2f, ring / (float)turns));
+                    uvs.Add(new Vector2(i / (float)sides * 2f, ring / (float)rings));
                 }
             }
-            for (int ring = 0; ring < turns; ring++)
-                for (int i = 0; i < rings; i++)
+            for (int ring = 0; ring < rings; ring++)
+                for (int i = 0; i < sides; i++)
                 {
-                    int a = ring * (rings + 1) + i, b = a + rings + 1;
+                    int a = ring * (sides + 1) + i, b = a + sides + 1;
                     tris.Add(a); tris.Add(a + 1); tris.Add(b);
                     tris.Add(b); tris.Add(a + 1); tris.Add(b + 1);
                 }
