@@ -714,8 +714,7 @@ namespace FarFutureWeaponry
             {
                 var sh = Shader.Find("KSP/Emissive/Bumped Specular")
                       ?? Shader.Find("KSP/Bumped Specular") ?? Shader.Find("KSP/Diffuse");
-                var m = new Material(sh) { name = "FFW Living Flesh" };
-                material = m;
+                material = new Material(sh) { name = "FFW Living Flesh" };
 
                 var tex = GameDatabase.Instance.GetTexture("FarFutureWeaponry/Parts/LivingFleshMissile/LivingFlesh", false);
                 var normal = GameDatabase.Instance.GetTexture("FarFutureWeaponry/Parts/LivingFleshMissile/LivingFlesh_NRM", true);
@@ -732,8 +731,7 @@ namespace FarFutureWeaponry
             if (eyeMaterial == null)
             {
                 var sh = Shader.Find("KSP/Emissive/Specular") ?? Shader.Find("KSP/Specular") ?? Shader.Find("KSP/Diffuse");
-                var m = new Material(sh) { name = "FFW Living Flesh eye", mainTexture = EyeTexture() };
-                eyeMaterial = m;
+                eyeMaterial = new Material(sh) { name = "FFW Living Flesh eye", mainTexture = EyeTexture() };
                 // Lit faintly through its own texture as emissive, so the eye does not sit black.
                 if (eyeMaterial.HasProperty("_Shininess")) eyeMaterial.SetFloat("_Shininess", 0.9f);
                 if (eyeMaterial.HasProperty("_SpecColor")) eyeMaterial.SetColor("_SpecColor", new Color(0.9f, 0.9f, 0.9f));
