@@ -190,7 +190,7 @@ namespace FarFutureWeaponry
             {
                 // A second stream from the same seed, so the arms repeat for a given seed and do
                 // not shift with how many draws the clumps used.
-                var crng = new System.Random(seed ^ unchecked((int)0x5bd1e995));
+                var crng = new System.Random(seed ^ 0x5bd1e995);
                 // 3 or 4 arms.
                 int arms = 3 + crng.Next(2);
 
@@ -787,8 +787,8 @@ namespace FarFutureWeaponry
                     float f = 0.5f;
                     // Base radius 0.5. Each lump adds a cubed bump, up to its weight, towards its
                     // direction.
-                    foreach (var lump in lumps) f += lump.w * Mathf.Pow(Mathf.Max(0f, Vector3.Dot(u, (Vector3)lump)), 3f);
-                    foreach (var s in strands) f += 0.025f * Mathf.Sin(Vector3.Dot(u, (Vector3)s) * s.w);
+                    foreach (var lump in lumps) f += lump.w * Mathf.Pow(Mathf.Max(0f, Vector3.Dot(u, lump)), 3f);
+                    foreach (var s in strands) f += 0.025f * Mathf.Sin(Vector3.Dot(u, s) * s.w);
 
                     var v = u * f;
                     // Only the underside is squashed, to 20..45 percent, so the blob sits flat on
