@@ -149,9 +149,9 @@ namespace FarFutureWeaponry
             float pitchErr = Mathf.Atan2(err.y, err.z);
 
             // Where the craft's top should point: up, leaning towards the turn.
-            Vector3 fwd = orb * Vector3.right;
+            Vector3 side = orb * Vector3.right;
             // The lean reaches its full amount once the yaw error is 2/3 rad, about 38°.
-            Vector3 want = (up + fwd * Mathf.Clamp(yawErr * 1.5f, -1, 1)).normalized;
+            Vector3 want = (up + side * Mathf.Clamp(yawErr * 1.5f, -1, 1)).normalized;
 
             Vector3 take = Quaternion.Inverse(orb) * want;
             float rollErr = Mathf.Atan2(take.x, take.y);
