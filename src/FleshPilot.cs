@@ -153,8 +153,8 @@ namespace FarFutureWeaponry
             // The lean reaches its full amount once the yaw error is 2/3 rad, about 38°.
             Vector3 want = (up + side * Mathf.Clamp(yawErr * 1.5f, -1, 1)).normalized;
 
-            Vector3 take = Quaternion.Inverse(orb) * want;
-            float rollErr = Mathf.Atan2(take.x, take.y);
+            Vector3 wantLocal = Quaternion.Inverse(orb) * want;
+            float rollErr = Mathf.Atan2(wantLocal.x, wantLocal.y);
 
             // Damped by how fast each error changes.
             Vector3 e = new Vector3(pitchErr, yawErr, rollErr);
