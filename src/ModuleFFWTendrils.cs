@@ -105,11 +105,11 @@ namespace FarFutureWeaponry
 
             if (FleshGrowth.blobs != null && FleshGrowth.blobs.Length > 0)
             {
-                GameObject tip = Piece("tendril lump", FleshGrowth.blobs[rng.Next(FleshGrowth.blobs.Length)], at);
-                tip.transform.localScale = new Vector3(radius * 3.2f, radius * 2f, radius * 3.2f);
+                GameObject lump = Piece("tendril lump", FleshGrowth.blobs[rng.Next(FleshGrowth.blobs.Length)], at);
+                lump.transform.localScale = new Vector3(radius * 3.2f, radius * 2f, radius * 3.2f);
                 // Stays null when there are no blobs. Pose skips null renderers.
-                t.Rs[segments] = tip.GetComponent<Renderer>();
-                made.Add(tip);
+                t.Rs[segments] = lump.GetComponent<Renderer>();
+                made.Add(lump);
             }
 
             Transform parent = at;
