@@ -66,10 +66,10 @@ namespace FarFutureWeaponry {
                 }
             }
             foreach (var r in meshes) {
-                var ind = r.materials;                                      // renderer material getters hand back fresh instances
+                var copies = r.materials;                                   // renderer material getters hand back fresh instances
                 // Every instance is kept for destruction, including those without emission.
-                instances.AddRange(ind);
-                foreach (var m in ind)
+                instances.AddRange(copies);
+                foreach (var m in copies)
                     if (m != null && m.HasProperty(EmissiveId) && !mats.Contains(m)) mats.Add(m);
             }
 
