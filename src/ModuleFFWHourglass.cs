@@ -177,8 +177,7 @@ namespace FarFutureWeaponry
         /// <summary>Position of a transform along the glass's own axis.</summary>
         static float AxisAt(Transform glass, Transform t)
         {
-            Vector3 p = glass.InverseTransformPoint(t.position);
-            return p.z;
+            return glass.InverseTransformPoint(t.position).z;
         }
 
         Sand MakeSand(Transform t, Transform glass)
