@@ -915,7 +915,7 @@ namespace FarFutureWeaponry
                 }
 
                 if (f.Spec.Kind == FieldKind.Tachyon && !f.EndSound &&
-                    age >= f.Spec.Duration + 2.0 - EndSweepSeconds)
+                    age >= f.Spec.Duration + Fields.SpeedUp - EndSweepSeconds)
                 {
                     // A sweep up as the field goes out, where the start's sweep is down.
                     f.EndSound = true;
