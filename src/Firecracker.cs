@@ -89,11 +89,11 @@ namespace FarFutureWeaponry
             if (crack != null) return crack;
             const int rate = 44100;
             // 0.35 s at 44100 Hz is 15435 samples.
-            float[] sa = new float[(int)(rate * 0.35f)];
+            float[] samples = new float[(int)(rate * 0.35f)];
             // A fixed seed makes the same clip every time.
             System.Random rng = new System.Random(7);
             float lp = 0f;
-            for (int i = 0; i < sa.Length; i++)
+            for (int i = 0; i < samples.Length; i++)
             {
                 float t = i / (float)rate;
                 float noise = (float)(rng.NextDouble() * 2.0 - 1.0);
@@ -103,10 +103,10 @@ namespace FarFutureWeaponry
                 // 0.8 ms attack, then decay with a 45 ms time constant. The gain of 1.6 is clamped
                 // back into −1 to 1.
                 float env = Mathf.Min(1f, t / 0.0008f) * Mathf.Exp(-t / 0.045f);
-                sa[i] = Mathf.Clamp(lp * env * 1.6f, -1f, 1f);
+                samples[i] = Mathf.Clamp(lp * env * 1.6f, -1f, 1f);
             }
-            crack = AudioClip.Create("FFW crack", sa.Length, 1, rate, false);
-            crack.SetData(sa, 0);
+            crack = AudioClip.Create("FFW crack", samples.Length, 1, rate, false);
+            crack.SetData(samples, 0);
             crack.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return crack;
         }
