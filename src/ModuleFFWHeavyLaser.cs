@@ -39,7 +39,7 @@ namespace FarFutureWeaponry
         private readonly List<LineRenderer> lines = new List<LineRenderer>();
         private Color colour;
         private bool firing;
-        private UnityEngine.Vector3 from, to;
+        private Vector3 from, to;
 
         public override void OnStart(PartModule.StartState state)
         {
