@@ -230,7 +230,7 @@ namespace FarFutureWeaponry
       bool ripple = elapsed < rippleSeconds;
       bool over = active || ripple;
       Vector3 centre = vessel.CoM;
-      if (bdaCloak != null && UnityEngine.Time.time - switchedAt < 3f)
+      if (bdaCloak != null && elapsed < 3f)
         // For a few seconds after a switch, undo BDArmory's fade on every part.
         for (int i = 0; i < vessel.parts.Count; i++)
         {
